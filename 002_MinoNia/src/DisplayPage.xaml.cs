@@ -11,7 +11,6 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using LuaPlusLib;
 using YamlDotNet.Serialization;
 using Newtonsoft.Json;
 

@@ -11,7 +11,6 @@ using System.Windows.Shapes;
 
 using System.Windows.Threading;
 
-using SerialPortsFramework;
 using TorvevanLib;
 
 using System.Diagnostics;
@@ -24,16 +23,8 @@ using OxyPlot.Legends;
 using OxyPlot.Wpf;
 using OxyPlot.Axes;
 
-using MinoNia.Pagers;
 using LibUsbDotNet.Info;
 using NLog;
-using TorvevanLib.USBPD;
-using TorvevanLib.USBPD.PDMessage;
-using TorvevanLib.USBPD.PDObject;
-using TorvevanLib.USBPD.Native;
-using TorvevanLib.USBPD.CommandExecution;
-using static TorvevanLib.USBPD.CommandExecution.TorvevanUSBPDCommandResult;
-using TorvevanLib.USBPD.CommandExecution.Result;
 using MessageBox = Xceed.Wpf.Toolkit.MessageBox;
 
 namespace MinoNia

@@ -28,12 +28,8 @@ using System.Security.Principal;
 using System.Windows.Media.Animation;
 
 using TorvevanLib;
-using TorvevanLib.Internal;
-using TorvevanLib.LuaScript;
-using TorvevanLib.ArgumentType;
 
 using MinoNia.Resources;
-using MinoNia.Internal;
 
 namespace MinoNia
 {

@@ -32,7 +32,6 @@ namespace MinoNia
     using System.Security.AccessControl;
     using System.Security.Principal;
     using Xceed.Wpf.AvalonDock;
-    using TorvevanLib.LuaManager;
     using LibUsbDotNet;
     using LibUsbDotNet.Main;
     using System.Configuration;

@@ -1,5 +1,4 @@
 using TorvevanLib;
-using TorvevanLib.PD;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -160,13 +160,7 @@ namespace MinoNia
         /// <returns>由版本号本身定义的版本信息字符串。如果格式错误，返回“N/A”</returns>
         public string VersionToString(uint version)
         {
-            // Both A5 marker bits must be set in the top byte, otherwise the value is not a packed
-            // version.
-            if ((version & 0xA500_0000) != 0xA500_0000) return "N/A";
-            // Clearing the marker leaves the release number: 0xA500_0000|10203 gives 10203,
-            // printed as "V1.02.03".
-            uint releaseInfo = version & 0x5AFF_FFFF;
-            return string.Format("V{0}.{1:00}.{2:00}", releaseInfo / 10000, releaseInfo / 100 % 100, releaseInfo % 100);
+            return SemiConstants.VersionToString(version);
         }
 
         /// <summary>

@@ -22,7 +22,7 @@ namespace MinoNia
             InitializeComponent();
             UpdateLogTextBox.Text = updatelog;
             this.mainPage = page;
-            UpdateHintTextBox.Text = String.Format(Resources.MainPageText.NewFirmwareUpdateHint_str, deviceName, oldV, newV);
+            UpdateHintTextBox.Text = String.Format(MinoNia.Resources.MainPageText.NewFirmwareUpdateHint_str, deviceName, oldV, newV);
             this.fullLog = fullChangeLog;
 
             // Masking with 0x5AFF_FFFF strips the marker bits so the device version compares as a
@@ -30,7 +30,7 @@ namespace MinoNia
             if((page.deviceInfo.MainAppVersion & 0x5AFF_FFFF) < page.mainWindow.GetUpdater(page.deviceInfo.Model).OldestOperableVersion)
             {
                 // A firmware too old to keep working forces the update by disabling Next Time.
-                UpdateHintTextBox.Text = String.Format(Resources.MainPageText.FirmwareVersion_Furusugiru, oldV, deviceName);
+                UpdateHintTextBox.Text = String.Format(MinoNia.Resources.MainPageText.FirmwareVersion_Furusugiru, oldV, deviceName);
                 NextTimeButton.IsEnabled = false;
             }
         }

@@ -21,7 +21,7 @@ namespace MinoNia
         {
             InitializeComponent();
             UpdateLogTextBox.Text = updatelog;
-            UpdateHintTextBox.Text = String.Format(Resources.MainWindowText.NewSoftwareUpdateHint_str, oldV, newV);
+            UpdateHintTextBox.Text = String.Format(MinoNia.Resources.MainWindowText.NewSoftwareUpdateHint_str, oldV, newV);
             updater = u;
             fullLog = fullChangeLog;
 
@@ -30,7 +30,7 @@ namespace MinoNia
             // besides closing it.
             if(SemiConstants.SoftwareVersion < u.SoftwareOldestOperableVersion)
             {
-                UpdateHintTextBox.Text = Resources.MainWindowText.SoftwareVersion_Furusugiru;
+                UpdateHintTextBox.Text = MinoNia.Resources.MainWindowText.SoftwareVersion_Furusugiru;
                 NextTimeButton.IsEnabled = false;
             }
         }
@@ -44,7 +44,7 @@ namespace MinoNia
         {
             // Download URL is the remote root, the software path, then the newest version number
             // as a raw integer plus ".zip"; it opens in the default handler.
-            System.Diagnostics.Process.Start(Resources.CustomText.RemoteUpdateRoot + updater.SoftwareRootRelativePath + "/" + updater.SoftwareNewestVersion.ToString() + ".zip");
+            System.Diagnostics.Process.Start(MinoNia.Resources.CustomText.RemoteUpdateRoot + updater.SoftwareRootRelativePath + "/" + updater.SoftwareNewestVersion.ToString() + ".zip");
             this.Close();
         }
 
