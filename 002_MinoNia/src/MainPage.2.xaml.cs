@@ -431,7 +431,7 @@ namespace MinoNia
                     return MainPageText.LoadConPrimeStatus_Idle;
                 case TorvevanProtocolLoadCon.LoadConPrimeStatus.Adjust_Failure:
                     return MainPageText.LoadConPrimeStatus_Adjust_Failure;
-                case TorvevanProtocolLoadCon.LoadConPrimeStatus.LowVoltagePause:
+                case TorvevanProtocolLoadCon.LoadConPrimeStatus.Low_Voltage_Pause:
                     return MainPageText.LoadConPrimeStatus_Low_Voltage_Pause;
                 case TorvevanProtocolLoadCon.LoadConPrimeStatus.OverPowerProtected:
                     return MainPageText.LoadConPrimeStatus_OverPowerProtected;
@@ -459,9 +459,7 @@ namespace MinoNia
         /// </summary>
         private static uint SaveFloatAsUInt32(float val)
         {
-            UIntFloat f = new UIntFloat();
-            f.FloatValue = val;
-            return f.IntValue;
+            return TorvevanProtocol.ForceFloatAsUInt32(val);
         }
 
         void CannotChangeMOdeToolTipShow()
@@ -479,7 +477,7 @@ namespace MinoNia
         {
             // The mode tab cannot change while a load is running; the selection is reverted to the
             // last accepted index.
-            if (LoadCon_ModeNow != TorvevanProtocolLoadCon.LoadMode.NoLoad)
+            if (LoadCon_ModeNow != TorvevanProtocolLoadCon.LoadMode.None)
             {
                 CannotChangeMOdeToolTipShow();
                 e.Handled = true;
@@ -542,17 +540,17 @@ namespace MinoNia
                         // The first element selects the mode: 0 for constant current, 1 for
                         // constant power below. Slider values are in milli-units and are sent as
                         // amps or watts and volts, bit-packed into uint.
-                        await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.ConfigureInit, new uint[] { 0, SaveFloatAsUInt32((float)ConstantCurrentSettingSlider.Value / 1000f), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
+                        await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_SETUP, new uint[] { 0, SaveFloatAsUInt32((float)ConstantCurrentSettingSlider.Value / 1000f), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
                     }
                     break;
                 case TorvevanProtocolLoadCon.LoadMode.ConstantPower:
                     if (LoadCon_Value_Changed)
                     {
                         LoadCon_Value_Changed = false;
-                        await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.ConfigureInit, new uint[] { 1, SaveFloatAsUInt32((float)ConstantPowerSettingSlider.Value / 1000f), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
+                        await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_SETUP, new uint[] { 1, SaveFloatAsUInt32((float)ConstantPowerSettingSlider.Value / 1000f), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
                     }
                     break;
-                case TorvevanProtocolLoadCon.LoadMode.RampUp:
+                case TorvevanProtocolLoadCon.LoadMode.StepUp:
                     // Ramp-up target in amps: elapsed seconds times slope (slider in mA/s) plus
                     // start current (slider in mA). Example: 2.5 s at 200 mA/s from 100 mA gives
                     // 0.5 + 0.1 = 0.6 A.
@@ -571,20 +569,20 @@ namespace MinoNia
                             ShowMessageBox(MainPageText.Error_Title_Text, re.ToString());
                             UI_WorkAround_Stop_Button_IsEnabled(true, LoadCon_Stop_Button);
                             Enable_RampUpAdjust_Controls(false);
-                            // On a failed stop the mode stays RampUp, so the next tick tries the
+                            // On a failed stop the mode stays StepUp, so the next tick tries the
                             // stop again.
                             break;
                         }
-                        // Setting NoLoad here is what unlocks the mode tab and stops further ramp
+                        // Setting None here is what unlocks the mode tab and stops further ramp
                         // commands on later ticks.
-                        LoadCon_ModeNow = TorvevanProtocolLoadCon.LoadMode.NoLoad;
+                        LoadCon_ModeNow = TorvevanProtocolLoadCon.LoadMode.None;
                         if(RampUpMode_Protected || LoadConReport_Now.PrimeStatus == 4)
                             ShowMessageBox(MainPageText.Hint_Title_Text, MainPageText.RampUpTest_Cutoff);
                         else
                             ShowMessageBox(MainPageText.Hint_Title_Text, MainPageText.RampUpTest_Finished);
                     }
                     else
-                        await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.ConfigureInit, new uint[] { 0, SaveFloatAsUInt32(target), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
+                        await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_SETUP, new uint[] { 0, SaveFloatAsUInt32(target), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
                     break;
             }
             // Re-enabled before the re-entry flag is cleared; both run only after all awaits in
@@ -622,18 +620,18 @@ namespace MinoNia
                         // order must match this mapping.
                         uint mode = (uint)(LoadConModeTab.SelectedIndex == 0 ? (uint)TorvevanProtocolLoadCon.LoadMode.ConstantCurrent : (uint)TorvevanProtocolLoadCon.LoadMode.ConstantPower);
                         var value = LoadConModeTab.SelectedIndex == 0 ? SaveFloatAsUInt32((float)ConstantCurrentSettingSlider.Value / 1000f) : SaveFloatAsUInt32((float)ConstantPowerSettingSlider.Value / 1000f);
-                        var ret = await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.Open, new uint[] { });
-                        if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(ret), TorvevanProtocol.RequestReply.ReturnOK))
+                        var ret = await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_OPEN, new uint[] { });
+                        if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(ret), TorvevanProtocol.RequestReply.DONE))
                         {
                             throw new Exception("Error while opening LoadCon: " + TorvevanProtocol.GetPacketRequestReplyType(TorvevanProtocol.GetPacketHeader(ret)).ToString());
                         }
-                        ret = await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.ConfigureInit, new uint[] { mode, value, SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
-                        if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(ret), TorvevanProtocol.RequestReply.ReturnOK))
+                        ret = await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_SETUP, new uint[] { mode, value, SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
+                        if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(ret), TorvevanProtocol.RequestReply.DONE))
                         {
                             throw new Exception("Error while setting up LoadCon: " + TorvevanProtocol.GetPacketRequestReplyType(TorvevanProtocol.GetPacketHeader(ret)).ToString());
                         }
-                        ret = await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.TurnOn, new uint[] { });
-                        if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(ret), TorvevanProtocol.RequestReply.ReturnOK))
+                        ret = await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_TURNON, new uint[] { });
+                        if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(ret), TorvevanProtocol.RequestReply.DONE))
                         {
                             throw new Exception("Error while turning on LoadCon: " + TorvevanProtocol.GetPacketRequestReplyType(TorvevanProtocol.GetPacketHeader(ret)).ToString());
                         }
@@ -641,7 +639,7 @@ namespace MinoNia
                         // to LoadMode assumes matches the enum.
                         LoadCon_ModeNow = (TorvevanProtocolLoadCon.LoadMode)mode;
                         // The timer is created once and then reused across runs; the tick handler
-                        // does nothing while the mode is NoLoad.
+                        // does nothing while the mode is None.
                         if (LoadConChangeTimer == null)
                         {
                             LoadConChangeTimer = new DispatcherTimer();
@@ -667,20 +665,20 @@ namespace MinoNia
                         }
                         Enable_RampUpAdjust_Controls(false);
                         // The mode is set before the device commands, so if any of them throws the
-                        // mode stays RampUp while the catch re-enables the controls.
-                        LoadCon_ModeNow = TorvevanProtocolLoadCon.LoadMode.RampUp;
-                        var ret = await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.Open, new uint[] { });
-                        if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(ret), TorvevanProtocol.RequestReply.ReturnOK))
+                        // mode stays StepUp while the catch re-enables the controls.
+                        LoadCon_ModeNow = TorvevanProtocolLoadCon.LoadMode.StepUp;
+                        var ret = await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_OPEN, new uint[] { });
+                        if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(ret), TorvevanProtocol.RequestReply.DONE))
                         {
                             throw new Exception("Error while opening LoadCon: " + TorvevanProtocol.GetPacketRequestReplyType(TorvevanProtocol.GetPacketHeader(ret)).ToString());
                         }
-                        ret = await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.ConfigureInit, new uint[] { 0, SaveFloatAsUInt32((float)StartCurrentSettingSlider.Value / 1000f), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
-                        if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(ret), TorvevanProtocol.RequestReply.ReturnOK))
+                        ret = await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_SETUP, new uint[] { 0, SaveFloatAsUInt32((float)StartCurrentSettingSlider.Value / 1000f), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
+                        if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(ret), TorvevanProtocol.RequestReply.DONE))
                         {
                             throw new Exception("Error while setting up LoadCon: " + TorvevanProtocol.GetPacketRequestReplyType(TorvevanProtocol.GetPacketHeader(ret)).ToString());
                         }
-                        ret = await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.TurnOn, new uint[] { });
-                        if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(ret), TorvevanProtocol.RequestReply.ReturnOK))
+                        ret = await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_TURNON, new uint[] { });
+                        if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(ret), TorvevanProtocol.RequestReply.DONE))
                         {
                             throw new Exception("Error while turning on LoadCon: " + TorvevanProtocol.GetPacketRequestReplyType(TorvevanProtocol.GetPacketHeader(ret)).ToString());
                         }

@@ -47,7 +47,7 @@ namespace MinoNia
 
                 // The status polling timer, the range labels and the start button are only set up
                 // when a load is reported as plugged.
-                if (loadConInfo.LoadConStatus == (uint)TorvevanProtocolLoadCon.LoadConStatus.Plugged)
+                if (loadConInfo.LoadConStatus == (uint)TorvevanProtocolLoadCon.LoadConStatus.Ready)
                 {
                     loadConStatusTimer = new DispatcherTimer();
                     loadConStatusTimer.Tick += new EventHandler(loadConStatusRefresher);
@@ -94,15 +94,15 @@ namespace MinoNia
         {
             UI_WorkAround_Stop_Button_IsEnabled(false, LoadCon_Stop_Button);
             byte[] reply;
-            reply = await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.SetOutputOff);
-            if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(reply), TorvevanProtocol.RequestReply.Reply))
+            reply = await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_TURNOFF);
+            if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(reply), TorvevanProtocol.RequestReply.DONE))
                 throw new Exception("Error while turning off LoadCon: " + TorvevanProtocol.GetPacketRequestReplyType(TorvevanProtocol.GetPacketHeader(reply)).ToString());
 
-            reply = await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.UnrstrictedLoad);
-            if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(reply), TorvevanProtocol.RequestReply.Reply))
+            reply = await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_CLOSE);
+            if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(reply), TorvevanProtocol.RequestReply.DONE))
                 throw new Exception("Error while closing LoadCon: " + TorvevanProtocol.GetPacketRequestReplyType(TorvevanProtocol.GetPacketHeader(reply)).ToString());
 
-            LoadCon_ModeNow = TorvevanProtocolLoadCon.LoadMode.Unrestricted;
+            LoadCon_ModeNow = TorvevanProtocolLoadCon.LoadMode.None;
 
             UI_WorkAround_Start_Button_IsEnabled(true, LoadCon_Start_Button);
 
@@ -394,7 +394,7 @@ namespace MinoNia
                     if (OnlineRecordStatus.OnlineRecordPrimeStatus == OnlineRecordPrimeStatus_t.PAUSED)
                     {
                         bool resumeSuccess = await TorvevanLib.TorvevanProtocolRecordTimer.RecordTimerCommand(
-                            protocolStack, TorvevanProtocol.Request.ResumeCalendarTimer);
+                            protocolStack, TorvevanProtocol.Request.RESUME_RECORD_TIMER);
                         if (resumeSuccess)
                         {
                             OnlineRecordStatus.OnlineRecordPrimeStatus = OnlineRecordPrimeStatus_t.RUNNING;
@@ -449,7 +449,7 @@ namespace MinoNia
             if (OnlineRecordPrimeStatus == OnlineRecordPrimeStatus_t.RUNNING)
             {
                 bool pauseSuccess = await TorvevanLib.TorvevanProtocolRecordTimer.RecordTimerCommand(
-                    protocolStack, TorvevanProtocol.Request.HoldCalendarTimer);
+                    protocolStack, TorvevanProtocol.Request.PAUSE_RECORD_TIMER);
                 if (pauseSuccess)
                 {
                     OnlineRecordStatus.OnlineRecordPrimeStatus = OnlineRecordPrimeStatus_t.PAUSED;
@@ -484,7 +484,7 @@ namespace MinoNia
 
                 OR_Stopping = true;
                 bool resetAndHoldStatus = await TorvevanLib.TorvevanProtocolRecordTimer.RecordTimerCommand(
-                    protocolStack, TorvevanProtocol.Request.ResetAndHoldCalendarTimer);
+                    protocolStack, TorvevanProtocol.Request.RESET_AND_HOLD_RECORD_TIMER);
                 // The save, export, open and new buttons are only enabled again if the device
                 // confirms the timer reset.
                 if (resetAndHoldStatus)

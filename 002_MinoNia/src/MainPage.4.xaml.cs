@@ -560,7 +560,7 @@ namespace MinoNia {
                         OnlineRecordStatus.OnlineRecordAutoStartStopStatus = OnlineRecordAutoStartStopStatus_t.WAIT_FOR_STOP_CONDITION;
                         OnlineRecordStatus.OnlineRecordAutoStartStop_MaskRecord = false;
                         bool startSuccess = await TorvevanLib.TorvevanProtocolRecordTimer.RecordTimerCommand(protocolStack,
-                            TorvevanLib.TorvevanProtocol.Request.TIMER_RESTORE);
+                            TorvevanLib.TorvevanProtocol.Request.RESUME_RECORD_TIMER);
                         if (!startSuccess) {
                             Xceed.Wpf.Toolkit.MessageBox.Show("触发记录失败:恢复定时器失败");
                         }

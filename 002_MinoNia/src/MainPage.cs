@@ -219,7 +219,7 @@ namespace MinoNia
         {
 			//Time Sync with Window
 			//unixtime
-			await protocolStack.WriteRegister(TorvevanLib.TorvevanProtocol.Reg.Date, new uint[] { (uint) (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds });
+			await protocolStack.WriteRegister(TorvevanLib.TorvevanProtocol.Reg.RTC_UTC_UNIX, new uint[] { (uint) (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds });
 			ShowMessageBox(MainPageText.Hint_Title_Text, MainPageText.TimeSyncDone);
 		}
 		/// <summary>

@@ -84,7 +84,7 @@ namespace MinoNia
                     MinoNia.Resources.MainPageText.FastChargeRunning_FWUpgradeDekinai);
                 return;
             }
-            if (LoadCon_ModeNow != LoadColChType.NOT_RUNNING)
+            if (LoadCon_ModeNow != TorvevanProtocolLoadCon.LoadMode.None)
             {
                 ShowMessageBox(
                     MinoNia.Resources.MainPageText.Hint_Title_Text,
@@ -162,7 +162,7 @@ namespace MinoNia
                         // The arguments are a start and end address, an expected check value and a
                         // partition tag. A mismatch throws, so the string table and program are
                         // never written over a font that failed to verify.
-                        if (await mem.VerifyPartition(0, 2097152, 2343005423, TorvevanProtocolMemory.MemoriTarget.SPI_FLASH_1, PartitionMokuteki.FONT))
+                        if (await mem.VerifyPartition(0, 2097152, 2343005423, TorvevanProtocolMemory.MemoriTarget.SPI_FLASH_1, PartitionMokuteki.PartitionMokudeki_Font))
                         {
                             updateLog.Write("Updater", "font: Verified OK.", PageLog.LogType.Success);
                         }
@@ -211,7 +211,7 @@ namespace MinoNia
 
                         // The verify range 2097152 to 2359296 is exactly the erased blocks 32 to
                         // 35.
-                        if (await mem.VerifyPartition(2097152, 2359296, 1806176460, TorvevanProtocolMemory.MemoriTarget.SPI_FLASH_1, PartitionMokuteki.STR_TAB))
+                        if (await mem.VerifyPartition(2097152, 2359296, 1806176460, TorvevanProtocolMemory.MemoriTarget.SPI_FLASH_1, PartitionMokuteki.PartitionMokudeki_StrTab))
                         {
                             updateLog.Write("Updater", "strtab: Verified OK.", PageLog.LogType.Success);
                         }
@@ -260,7 +260,7 @@ namespace MinoNia
                         updateLog.Write("Updater", "fw: Write done.", PageLog.LogType.Information);
                         updateLog.Write("Updater", "fw: Verify begin.", PageLog.LogType.Information);
 
-                        if (await mem.VerifyPartition(134250496, 134742016, 1269178092, TorvevanProtocolMemory.MemoriTarget.ON_CHIP_FLASH_1, PartitionMokuteki.MAIN_PROGPAM))
+                        if (await mem.VerifyPartition(134250496, 134742016, 1269178092, TorvevanProtocolMemory.MemoriTarget.ON_CHIP_FLASH_1, PartitionMokuteki.PartitionMokudeki_MainApp))
                         {
                             updateLog.Write("Updater", "fw: Verified OK.", PageLog.LogType.Success);
                         }
@@ -302,7 +302,7 @@ namespace MinoNia
                             updateLog.Write("Updater", "fw: Write done.", PageLog.LogType.Information);
                             updateLog.Write("Updater", "fw: Verify begin.", PageLog.LogType.Information);
 
-                            if (await mem.VerifyPartition(16384, 491520, 1521992103, TorvevanProtocolMemory.MemoriTarget.ON_CHIP_FLASH_1, PartitionMokuteki.MAIN_PROGPAM))
+                            if (await mem.VerifyPartition(16384, 491520, 1521992103, TorvevanProtocolMemory.MemoriTarget.ON_CHIP_FLASH_1, PartitionMokuteki.PartitionMokudeki_MainApp))
                             {
                                 updateLog.Write("Updater", "fw: Verified OK.", PageLog.LogType.Success);
                             }
@@ -543,7 +543,7 @@ namespace MinoNia
             try
             {
                 await this.torvevanProtocolFastCharge.FastChargeCommand(new uint[]{ 
-                        (uint)WorkMode.MODE_CONTORL_REQUEST,
+                        (uint)TorvevanProtocolFastCharge.FastChargeCommandType.ENTER_MODE,
                         (uint)fcpi.Mode
                 }, false);
                 // This flag makes the next timer tick send the slider values even if they have not
@@ -578,7 +578,7 @@ namespace MinoNia
             try
             {
                 await this.torvevanProtocolFastCharge.FastChargeCommand(new uint[] {
-                    (uint)WorkMode.MODE_CONTORL_STOP
+                    (uint)TorvevanProtocolFastCharge.FastChargeCommandType.GO_IDLE
                 }, false);
                 FastChargeTriggerStatus.PrimeStatus = FastChargePrimeStatus.Not_Running;
             }
@@ -648,7 +648,7 @@ namespace MinoNia
                         // Both values are always sent, including one the protocol does not
                         // program; that one keeps its last stored value.
                         await this.torvevanProtocolFastCharge.FastChargeCommand(new uint[] {
-                            (uint)WorkMode.MODE_CONTROL_UPDATE,
+                            (uint)TorvevanProtocolFastCharge.FastChargeCommandType.CHANGE_VALUE,
                             this.FastChargeTriggerStatus.Voltage_mV,
                             this.FastChargeTriggerStatus.Current_mA
                         }, false);

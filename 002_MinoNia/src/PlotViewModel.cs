@@ -2,6 +2,7 @@ using MahApps.Metro.Controls;
 using Newtonsoft.Json.Linq;
 using OxyPlot;
 using OxyPlot.Axes;
+using OxyPlot.Legends;
 using OxyPlot.Series;
 using TorvevanLib;
 using System;
@@ -72,8 +73,9 @@ namespace MinoNia
 
             this.SimplePlotModel = new PlotModel();
             this.SimplePlotModel.TextColor = OxyColor.FromArgb(255, 255, 255, 255);
-            this.SimplePlotModel.LegendTextColor = OxyColor.FromArgb(255, 255, 255, 255);
-            SimplePlotModel.LegendBackground = OxyColor.FromArgb(128, 0, 0, 0);
+            this.SimplePlotModel.Legends.Add(new Legend());
+            this.SimplePlotModel.Legends[0].LegendTextColor = OxyColor.FromArgb(255, 255, 255, 255);
+            SimplePlotModel.Legends[0].LegendBackground = OxyColor.FromArgb(128, 0, 0, 0);
             SimplePlotModel.PlotAreaBorderColor = OxyColor.FromArgb(128, 80, 80, 80);
             dispatcherTimer.Start();
         }
@@ -417,7 +419,7 @@ namespace MinoNia
                 draw_ser.Title = ser.Title;
                 draw_ser.TrackerFormatString = ser.TrackerFormatString;
                 draw_ser.StrokeThickness = 1;
-                draw_ser.Smooth = false;
+                draw_ser.InterpolationAlgorithm = null;
 
                 this.DrawSerials.Add(draw_ser);
                 this.SimplePlotModel.Series.Add(draw_ser);
@@ -503,18 +505,18 @@ namespace MinoNia
             {
                 case LegendStyle.Default:
                     SimplePlotModel.IsLegendVisible = true;
-                    SimplePlotModel.LegendTextColor = OxyColor.FromArgb(255, 255, 255, 255);
-                    SimplePlotModel.LegendBackground = OxyColor.FromArgb(128, 0, 0, 0);
+                    SimplePlotModel.Legends[0].LegendTextColor = OxyColor.FromArgb(255, 255, 255, 255);
+                    SimplePlotModel.Legends[0].LegendBackground = OxyColor.FromArgb(128, 0, 0, 0);
                     break;
                 case LegendStyle.Shallow:
                     SimplePlotModel.IsLegendVisible = true;
-                    SimplePlotModel.LegendTextColor = OxyColor.FromArgb(255, 255, 255, 255);
-                    SimplePlotModel.LegendBackground = OxyColor.FromArgb(64, 0, 0, 0);
+                    SimplePlotModel.Legends[0].LegendTextColor = OxyColor.FromArgb(255, 255, 255, 255);
+                    SimplePlotModel.Legends[0].LegendBackground = OxyColor.FromArgb(64, 0, 0, 0);
                     break;
                 case LegendStyle.Transparent:
                     SimplePlotModel.IsLegendVisible = true;
-                    SimplePlotModel.LegendTextColor = OxyColor.FromArgb(255, 255, 255, 255);
-                    SimplePlotModel.LegendBackground = OxyColor.FromArgb(0, 0, 0, 0);
+                    SimplePlotModel.Legends[0].LegendTextColor = OxyColor.FromArgb(255, 255, 255, 255);
+                    SimplePlotModel.Legends[0].LegendBackground = OxyColor.FromArgb(0, 0, 0, 0);
                     break;
                 case LegendStyle.None:
                     SimplePlotModel.IsLegendVisible = false;

@@ -17,8 +17,8 @@ namespace MinoNia
         /// </summary>
         public async Task EraseInternalMemory()
         {
-            TorvevanProtocol.GeneralRequestResult result = await protocolStack.GeneralRequest("EraseInternalMemory", TorvevanProtocol.Request.EraseInternalMemory);
-            if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(result.Reply), TorvevanProtocol.RequestReply.GeneralReply_NG))
+            TorvevanProtocol.GeneralRequestResult result = await protocolStack.GeneralRequest("EraseInternalMemory", TorvevanProtocol.Request.FORMAT_INTERNAL);
+            if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(result.Reply), TorvevanProtocol.RequestReply.DONE))
             {
                 protocolStack.ThrowUnexpectedReply("EraseInternalMemory", result.Reply);
             }
@@ -29,8 +29,8 @@ namespace MinoNia
         /// </summary>
         public async Task<float> CurrentZeroNi()
         {
-            TorvevanProtocol.GeneralRequestResult result = await protocolStack.GeneralRequest("CurrentZeroNi", TorvevanProtocol.Request.CurrentZeroNi);
-            if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(result.Reply), TorvevanProtocol.RequestReply.GeneralRead_Reply))
+            TorvevanProtocol.GeneralRequestResult result = await protocolStack.GeneralRequest("CurrentZeroNi", TorvevanProtocol.Request.CURRENT_TO_ZERO);
+            if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(result.Reply), TorvevanProtocol.RequestReply.RTVAL))
             {
                 protocolStack.ThrowUnexpectedReply("CurrentZeroNi", result.Reply);
             }
@@ -39,8 +39,8 @@ namespace MinoNia
 
         public async Task<float> CurrentCalibration()
         {
-            TorvevanProtocol.GeneralRequestResult result = await protocolStack.GeneralRequest("Current_Cali", TorvevanProtocol.Request.Current_Cali, 2500);
-            if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(result.Reply), TorvevanProtocol.RequestReply.GeneralRead_Reply))
+            TorvevanProtocol.GeneralRequestResult result = await protocolStack.GeneralRequest("Current_Cali", TorvevanProtocol.Request.CURRENT_CALIBRATION, 2500);
+            if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(result.Reply), TorvevanProtocol.RequestReply.RTVAL))
             {
                 protocolStack.ThrowUnexpectedReply("Current_Cali", result.Reply);
             }
@@ -49,8 +49,8 @@ namespace MinoNia
 
         public async Task<uint> TestDMDP()
         {
-            TorvevanProtocol.GeneralRequestResult result = await protocolStack.GeneralRequest("TestDMDP", TorvevanProtocol.Request.TestDMDP);
-            if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(result.Reply), TorvevanProtocol.RequestReply.GeneralRead_Reply))
+            TorvevanProtocol.GeneralRequestResult result = await protocolStack.GeneralRequest("TestDMDP", TorvevanProtocol.Request.TEST_DM_DP);
+            if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(result.Reply), TorvevanProtocol.RequestReply.RTVAL))
             {
                 protocolStack.ThrowUnexpectedReply("TestDMDP", result.Reply);
             }

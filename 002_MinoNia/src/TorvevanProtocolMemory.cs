@@ -39,7 +39,7 @@ namespace MinoNia
             EraseCallBackPacket = new byte[4096];
             int callerID = protocolStack.RegisterCaller(callback, "Erase caller");
             EraseEventWaitHandle = new SemaphoreSlim(0, 1);
-            await protocolStack.WriteRequestMessage((uint)callerID, TorvevanProtocol.Request.Erase, (uint)startBlock, (uint)endBlock, (uint)memoryTarget);
+            await protocolStack.WriteRequestMessage((uint)callerID, TorvevanProtocol.Request.ERASE_FLASH_BLOCK_RANGE, (uint)startBlock, (uint)endBlock, (uint)memoryTarget);
             while (true)
             {
                 if (!await EraseEventWaitHandle.WaitAsync(20000)) protocolStack.ThrowReplyTimout("Erase");
@@ -47,11 +47,11 @@ namespace MinoNia
                 {
                     uint header = TorvevanProtocol.GetPacketHeader(EraseCallBackPacket);
                     EraseEventWaitDoneHandle.Release();
-                    if (TorvevanProtocol.IsRequestReplyType(header, TorvevanProtocol.RequestReply.GeneralReply_NG))
+                    if (TorvevanProtocol.IsRequestReplyType(header, TorvevanProtocol.RequestReply.DONE))
                     {
                         break;
                     }
-                    else if (!TorvevanProtocol.IsRequestReplyType(header, TorvevanProtocol.RequestReply.GeneralReply_OK))
+                    else if (!TorvevanProtocol.IsRequestReplyType(header, TorvevanProtocol.RequestReply.ACCEPT))
                         protocolStack.ThrowUnexpectedReply("Erase", EraseCallBackPacket);
                 }
             }
@@ -78,7 +78,7 @@ namespace MinoNia
             EraseSectorCallBackPacket = new byte[4096];
             int callerID = protocolStack.RegisterCaller(callback, "EraseSector caller");
             EraseSectorEventWaitHandle = new SemaphoreSlim(0, 1);
-            await protocolStack.WriteRequestMessage((uint)callerID, TorvevanProtocol.Request.EraseSector, (uint)startBlock, (uint)endBlock, (uint)memoryTarget);
+            await protocolStack.WriteRequestMessage((uint)callerID, TorvevanProtocol.Request.ERASE_SECTOR_RANGE, (uint)startBlock, (uint)endBlock, (uint)memoryTarget);
             while (true)
             {
                 if (!await EraseSectorEventWaitHandle.WaitAsync(20000)) protocolStack.ThrowReplyTimout("EraseSector");
@@ -86,11 +86,11 @@ namespace MinoNia
                 {
                     uint header = TorvevanProtocol.GetPacketHeader(EraseSectorCallBackPacket);
                     EraseSectorEventWaitDoneHandle.Release();
-                    if (TorvevanProtocol.IsRequestReplyType(header, TorvevanProtocol.RequestReply.GeneralReply_NG))
+                    if (TorvevanProtocol.IsRequestReplyType(header, TorvevanProtocol.RequestReply.DONE))
                     {
                         break;
                     }
-                    else if (!TorvevanProtocol.IsRequestReplyType(header, TorvevanProtocol.RequestReply.GeneralReply_OK))
+                    else if (!TorvevanProtocol.IsRequestReplyType(header, TorvevanProtocol.RequestReply.ACCEPT))
                         protocolStack.ThrowUnexpectedReply("EraseSector", EraseSectorCallBackPacket);
                 }
             }
@@ -109,9 +109,9 @@ namespace MinoNia
         }
         public async Task<bool> VerifyPartition(int startAddr, int endAddr, uint xor, MemoriTarget target, TorvevanProtocol.PartitionMokuteki mokuteki)
         {
-            TorvevanProtocol.GeneralRequestResult result = await protocolStack.GeneralRequest("VerifyPartition", TorvevanProtocol.Request.VerifyPartition, (uint)startAddr, (uint)endAddr, xor, (uint)target, (uint)mokuteki);
+            TorvevanProtocol.GeneralRequestResult result = await protocolStack.GeneralRequest("VerifyPartition", TorvevanProtocol.Request.VERIFY_SECTOR_PARTITION, (uint)startAddr, (uint)endAddr, xor, (uint)target, (uint)mokuteki);
             uint header = TorvevanProtocol.GetPacketHeader(result.Reply);
-            if (TorvevanProtocol.IsRequestReplyType(header, TorvevanProtocol.RequestReply.GeneralRead_Reply))
+            if (TorvevanProtocol.IsRequestReplyType(header, TorvevanProtocol.RequestReply.RTVAL))
             {
                 uint rtval = TorvevanProtocol.ReadUInt32FromByteArray(result.Reply, 9);
                 if (rtval != 0)

@@ -38,7 +38,7 @@ namespace MinoNia
             // written.
             for (int i = 0; i < (writeLength / 4096); i++)
             {
-                if (mainPage.protocolStack.PresentDriverMode == TorvevanProtocol.DriverMode.WinUsbDevice)
+                if (mainPage.protocolStack.PresentDriverMode == TorvevanProtocol.DriverMode.LibUSB)
                 {
                     int actualRead;
                     mainPage.protocolStack.targetEndpointWriter.Write(content, 4096 * i, 4096, 5000, out actualRead);
@@ -153,7 +153,7 @@ namespace MinoNia
             int streamModeCallerID = await this.EnterStreamWriteMode((int)startAddr, (int)stopAddr, 4096, TorvevanProtocolMemory.MemoriTarget.ON_CHIP_FLASH_1, enc);
             for (int i = 0; i < sliceCount; i++)
             {
-                if (mainPage.protocolStack.PresentDriverMode == TorvevanProtocol.DriverMode.WinUsbDevice)
+                if (mainPage.protocolStack.PresentDriverMode == TorvevanProtocol.DriverMode.LibUSB)
                 {
                     int actualRead;
                     mainPage.protocolStack.targetEndpointWriter.Write(content, 4096 * i, 4096, 5000, out actualRead);
@@ -213,14 +213,14 @@ namespace MinoNia
             EnterStreamWriteModeCallBackPacket = new byte[4096];
             int callerID = protocolStack.RegisterCaller(callback, "StreamWrite Mode caller");
             EnterStreamWriteModeEventWaitHandle = new SemaphoreSlim(0, 1);
-            await protocolStack.WriteRequestMessage((uint)callerID, TorvevanProtocol.Request.EnterStreamWriteMode,
+            await protocolStack.WriteRequestMessage((uint)callerID, TorvevanProtocol.Request.WRITE_FLASH_RANGE,
                 (uint)startAddr, (uint)stopAddr, (uint)sync, (uint)target,(uint)enc);
 
             if (await EnterStreamWriteModeEventWaitHandle.WaitAsync(20000) == false)
                 protocolStack.ThrowReplyTimout("EnterStreamWriteMode");
 
             UInt32 header = TorvevanProtocol.GetPacketHeader(EnterStreamWriteModeCallBackPacket);
-            if (TorvevanProtocol.IsRequestReplyType(header, TorvevanProtocol.RequestReply.ReqStreamWriteMode) == false)
+            if (TorvevanProtocol.IsRequestReplyType(header, TorvevanProtocol.RequestReply.DONE) == false)
                 protocolStack.ThrowUnexpectedReply("EnterStreamWriteMode", EnterStreamWriteModeCallBackPacket);
             EnterStreamWriteModeEventWaitDoneHandle.Release();
             return callerID;
@@ -237,7 +237,7 @@ namespace MinoNia
                 protocolStack.ThrowReplyTimout("WaitForStreamWriteSync");
 
             UInt32 header = TorvevanProtocol.GetPacketHeader(EnterStreamWriteModeCallBackPacket);
-            if (TorvevanProtocol.IsRequestReplyType(header, TorvevanProtocol.RequestReply.ReqSync) == false)
+            if (TorvevanProtocol.IsRequestReplyType(header, TorvevanProtocol.RequestReply.SYNC) == false)
                 protocolStack.ThrowUnexpectedReply("WaitForStreamWriteSync", EnterStreamWriteModeCallBackPacket);
             // The sync address is read as a UInt32 at byte offset 9 of the reply.
             UInt32 rtval = TorvevanProtocol.ReadUInt32FromByteArray(EnterStreamWriteModeCallBackPacket, 9);
@@ -252,7 +252,7 @@ namespace MinoNia
                 protocolStack.ThrowReplyTimout("WaitForStreamWriteDone");
 
             UInt32 header = TorvevanProtocol.GetPacketHeader(EnterStreamWriteModeCallBackPacket);
-            if (TorvevanProtocol.IsRequestReplyType(header, TorvevanProtocol.RequestReply.ReqStreamWriteMode) == false)
+            if (TorvevanProtocol.IsRequestReplyType(header, TorvevanProtocol.RequestReply.DONE) == false)
                 protocolStack.ThrowUnexpectedReply("WaitForStreamWriteDone", EnterStreamWriteModeCallBackPacket);
             EnterStreamWriteModeEventWaitDoneHandle.Release();
             return true;
@@ -268,7 +268,7 @@ namespace MinoNia
             int writeLength = content.Length;
             for (int i = 0; i < (writeLength / 4096); i++)
             {
-                if (mainPage.protocolStack.PresentDriverMode == TorvevanProtocol.DriverMode.WinUsbDevice)
+                if (mainPage.protocolStack.PresentDriverMode == TorvevanProtocol.DriverMode.LibUSB)
                 {
                     int actualRead;
                     mainPage.protocolStack.targetEndpointWriter.Write(content, 4096 * i, 4096, 5000, out actualRead);

@@ -38,6 +38,9 @@ namespace MinoNia {
         Packet,
         CC1_Attach,
         CC2_Attach,
-        Dettached
+        Dettached,
+        USBError,
+        KeepAlive,
+        Attached
     }
 }

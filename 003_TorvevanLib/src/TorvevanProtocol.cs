@@ -152,6 +152,7 @@ namespace TorvevanLib
             SYNC = 2,
             DONE = 3,
             EVENT = 4,
+            ICON_Status = 5,
             INVALID_TYPE = 6,
             INVALID_SUBTYPE = 7,
             INVALID_ARGUMENT = 8,
@@ -223,7 +224,8 @@ namespace TorvevanLib
         public enum DataReceiver_Mode
         {
             BulkRead,
-            InterruptRead
+            InterruptRead,
+            RequestResponse
         }
 
         public SerialPort targetPort;
@@ -704,7 +706,8 @@ namespace TorvevanLib
             while (true)
             {
                 // In BulkRead mode the reader polls every 10 ms. In InterruptRead mode it wakes on
-                // the data-received signal or after at most 10 ms.
+                // the data-received signal or after at most 10 ms, in RequestResponse mode on a
+                // request having been written (WaitingForReplySemaphore) or after at most 10 ms.
                 switch (ReceiverMode)
                 {
                     case DataReceiver_Mode.BulkRead:
@@ -712,6 +715,9 @@ namespace TorvevanLib
                         break;
                     case DataReceiver_Mode.InterruptRead:
                         await DataReceivedSemaphore.WaitAsync(10);
+                        break;
+                    case DataReceiver_Mode.RequestResponse:
+                        await WaitingForReplySemaphore.WaitAsync(10);
                         break;
                 }
 
@@ -1141,7 +1147,7 @@ namespace TorvevanLib
             return result;
         }
 
-        public async Task<GeneralRequestResult> GeneralRequest(string yourname, Request req, uint[] args)
+        public async Task<GeneralRequestResult> GeneralRequest(string yourname, Request req, params uint[] args)
         {
             return await GeneralRequest_Base(yourname, req, args, GeneralRequestCallbackType.Destroy, 10000, null);
         }
@@ -1301,7 +1307,7 @@ namespace TorvevanLib
             DeviceOperationWaitHandle.Release();
         }
 
-        public async Task WriteRequestMessage(UInt32 callerID, Request reqType, UInt32[] arguments)
+        public async Task WriteRequestMessage(UInt32 callerID, Request reqType, params UInt32[] arguments)
         {
             // Request header layout: caller ID in bits 16 and up, request code in bits 8-15, prime
             // type in bits 0-7. Example: caller 3, PING (0x08) gives 0x00030801. Replies come back

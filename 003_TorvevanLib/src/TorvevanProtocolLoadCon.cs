@@ -13,7 +13,7 @@ namespace TorvevanLib
         {
             this.protocolStack = p;
         }
-        public async System.Threading.Tasks.Task<byte[]> LoadConCommand(LoadConCommandType requestType, uint[] requestArgs)
+        public async System.Threading.Tasks.Task<byte[]> LoadConCommand(LoadConCommandType requestType, params uint[] requestArgs)
         {
             // The sub-command type is prepended, so the device sees { type, args... }; an empty
             // requestArgs sends just the type.

@@ -1,5 +1,6 @@
 using OxyPlot;
 using OxyPlot.Axes;
+using OxyPlot.Legends;
 using OxyPlot.Series;
 using System.Collections.Generic;
 using Oxy = OxyPlot;
@@ -31,8 +32,9 @@ namespace MinoNia.ViewModels
 
             SimplePlotModel = new PlotModel();
             SimplePlotModel.TextColor = OxyColor.FromArgb(255, 255, 255, 255);
-            SimplePlotModel.LegendTextColor = OxyColor.FromArgb(255, 255, 255, 255);
-            SimplePlotModel.LegendBackground = OxyColor.FromArgb(128, 0, 0, 0);
+            SimplePlotModel.Legends.Add(new Legend());
+            SimplePlotModel.Legends[0].LegendTextColor = OxyColor.FromArgb(255, 255, 255, 255);
+            SimplePlotModel.Legends[0].LegendBackground = OxyColor.FromArgb(128, 0, 0, 0);
             SimplePlotModel.PlotAreaBorderColor = OxyColor.FromArgb(255, 80, 80, 80);
             _dt.Start();
         }
