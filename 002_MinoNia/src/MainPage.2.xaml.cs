@@ -411,6 +411,8 @@ namespace MinoNia
             // unified kelvin to celcius
             LoadConStatus_Local.T_Core = LoadConReport_Now.TemperatureCore - 273.15f;
             LoadConStatus_Local.T_User = LoadConReport_Now.TemperatureExt - 273.15f;
+            LoadConStatus_Local.DP_TCore.data = LoadConStatus_Local.T_Core;
+            LoadConStatus_Local.DP_TUser.data = LoadConStatus_Local.T_User;
 
             LoadCon_RunningStatus_Label.Content = LoadConPrimeStatusToString((TorvevanProtocolLoadCon.LoadConPrimeStatus)LoadConReport_Now.PrimeStatus);
 
@@ -715,6 +717,7 @@ namespace MinoNia
         struct LoadConStatus_Local_t
         {
             public float T_Core, T_User;
+            public DataPackage_t DP_TCore, DP_TUser;
         }
         #endregion
     }
