@@ -70,6 +70,17 @@ namespace Torvevan.Tests
             Assert.True(await protocol.Ping());
         }
 
+        [Fact]
+        public async Task RequestResponseModeReceivesRepliesAndStreams()
+        {
+            using var pair = new PtyPair();
+            var protocol = pair.Open();
+            protocol.ReceiverMode = DataReceiver_Mode.RequestResponse;
+            Assert.Equal(0xA5000000u, await protocol.ReadU32Register(Reg.MODEL));
+            // The screenshot's packets follow a request that releases no reply wait.
+            Assert.Equal(pair.Meter.ScreenImage(), await new TorvevanProtocolScreenshot(protocol).Screenshot_Take(160, 128, 0.5));
+        }
+
         [Theory]
         [InlineData(10001u)]
         [InlineData(11000u)]
@@ -171,7 +182,8 @@ namespace Torvevan.Tests
             Assert.True(ReadFloatFromByteArray(running, 13) > 300, "the load heats up");
             await Command(LoadConCommandType.LOADCON_CMD_TURNOFF);
             await reports.Next(r => r[9] == (int)LoadConPrimeStatus.Idle);
-            await Command(LoadConCommandType.LOADCON_CMD_CLOSE);
+            // The sub-command alone, as MainPage's stop sends it.
+            Assert.Equal(RequestReply.DONE, ReplyType(await load.LoadConCommand(LoadConCommandType.LOADCON_CMD_CLOSE)));
         }
 
         [Fact]
