@@ -411,11 +411,13 @@ namespace MinoNia
                         await Task.Delay(50);
                         USB_Meter_Packet_List.Clear();
                         AuxiliaryData_List.Clear();
+                        Sensor_Data.Clear();
                         plotViewModel.CleanData();
 
                         plotViewModel.Set_Changing_Context();
 
                         plotViewModel.SetSampleRateMs((ushort)OnlineRecordParam.SampleSpeedDelay_ms);
+                        await torvevanMeter.MeterDataReport_Setup((uint)OnlineRecordParam.SampleSpeedDelay_ms, MeterDataReportHandler, true);
 
                         OnlineRecordStatus.OnlineRecordPrimeStatus = OnlineRecordPrimeStatus_t.RUNNING;
                         OnlineRecordStatus.OnlineRecordAutoStartStopStatus = OnlineRecordAutoStartStopStatus_t.WAIT_FOR_START_CONDITION;

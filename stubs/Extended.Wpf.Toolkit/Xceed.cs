@@ -2,7 +2,8 @@
 // not served here; on Windows MinoNia takes the real package. Only what MinoNia uses: DockingManager
 // is a plain WPF Control that holds a layout tree (no docking UI); the layout classes keep their
 // children, titles and ids; XmlLayoutSerializer writes that tree as XML and reads it back, moving the
-// panes already in the layout into place by ContentId; MessageBox.Show hands on to WPF's MessageBox.
+// panes already in the layout into place by ContentId; MessageBox.Show hands on to WPF's MessageBox;
+// ColorPicker is a Control holding its SelectedColor (no picker UI).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,11 +13,13 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
+using System.Windows.Media;
 using System.Xml.Linq;
 using Xceed.Wpf.AvalonDock.Layout;
 
 [assembly: XmlnsDefinition("http://schemas.xceed.com/wpf/xaml/avalondock", "Xceed.Wpf.AvalonDock")]
 [assembly: XmlnsDefinition("http://schemas.xceed.com/wpf/xaml/avalondock", "Xceed.Wpf.AvalonDock.Layout")]
+[assembly: XmlnsDefinition("http://schemas.xceed.com/wpf/xaml/toolkit", "Xceed.Wpf.Toolkit")]
 
 namespace Xceed.Wpf.AvalonDock
 {
@@ -61,6 +64,10 @@ namespace Xceed.Wpf.AvalonDock.Layout
     }
 
     public class LayoutDocumentPane : LayoutGroup<LayoutContent>
+    {
+    }
+
+    public class LayoutAnchorablePane : LayoutGroup<LayoutAnchorable>
     {
     }
 
@@ -186,6 +193,18 @@ namespace Xceed.Wpf.Toolkit
         public static MessageBoxResult Show(string messageText)
         {
             return System.Windows.MessageBox.Show(messageText);
+        }
+    }
+
+    public class ColorPicker : Control
+    {
+        public static readonly DependencyProperty SelectedColorProperty =
+            DependencyProperty.Register("SelectedColor", typeof(Color?), typeof(ColorPicker));
+
+        public Color? SelectedColor
+        {
+            get { return (Color?)GetValue(SelectedColorProperty); }
+            set { SetValue(SelectedColorProperty, value); }
         }
     }
 }
