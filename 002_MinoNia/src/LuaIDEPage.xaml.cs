@@ -145,13 +145,14 @@ namespace MinoNia
         {
             try
             {
-                string cfgDir = SemiConstants.LayoutDirectory;
+                string cfgDir = SemiConstants.DefaultLayoutDirectory;
 
                 var serializer = new XmlLayoutSerializer(dockingManager);
                 // Loads the shared "LuaIDEPage-Default" file, which is the same for every device;
                 // if it is missing, the current layout stays.
                 using (var stream = new StreamReader((cfgDir + @"\" + this.GetType().Name + "-" + "Default")))
                     serializer.Deserialize(stream);
+                FixLayoutAncReference();
                 Logger.Warn("Layout reset.");
 
             }

@@ -275,6 +275,7 @@ namespace MinoNia
             // caller.
             using (var stream = new StreamReader(defaultLayoutDirectory + "\\MainPage-Default"))
                 layoutSerializer.Deserialize(stream);
+            FixLayoutAncReference();
             luaIDEPage.Reset_Layout();
             Logger.Debug("Layout reset done.");
         }

@@ -155,7 +155,8 @@ namespace Xceed.Wpf.AvalonDock.Layout.Serialization
 
         private static XElement ToXml(LayoutElement element)
         {
-            XElement xml = new XElement(element.GetType().Name);
+            // AvalonDock's file names the root's panel RootPanel.
+            XElement xml = new XElement(element.Parent is LayoutRoot ? "RootPanel" : element.GetType().Name);
             if (element is LayoutContent content)
             {
                 xml.SetAttributeValue("ContentId", content.ContentId);
@@ -171,10 +172,13 @@ namespace Xceed.Wpf.AvalonDock.Layout.Serialization
             if (xml.Attribute("ContentId") != null)
             {
                 if (!contents.TryGetValue((string)xml.Attribute("ContentId"), out LayoutContent content)) return null;
-                content.IsSelected = (bool)xml.Attribute("IsSelected");
+                content.IsSelected = (bool?)xml.Attribute("IsSelected") ?? false;
                 return content;
             }
-            Type type = typeof(LayoutElement).Assembly.GetType(typeof(LayoutElement).Namespace + "." + xml.Name.LocalName, true);
+            string name = xml.Name.LocalName == "RootPanel" ? nameof(LayoutPanel) : xml.Name.LocalName;
+            Type type = typeof(LayoutElement).Assembly.GetType(typeof(LayoutElement).Namespace + "." + name);
+            // The sides, floating windows and hidden list of AvalonDock's file hold nothing here.
+            if (type == null) return null;
             LayoutElement element = (LayoutElement)Activator.CreateInstance(type);
             foreach (XElement childXml in xml.Elements())
             {
