@@ -227,6 +227,7 @@ namespace MinoNia {
             }
             //End Load Each USB Meter Data Point
             SummaryData.Platform = SummaryData.Energy / SummaryData.Capacity;
+            ShowSummaryData();
             //Begin Call ReInitialize_Plot
             //Creating Plot related Strucuture
             if (newRecord.RecordTitle != null)

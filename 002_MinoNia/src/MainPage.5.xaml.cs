@@ -293,6 +293,7 @@ namespace MinoNia
         private void SummaryDataClear()
         {
             SummaryData = new SummaryData_t();
+            ShowSummaryData();
         }
 
         /// <summary>

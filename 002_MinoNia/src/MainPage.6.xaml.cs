@@ -214,6 +214,7 @@ namespace MinoNia
             torvevanMeter = new TorvevanProtocolMeterData(protocolStack);
             await torvevanMeter.MeterDataReport_Setup((uint)OnlineRecordParam.SampleSpeedDelay_ms, MeterDataReportHandler, false);
             await Load_LoadCon_Info();
+            await Setup_VBUSRipple_And_Lua_Services();
         }
 
         /// <summary>
@@ -237,6 +238,8 @@ namespace MinoNia
                     SummaryData.Energy += lstUSBMeterData.Current * lstUSBMeterData.Voltage / 3600f * seconds;
                 }
                 SummaryData.Time = USBMeterData_RealTime.PakcetTime;
+                SummaryData.Platform = SummaryData.Energy / SummaryData.Capacity;
+                ShowSummaryData();
 
                 AddCurrentMeterDataToList();
                 AddAuxDataToList();

@@ -101,7 +101,7 @@ namespace MinoNia.ViewModels
                         cursor += drawSkip;
                     }
                     #endregion
-                    SimplePlotModel.InvalidatePlot(false);
+                    SimplePlotModel.InvalidatePlot(true);
                     PointsChanged = false;
                     ZoomChanged = false;
                 }
@@ -265,6 +265,7 @@ namespace MinoNia.ViewModels
             // Inverted extremes let the next sample set both time bounds.
             TimeMin = double.MaxValue;
             TimeMax = double.MinValue;
+            PointCount = 0;
             if (SimplePlotModel.Axes.Count != 0)
             {
                 SimplePlotModel.Axes[0].Maximum = 100;
