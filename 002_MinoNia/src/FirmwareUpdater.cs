@@ -24,6 +24,11 @@ namespace MinoNia
         String Local_DownloadZipPath;
         
         public String Local_ExtractPath;
+        /// <summary>
+        /// The newest firmware's latest and full change logs, which Run downloads for the update
+        /// window.
+        /// </summary>
+        public String LatestChangeLog, FullChangeLog;
 
         String LatestChangeLogRelativePath;
         String FullChangeLogRelativePath;
@@ -97,7 +102,7 @@ namespace MinoNia
             LatestChangeLogRelativePath = LatestChangeLogRelativePath + LanguageSubfix + ".txt";
             FullChangeLogRelativePath = FullChangeLogRelativePath + LanguageSubfix + ".txt";
             LatestChangeLogPath = SemiConstants.DownloadDirectory + LatestChangeLogRelativePath;
-            FullChangeLogPath = SemiConstants.DownloadDirectory + LatestChangeLogRelativePath;
+            FullChangeLogPath = SemiConstants.DownloadDirectory + FullChangeLogRelativePath;
 
 
             LocalFirmwareVersion = ParseFirmwareVersion(Local_ContentXmlPath);
@@ -153,7 +158,7 @@ namespace MinoNia
             else return false;
         }
 
-        public async void Run()
+        public async Task Run()
         {
             try
             {
@@ -180,6 +185,11 @@ namespace MinoNia
                         throw new Exception();
                     }
                 }
+
+                if (!await Utilities.HttpDownload(MinoNia.Resources.CustomText.RemoteUpdateRoot + LatestChangeLogRelativePath, LatestChangeLogPath)) throw new Exception();
+                LatestChangeLog = File.ReadAllText(LatestChangeLogPath);
+                if (!await Utilities.HttpDownload(MinoNia.Resources.CustomText.RemoteUpdateRoot + FullChangeLogRelativePath, FullChangeLogPath)) throw new Exception();
+                FullChangeLog = File.ReadAllText(FullChangeLogPath);
 
                 UpdaterStat = UpdaterStatus.OK;
 

@@ -100,6 +100,7 @@ namespace MinoNia
             // Built here, on the UI thread, so its callbacks arrive on the UI thread too.
             protocolStack = new TorvevanProtocol(targetDevice, registerEventHandler);
             protocolStack.ReceiverMode = TorvevanProtocol.DataReceiver_Mode.RequestResponse;
+            Init_FastChargeTrigger();
             ConnectDevice();
         }
 
@@ -148,6 +149,7 @@ namespace MinoNia
                 RemoveUnsupportedPanels();
                 VBUSHighSpeedSampleRateSlider.Maximum = Device.Property.VBUSSampleFreq.Length - 1;
                 VBUSHighSpeed_Update();
+                Check_FirmwareUpdate();
                 if (deviceInfo.Mode != (uint)RunningMode.Application)
                 {
                     ShowMessageBox(MainPageText.Hint_Title_Text, MainPageText.DeviceInBootloaderMode);
@@ -214,6 +216,7 @@ namespace MinoNia
             torvevanMeter = new TorvevanProtocolMeterData(protocolStack);
             await torvevanMeter.MeterDataReport_Setup((uint)OnlineRecordParam.SampleSpeedDelay_ms, MeterDataReportHandler, false);
             await Load_LoadCon_Info();
+            await Setup_FastChargeTrigger();
         }
 
         /// <summary>

@@ -558,7 +558,7 @@ namespace MinoNia
                 // The failed reply's header is read from the exception data. A reply of the ICON
                 // status type is shown as a connection failure with the charger; anything else
                 // shows the full exception.
-                if (TorvevanLib.TorvevanProtocol.IsRequestReplyType(TorvevanLib.TorvevanProtocol.GetPacketHeader((Byte[])ex.Data["Reply"]), TorvevanLib.TorvevanProtocol.RequestReply.ICON_Status))
+                if (ex.Data["Reply"] != null && TorvevanLib.TorvevanProtocol.IsRequestReplyType(TorvevanLib.TorvevanProtocol.GetPacketHeader((Byte[])ex.Data["Reply"]), TorvevanLib.TorvevanProtocol.RequestReply.ICON_Status))
                 {
                     this.ShowMessageBox(MinoNia.Resources.MainPageText.Error_Title_Text, 
                         MinoNia.Resources.MainPageText.CannotEstablishConnectionWithCharger);

@@ -58,6 +58,8 @@ namespace MinoNia
         private void MetroWindow_Loaded(object sender, RoutedEventArgs e)
         {
             RefreshDeviceList();
+            // Shown by now, so the update window it may open can take it as owner.
+            GetDefaultUpdater().Run();
         }
 
         /// <summary>

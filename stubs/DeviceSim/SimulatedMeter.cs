@@ -408,6 +408,8 @@ namespace DeviceSim
                 case TorvevanProtocolFastCharge.FastChargeCommandType.CHANGE_VALUE when chargeMode != 0 && a[1] >= 3300 && a[1] <= 21000 && a[2] <= 5000:
                     sourceVolts = a[1] / 1000.0;
                     break;
+                case TorvevanProtocolFastCharge.FastChargeCommandType.CREATE_INTERFACE:
+                    break;
                 case TorvevanProtocolFastCharge.FastChargeCommandType.GO_IDLE:
                     chargeMode = 0;
                     sourceVolts = 5;

@@ -191,7 +191,9 @@ namespace Torvevan.Tests
         {
             using var pair = new PtyPair();
             var charge = new TorvevanProtocolFastCharge(pair.Open());
-            await charge.FastChargeCommand(new[] { (uint)FastChargeCommandType.ENTER_MODE, (uint)FastChargeMode.PD_Fixed }, true);
+            // As MinoNia does on connect: the daemon first, then every command on its caller ID.
+            await charge.FastChargeCommand(new[] { (uint)FastChargeCommandType.CREATE_INTERFACE }, true);
+            await charge.FastChargeCommand(new[] { (uint)FastChargeCommandType.ENTER_MODE, (uint)FastChargeMode.PD_Fixed }, false);
             await charge.FastChargeCommand(new uint[] { (uint)FastChargeCommandType.CHANGE_VALUE, 9000, 2000 }, false);
             var error = await Assert.ThrowsAsync<Exception>(() => charge.FastChargeCommand(new uint[] { (uint)FastChargeCommandType.CHANGE_VALUE, 30000, 2000 }, false));
             Assert.Equal(RequestReply.INVALID_ARGUMENT, ReplyType((byte[])error.Data["Reply"]));
