@@ -208,8 +208,9 @@ namespace MinoNia
         }
 
         /// <summary>
-        /// Starts the meter report at the record's sample interval and reads the load controller;
-        /// run at the start and again once a firmware update has restarted the device.
+        /// Starts the meter report at the record's sample interval, reads the load controller and
+        /// sets up the VBUS ripple, Lua and fast charge services; run at the start and again once a
+        /// firmware update has restarted the device.
         /// </summary>
         private async Task Setup_Necessary_Services()
         {
