@@ -19,7 +19,6 @@ using System.IO;
 
 using OxyPlot;
 using OxyPlot.Series;
-using OxyPlot.Legends;
 using OxyPlot.Wpf;
 using OxyPlot.Axes;
 

@@ -102,7 +102,7 @@ namespace MinoNia
                 // exception.
                 InUpdate = true;
                 Stopwatch stopWatch = Stopwatch.StartNew();
-                UpdateIcon.Kind = PackIconFontAwesomeKind.Refresh;
+                UpdateIcon.Kind = PackIconFontAwesomeKind.SyncSolid;
                 UpdateIcon.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 255, 255, 255));
                 UpdateIcon.Spin = true;
                 updateLog.Write("Updater", "Update started.", PageLog.LogType.Information);

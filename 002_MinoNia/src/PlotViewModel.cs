@@ -2,7 +2,6 @@ using MahApps.Metro.Controls;
 using Newtonsoft.Json.Linq;
 using OxyPlot;
 using OxyPlot.Axes;
-using OxyPlot.Legends;
 using OxyPlot.Series;
 using TorvevanLib;
 using System;
@@ -73,9 +72,8 @@ namespace MinoNia
 
             this.SimplePlotModel = new PlotModel();
             this.SimplePlotModel.TextColor = OxyColor.FromArgb(255, 255, 255, 255);
-            this.SimplePlotModel.Legends.Add(new Legend());
-            this.SimplePlotModel.Legends[0].LegendTextColor = OxyColor.FromArgb(255, 255, 255, 255);
-            SimplePlotModel.Legends[0].LegendBackground = OxyColor.FromArgb(128, 0, 0, 0);
+            this.SimplePlotModel.LegendTextColor = OxyColor.FromArgb(255, 255, 255, 255);
+            SimplePlotModel.LegendBackground = OxyColor.FromArgb(128, 0, 0, 0);
             SimplePlotModel.PlotAreaBorderColor = OxyColor.FromArgb(128, 80, 80, 80);
             dispatcherTimer.Start();
         }
@@ -505,18 +503,18 @@ namespace MinoNia
             {
                 case LegendStyle.Default:
                     SimplePlotModel.IsLegendVisible = true;
-                    SimplePlotModel.Legends[0].LegendTextColor = OxyColor.FromArgb(255, 255, 255, 255);
-                    SimplePlotModel.Legends[0].LegendBackground = OxyColor.FromArgb(128, 0, 0, 0);
+                    SimplePlotModel.LegendTextColor = OxyColor.FromArgb(255, 255, 255, 255);
+                    SimplePlotModel.LegendBackground = OxyColor.FromArgb(128, 0, 0, 0);
                     break;
                 case LegendStyle.Shallow:
                     SimplePlotModel.IsLegendVisible = true;
-                    SimplePlotModel.Legends[0].LegendTextColor = OxyColor.FromArgb(255, 255, 255, 255);
-                    SimplePlotModel.Legends[0].LegendBackground = OxyColor.FromArgb(64, 0, 0, 0);
+                    SimplePlotModel.LegendTextColor = OxyColor.FromArgb(255, 255, 255, 255);
+                    SimplePlotModel.LegendBackground = OxyColor.FromArgb(64, 0, 0, 0);
                     break;
                 case LegendStyle.Transparent:
                     SimplePlotModel.IsLegendVisible = true;
-                    SimplePlotModel.Legends[0].LegendTextColor = OxyColor.FromArgb(255, 255, 255, 255);
-                    SimplePlotModel.Legends[0].LegendBackground = OxyColor.FromArgb(0, 0, 0, 0);
+                    SimplePlotModel.LegendTextColor = OxyColor.FromArgb(255, 255, 255, 255);
+                    SimplePlotModel.LegendBackground = OxyColor.FromArgb(0, 0, 0, 0);
                     break;
                 case LegendStyle.None:
                     SimplePlotModel.IsLegendVisible = false;

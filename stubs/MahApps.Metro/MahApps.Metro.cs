@@ -19,7 +19,7 @@ namespace MahApps.Metro.IconPacks
 {
     public enum PackIconFontAwesomeKind
     {
-        Refresh,
+        SyncSolid,
         CheckSolid
     }
 

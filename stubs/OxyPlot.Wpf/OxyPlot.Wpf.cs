@@ -1,7 +1,6 @@
 // Stand-in for the OxyPlot.Wpf package, which is not served here; on Windows MinoNia takes the real
-// package. Only what MinoNia uses: PlotView is a plain WPF Control that holds its Model (it draws
-// nothing: the renderer is not rebuilt); PngExporter hands on to the served OxyPlot.SkiaSharp
-// exporter, which renders the model to a PNG file.
+// package. Only what MinoNia uses, as plain stand-ins for the renderer, which is not rebuilt here:
+// PlotView is a WPF Control that holds its Model and draws nothing; PngExporter writes no image.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
@@ -28,16 +27,10 @@ namespace OxyPlot.Wpf
 
         public int Height { get; set; }
 
-        /// <summary>Fills the image behind the plot; undefined keeps the model's own background.</summary>
-        public OxyColor Background { get; set; } = OxyColors.Undefined;
+        public OxyColor Background { get; set; }
 
         public void ExportToFile(IPlotModel model, string fileName)
         {
-            PlotModel plotModel = (PlotModel)model;
-            OxyColor modelBackground = plotModel.Background;
-            if (Background.IsVisible()) plotModel.Background = Background;
-            OxyPlot.SkiaSharp.PngExporter.Export(model, fileName, Width, Height, 96);
-            plotModel.Background = modelBackground;
         }
     }
 }

@@ -1,6 +1,5 @@
 using OxyPlot;
 using OxyPlot.Axes;
-using OxyPlot.Legends;
 using OxyPlot.Series;
 using System.Collections.Generic;
 using Oxy = OxyPlot;
@@ -32,9 +31,8 @@ namespace MinoNia.ViewModels
 
             SimplePlotModel = new PlotModel();
             SimplePlotModel.TextColor = OxyColor.FromArgb(255, 255, 255, 255);
-            SimplePlotModel.Legends.Add(new Legend());
-            SimplePlotModel.Legends[0].LegendTextColor = OxyColor.FromArgb(255, 255, 255, 255);
-            SimplePlotModel.Legends[0].LegendBackground = OxyColor.FromArgb(128, 0, 0, 0);
+            SimplePlotModel.LegendTextColor = OxyColor.FromArgb(255, 255, 255, 255);
+            SimplePlotModel.LegendBackground = OxyColor.FromArgb(128, 0, 0, 0);
             SimplePlotModel.PlotAreaBorderColor = OxyColor.FromArgb(255, 80, 80, 80);
             _dt.Start();
         }
