@@ -3,8 +3,7 @@ using TorvevanLib;
 namespace MinoNia
 {
     /// <summary>
-    /// The fast-charge trigger's state, shown as FastChargeTrigger_Idle, _TriggerRequesting,
-    /// _Running, _ReleaseRequesting and _ValueUpdating.
+    /// The fast-charge trigger's state.
     /// </summary>
     enum FastChargePrimeStatus
     {

@@ -9,6 +9,9 @@ using static TorvevanLib.TorvevanProtocol;
 using static TorvevanLib.TorvevanProtocolFastCharge;
 using static TorvevanLib.TorvevanProtocolLoadCon;
 
+// One test at a time, so that the library's 200 ms reset window and the simulated meter's replies hold on a loaded machine.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Torvevan.Tests
 {
     /// <summary>Each job of TorvevanLib against the simulated meter, over its own pty pair.</summary>

@@ -147,7 +147,7 @@ namespace MinoNia.Resources {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Request {0}th PDO Operating Current {1}mA.
+        ///   Looks up a localized string similar to Request {0}th PDO Operating Current {1}A.
         /// </summary>
         public static string RequestThexthPDOOperatingCurrentx {
             get {
@@ -156,7 +156,7 @@ namespace MinoNia.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Request {0}th PDO Operating Current {1}mA Output Voltage {2}mV.
+        ///   Looks up a localized string similar to Request {0}th PDO Operating Current {1}A Output Voltage {2}V.
         /// </summary>
         public static string RequestThexthPDOOperatingCurrentxVoltagex {
             get {
