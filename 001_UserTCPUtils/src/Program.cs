@@ -53,16 +53,17 @@ namespace UserTCPUtils
                 // The payload starts at byte 9 and its length is the packet length minus 4; e.g. a
                 // reported length of 10 forwards 6 bytes, starting at index 9.
                 var result = packet.Skip(9).Take((int)packetLength - 4).ToArray();
-                if (this.tcpClient != null)
+                var client = this.tcpClient;
+                if (client != null)
                 {
-                    // The client can be disposed between the null check and the write when it
-                    // disconnects, so a write to a closed connection is dropped instead of
-                    // crashing the handler thread.
+                    // The client can be disposed or reset by its peer between the null check and
+                    // the write when it disconnects, so a write to a closed connection is dropped
+                    // instead of crashing the handler thread.
                     try
                     {
-                        this.tcpClient.GetStream().Write(result, 0, result.Length);
+                        client.GetStream().Write(result, 0, result.Length);
                     }
-                    catch (ObjectDisposedException)
+                    catch (Exception e) when (e is InvalidOperationException || e is IOException)
                     {
                     }
                 }
@@ -213,6 +214,10 @@ namespace UserTCPUtils
 
                                             Thread.Sleep(20);
                                         }
+
+                                        // Only this thread cancels cts, so it releases cts and its link to
+                                        // the program's token once it is done.
+                                        cts.Dispose();
                                     }).Start();
 
                                     // Process the TCP data received.
@@ -250,9 +255,10 @@ namespace UserTCPUtils
                                     }
                                     while (true);
                                 }
-                                catch (Exception)
+                                catch (Exception ex)
                                 {
-                                    // Handle the disconnected event.
+                                    // Handle the disconnected event, or report the error that ended the session.
+                                    Console.WriteLine("TCP session ended: \r\n" + ex);
                                     continue;
                                 }
                             }

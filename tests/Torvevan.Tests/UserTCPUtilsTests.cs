@@ -31,7 +31,7 @@ namespace Torvevan.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             using var program = Start("-s", pair.Host, "-t", port.ToString());
-            try
+            async Task<TcpClient> Connect()
             {
                 var client = new TcpClient();
                 for (var watch = Stopwatch.StartNew(); !client.Connected; await Task.Delay(50))
@@ -45,11 +45,30 @@ namespace Torvevan.Tests
                         client = new TcpClient();
                     }
                 }
-                using var stream = client.GetStream();
+                return client;
+            }
+            try
+            {
+                // A client that resets its connection right after typing: the console's echo then
+                // meets a reset connection, which must not stop the forwarding for the next client.
+                for (var i = 0; i < 3; i++)
+                {
+                    var reset = await Connect();
+                    await reset.GetStream().WriteAsync(new byte[50]);
+                    reset.LingerState = new LingerOption(true, 0);
+                    reset.Close();
+                }
+                using var stream = (await Connect()).GetStream();
                 using var timeout = new CancellationTokenSource(5000);
                 await stream.WriteAsync(Encoding.ASCII.GetBytes("print(1)\n"), timeout.Token);
                 var echo = new byte[9];
-                await stream.ReadExactlyAsync(echo, timeout.Token);
+                do
+                {
+                    // The echo of the reset clients' zero bytes may still reach the client that follows them.
+                    await stream.ReadExactlyAsync(echo.AsMemory(0, 1), timeout.Token);
+                }
+                while (echo[0] == 0);
+                await stream.ReadExactlyAsync(echo.AsMemory(1), timeout.Token);
                 Assert.Equal("print(1)\n", Encoding.ASCII.GetString(echo));
             }
             finally
