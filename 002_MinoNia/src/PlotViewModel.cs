@@ -117,7 +117,7 @@ namespace MinoNia
                         // always covers the newest sample.
                         dynamic_mode_lst_transformed_xMax = dynamic_mode_lst_transformed_xMax * 5 / 4;
                         if (dynamic_mode_lst_transformed_xMax <= TimeMax)
-                            dynamic_mode_lst_transformed_xMax = (int)TimeMax;
+                            dynamic_mode_lst_transformed_xMax = (int)Math.Ceiling(TimeMax);
 
                         // These are integer divisions. For example, xMax 4000 at 1 ms gives 4000
                         // displayed samples, which gives a step of 2, so about 2000 points are
@@ -167,7 +167,7 @@ namespace MinoNia
                     {
                         // Round down to the (int) (max / roundings)
                         if (FullLineSerials_ScaleRounding[t] != 0)
-                            minUpDuckValues.Add((int)(_ / FullLineSerials_ScaleRounding[t]) * FullLineSerials_ScaleRounding[t]);
+                            minUpDuckValues.Add((int)Math.Floor(_ / FullLineSerials_ScaleRounding[t]) * FullLineSerials_ScaleRounding[t]);
                         else
                             minUpDuckValues.Add(_);
                         t++;
@@ -243,7 +243,7 @@ namespace MinoNia
                     // This is the number of samples inside the visible time span. For example,
                     // 100000 points viewing half the data at 1 ms gives 50000, which is a step of
                     // 25.
-                    double StepDouble = this.PointCount * (timeMax - timeMin) / (timeDataMax - timeDataMin) / SampleRate_ms;
+                    double StepDouble = this.PointCount * (timeMax - timeMin) / (timeDataMax - timeDataMin);
 
                     int step = (int)StepDouble / 2000;                                                  // Browsing it in about 2000 steps
                     step = step < 1 ? 1 : step;                                                         // In case of can't even display 2000 points, browse it thoughly.
@@ -276,10 +276,19 @@ namespace MinoNia
                     {
                         // Round down to the (int) (max / roundings)
                         if (FullLineSerials_ScaleRounding[t]!=0)
-                            minUpDuckValues.Add((int)(_ / FullLineSerials_ScaleRounding[t]) * FullLineSerials_ScaleRounding[t]);
+                            minUpDuckValues.Add((int)Math.Floor(_ / FullLineSerials_ScaleRounding[t]) * FullLineSerials_ScaleRounding[t]);
                         else
                             minUpDuckValues.Add(_);
                         t++;
+                    }
+                    for (int ser = 0; ser < FullLineSerials.Count; ser++)
+                    {
+                        // The forced zero comes before the equal-range check, so that check also
+                        // covers a forced-zero series.
+                        if (SerialForceToZero[ser] && FullLineSerials[0].Points.Count != 0)
+                        {
+                            minUpDuckValues[ser] = 0;
+                        }
                     }
                     t = 0;
                     foreach (double _ in MinValues)
@@ -288,15 +297,6 @@ namespace MinoNia
                             maxUpDuckValues[t] = minUpDuckValues[t] + 0.000001;
                         t++;
                     }                    
-                    for (int ser = 0; ser < FullLineSerials.Count; ser++)
-                    {
-                        // Here the forced zero comes after the equal-range check, so a forced-zero
-                        // series can end up with min and max not matching that check.
-                        if (SerialForceToZero[ser] && FullLineSerials[0].Points.Count != 0)
-                        {
-                            minUpDuckValues[ser] = 0;
-                        }
-                    }
                     for (int ser = 0; ser < FullLineSerials.Count; ser++)
                     {
                         SimplePlotModel.Axes[ser + 1].AbsoluteMaximum = maxUpDuckValues[ser];
@@ -310,7 +310,7 @@ namespace MinoNia
 
                     // The loop walks from the first visible index in steps. If FindIndex gave -1,
                     // Points[-1] throws and the catch stops drawing.
-                    for (double i = index; i < index + timeResolution; i += step)
+                    for (double i = index; i < index + StepDouble; i += step)
                     {
                         try
                         {
@@ -438,8 +438,8 @@ namespace MinoNia
         }
 
         /// <summary>
-        /// Time and thinning state go back to the constructor values, but the per-series MinValues
-        /// and MaxValues keep their old extremes.
+        /// Time and thinning state go back to the constructor values, and the per-series MinValues
+        /// and MaxValues to their seeds, so the value axes fit the new data.
         /// </summary>
         public void CleanData()
         {
@@ -449,6 +449,11 @@ namespace MinoNia
             {
                 FullLineSerials[i].Points.Clear();
                 DrawSerials[i].Points.Clear();
+            }
+            for (int i = 0; i < MinValues.Count; i++)
+            {
+                MinValues[i] = double.MaxValue;
+                MaxValues[i] = double.MinValue;
             }
 
             this.SimplePlotModel.ResetAllAxes();

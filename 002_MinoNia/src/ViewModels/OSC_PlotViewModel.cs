@@ -61,7 +61,7 @@ namespace MinoNia.ViewModels
                     double ActualRange_ms = TimeLimit - TimeOrigin;
                     // Estimates visible points; e.g. 50000 points, 10 of 100 ms visible, 1 ms rate
                     // gives 5000.
-                    double PpsNow = PointCount * ViewRange_ms / ActualRange_ms / SampleRate_ms;
+                    double PpsNow = PointCount * ViewRange_ms / ActualRange_ms;
                     // Keeps about 1000 drawn points: 5000 visible points gives a skip of 5, never
                     // below 1.
                     int drawSkip = (int)PpsNow / 1000;
@@ -77,9 +77,8 @@ namespace MinoNia.ViewModels
                     #endregion
                     #region 使用[剃除演算法]進行局部數據減低繪圖負擔
                     double cursor = ptr;
-                    // The bound adds a millisecond span to an index, which matches only when
-                    // samples are 1 ms apart.
-                    while (cursor < (ptr + ViewRange_ms))
+                    // The bound turns the millisecond span into a sample count at the sample rate.
+                    while (cursor < (ptr + ViewRange_ms / SampleRate_ms))
                     {
                         try
                         {
@@ -122,11 +121,11 @@ namespace MinoNia.ViewModels
             {
                 case Axes.AxisChangeTypes.Reset:
                     return;
-                // Only zoom forces a re-thin; reset and pan leave the drawn subset as is.
+                // Zoom and pan force a re-thin; reset leaves the drawn subset as is.
                 case Axes.AxisChangeTypes.Zoom:
                     break;
                 case Axes.AxisChangeTypes.Pan:
-                    return;
+                    break;
                 default:
                     return;
             }
@@ -144,6 +143,8 @@ namespace MinoNia.ViewModels
 
             // Taken as is, so voltage samples must arrive in increasing time order.
             TimeMax = voltage.X; //最大時間設定
+            if (voltage.X < TimeMin)
+                TimeMin = voltage.X;
             PointCount++;
 
             if (voltage.Y > MaxValues[0])
