@@ -114,6 +114,7 @@ namespace MinoNia
             var recordDirectory = MinoNia.SemiConstants.RecordDirectory;
 
             System.IO.Directory.CreateDirectory(recordDirectory); // Try to check existence of our record directory
+            dlg.InitialDirectory = recordDirectory;
             var result = dlg.ShowDialog();
 
             if (result == true)
@@ -140,13 +141,23 @@ namespace MinoNia
 
                 // The fast type tag is what LoadListenerFromFile checks, so files from other
                 // record kinds are rejected on load.
-                recordWriter.Create(RecordItemDescs, RecordItemStrings, dlg.FileName, OnlineRecord.FastType.TORVEVAN_PD_LISTENER_SERIALIZED);
-
-                foreach (var packetData in PD_RawReports)
+                try
                 {
-                    recordWriter.Write_Binary_Packet_DataChunk(packetData, 1);
+                    recordWriter.Create(RecordItemDescs, RecordItemStrings, dlg.FileName, OnlineRecord.FastType.TORVEVAN_PD_LISTENER_SERIALIZED);
+
+                    foreach (var packetData in PD_RawReports)
+                    {
+                        recordWriter.Write_Binary_Packet_DataChunk(packetData, 1);
+                    }
                 }
-                recordWriter.Close();
+                catch (Exception re)
+                {
+                    ShowMessageBox(MainPageText.Error_Title_Text, re.ToString());
+                }
+                finally
+                {
+                    recordWriter.Close();
+                }
             }
         }
 
@@ -175,8 +186,10 @@ namespace MinoNia
                 ShowMessageBox("Error", "Necessary track \"PD_Packet\" is not in the record. Load aborted.");
                 return;
             }
-            // fill in the list page
+            // fill in the list page; a later save holds only the loaded packets and start time
             pdListenerPage.Clear();
+            PD_RawReports.Clear();
+            PD_Listener_Start_Time = recordReader.RecordStartTime;
             // Reads until PureBinPacket_ReadNext throws; any exception, including a corrupt chunk,
             // ends loading with the packets read so far kept.
             while (true)
@@ -211,8 +224,18 @@ namespace MinoNia
         private async void PD_Listener_Stop_Button_Click(object sender, RoutedEventArgs e)
         {
             UI_WorkAround_Stop_Button_IsEnabled(false, PD_Listener_Stop_Button);
-            // Passing null as the handler is how the listener is stopped.
-            await torvevanPDListner.PDListenerHandler_Setup(null);
+            try
+            {
+                // Passing null as the handler is how the listener is stopped.
+                await torvevanPDListner.PDListenerHandler_Setup(null);
+            }
+            catch (Exception re)
+            {
+                // The listener may still be filling PD_RawReports, so save and open stay disabled.
+                ShowMessageBox(MainPageText.Error_Title_Text, re.ToString());
+                UI_WorkAround_Stop_Button_IsEnabled(true, PD_Listener_Stop_Button);
+                return;
+            }
             UI_WorkAround_Start_Button_IsEnabled(true, PD_Listener_Start_Button);
             SaveListenerButton.IsEnabled = true;
             OpenListenerButton.IsEnabled = true;
@@ -532,61 +555,70 @@ namespace MinoNia
             // The timer is paused during the device commands and re-enabled only after they
             // finish, so ticks do not pile up during slow USB replies.
             LoadConChangeTimer.IsEnabled = false;
-            switch (LoadCon_ModeNow)
+            try
             {
-                case TorvevanProtocolLoadCon.LoadMode.ConstantCurrent:
-                    // Only sends when a slider moved since the last tick, limiting device traffic
-                    // to at most one ConfigureInit per 100 ms interval.
-                    if (LoadCon_Value_Changed)
-                    {
-                        LoadCon_Value_Changed = false;
-                        // The first element selects the mode: 0 for constant current, 1 for
-                        // constant power below. Slider values are in milli-units and are sent as
-                        // amps or watts and volts, bit-packed into uint.
-                        await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_SETUP, new uint[] { 0, SaveFloatAsUInt32((float)ConstantCurrentSettingSlider.Value / 1000f), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
-                    }
-                    break;
-                case TorvevanProtocolLoadCon.LoadMode.ConstantPower:
-                    if (LoadCon_Value_Changed)
-                    {
-                        LoadCon_Value_Changed = false;
-                        await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_SETUP, new uint[] { 1, SaveFloatAsUInt32((float)ConstantPowerSettingSlider.Value / 1000f), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
-                    }
-                    break;
-                case TorvevanProtocolLoadCon.LoadMode.StepUp:
-                    // Ramp-up target in amps: elapsed seconds times slope (slider in mA/s) plus
-                    // start current (slider in mA). Example: 2.5 s at 200 mA/s from 100 mA gives
-                    // 0.5 + 0.1 = 0.6 A.
-                    float target = (float)((float)RampUpMode_Stopwatch.Elapsed.TotalMilliseconds / 1000f * ((float)LoadCon_RampupSlopeSlider.Value / 1000f) + StartCurrentSettingSlider.Value / 1000d);
-                    // Stops the ramp once the target reaches the end current, or when a report has
-                    // flagged or still shows prime status 4 (low voltage pause).
-                    if (target >= (float)EndCurrentSettingSlider.Value / 1000f || RampUpMode_Protected || LoadConReport_Now.PrimeStatus == 4)
-                    {
-                        try
+                switch (LoadCon_ModeNow)
+                {
+                    case TorvevanProtocolLoadCon.LoadMode.ConstantCurrent:
+                        // Only sends when a slider moved since the last tick, limiting device traffic
+                        // to at most one ConfigureInit per 100 ms interval.
+                        if (LoadCon_Value_Changed)
                         {
-                            await LoadCon_Stop();
+                            LoadCon_Value_Changed = false;
+                            // The first element selects the mode: 0 for constant current, 1 for
+                            // constant power below. Slider values are in milli-units and are sent as
+                            // amps or watts and volts, bit-packed into uint.
+                            await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_SETUP, new uint[] { 0, SaveFloatAsUInt32((float)ConstantCurrentSettingSlider.Value / 1000f), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
                         }
-                        catch (Exception re)
+                        break;
+                    case TorvevanProtocolLoadCon.LoadMode.ConstantPower:
+                        if (LoadCon_Value_Changed)
                         {
-                            Logger.Error(re.ToString());
-                            ShowMessageBox(MainPageText.Error_Title_Text, re.ToString());
-                            UI_WorkAround_Stop_Button_IsEnabled(true, LoadCon_Stop_Button);
-                            Enable_RampUpAdjust_Controls(false);
-                            // On a failed stop the mode stays StepUp, so the next tick tries the
-                            // stop again.
-                            break;
+                            LoadCon_Value_Changed = false;
+                            await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_SETUP, new uint[] { 1, SaveFloatAsUInt32((float)ConstantPowerSettingSlider.Value / 1000f), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
                         }
-                        // Setting None here is what unlocks the mode tab and stops further ramp
-                        // commands on later ticks.
-                        LoadCon_ModeNow = TorvevanProtocolLoadCon.LoadMode.None;
-                        if(RampUpMode_Protected || LoadConReport_Now.PrimeStatus == 4)
-                            ShowMessageBox(MainPageText.Hint_Title_Text, MainPageText.RampUpTest_Cutoff);
+                        break;
+                    case TorvevanProtocolLoadCon.LoadMode.StepUp:
+                        // Ramp-up target in amps: elapsed seconds times slope (slider in mA/s) plus
+                        // start current (slider in mA). Example: 2.5 s at 200 mA/s from 100 mA gives
+                        // 0.5 + 0.1 = 0.6 A.
+                        float target = (float)((float)RampUpMode_Stopwatch.Elapsed.TotalMilliseconds / 1000f * ((float)LoadCon_RampupSlopeSlider.Value / 1000f) + StartCurrentSettingSlider.Value / 1000d);
+                        // Stops the ramp once the target reaches the end current, or when a report has
+                        // flagged or still shows prime status 4 (low voltage pause).
+                        if (target >= (float)EndCurrentSettingSlider.Value / 1000f || RampUpMode_Protected || LoadConReport_Now.PrimeStatus == 4)
+                        {
+                            try
+                            {
+                                await LoadCon_Stop();
+                            }
+                            catch (Exception re)
+                            {
+                                Logger.Error(re.ToString());
+                                ShowMessageBox(MainPageText.Error_Title_Text, re.ToString());
+                                UI_WorkAround_Stop_Button_IsEnabled(true, LoadCon_Stop_Button);
+                                Enable_RampUpAdjust_Controls(false);
+                                // On a failed stop the mode stays StepUp, so the next tick tries the
+                                // stop again.
+                                break;
+                            }
+                            // Setting None here is what unlocks the mode tab and stops further ramp
+                            // commands on later ticks.
+                            LoadCon_ModeNow = TorvevanProtocolLoadCon.LoadMode.None;
+                            if(RampUpMode_Protected || LoadConReport_Now.PrimeStatus == 4)
+                                ShowMessageBox(MainPageText.Hint_Title_Text, MainPageText.RampUpTest_Cutoff);
+                            else
+                                ShowMessageBox(MainPageText.Hint_Title_Text, MainPageText.RampUpTest_Finished);
+                        }
                         else
-                            ShowMessageBox(MainPageText.Hint_Title_Text, MainPageText.RampUpTest_Finished);
-                    }
-                    else
-                        await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_SETUP, new uint[] { 0, SaveFloatAsUInt32(target), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
-                    break;
+                            await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_SETUP, new uint[] { 0, SaveFloatAsUInt32(target), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
+                        break;
+                }
+            }
+            catch (Exception re)
+            {
+                // A failed command, e.g. from an unplugged device, must not leave the
+                // semaphore taken or the timer off, so it is logged and the tick ends below.
+                Logger.Error(re.ToString());
             }
             // Re-enabled before the re-entry flag is cleared; both run only after all awaits in
             // this tick have completed.
@@ -667,8 +699,8 @@ namespace MinoNia
                             return;
                         }
                         Enable_RampUpAdjust_Controls(false);
-                        // The mode is set before the device commands, so if any of them throws the
-                        // mode stays StepUp while the catch re-enables the controls.
+                        // The mode is set before the device commands; if any of them throws, the
+                        // catch sets it back to None and re-enables the controls.
                         LoadCon_ModeNow = TorvevanProtocolLoadCon.LoadMode.StepUp;
                         var ret = await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_OPEN, new uint[] { });
                         if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(ret), TorvevanProtocol.RequestReply.DONE))
@@ -706,6 +738,7 @@ namespace MinoNia
                 {
                     Logger.Error(re.ToString());
                     ShowMessageBox(MainPageText.Error_Title_Text, re.ToString());
+                    LoadCon_ModeNow = TorvevanProtocolLoadCon.LoadMode.None;
                     UI_WorkAround_Start_Button_IsEnabled(true, LoadCon_Start_Button);
                     Enable_RampUpAdjust_Controls(true);
                 }

@@ -118,8 +118,8 @@ namespace MinoNia
 
 
         /// <summary>
-        /// The semaphore keeps LoadCon commands from overlapping. It is only released on success,
-        /// so after a failed stop it stays taken and a later WaitAsync waits until it is released.
+        /// The semaphore keeps LoadCon commands from overlapping. It is released whether the stop
+        /// succeeds or fails.
         /// </summary>
         private async void LoadCon_Stop_Button_Click(object sender, RoutedEventArgs e)
         {
@@ -127,7 +127,6 @@ namespace MinoNia
             {
                 await LoadConSemaphore.WaitAsync();
                 await LoadCon_Stop();
-                LoadConSemaphore.Release();
             }
             catch (Exception exc)
             {
@@ -135,6 +134,10 @@ namespace MinoNia
                 ShowMessageBox(MinoNia.Resources.MainPageText.Error_Title_Text, exc.ToString());
                 // On failure the stop button is enabled again so the user can retry.
                 UI_WorkAround_Stop_Button_IsEnabled(true, LoadCon_Stop_Button);
+            }
+            finally
+            {
+                LoadConSemaphore.Release();
             }
         }
 
@@ -586,6 +589,7 @@ namespace MinoNia
             string RecordDirectory = SemiConstants.RecordDirectory;
             // Creates the record directory if it does not exist; it throws if the path is invalid.
             Directory.CreateDirectory(RecordDirectory);
+            saveFileDialog.InitialDirectory = RecordDirectory;
 
             // Show save file dialog box
             bool? result = saveFileDialog.ShowDialog();
@@ -697,58 +701,68 @@ namespace MinoNia
                         th++;
                     }
                 }
-                onlineRecord.Create(items, itemsName, saveFileDialog.FileName, OnlineRecord.FastType.TORVEVAN_ONLINE_RECORD);
-                // Holds at most ten floats per row: four basic items plus up to six enabled sensor
-                // items. Enabling more sensors than that overflows the array when a row is
-                // written.
-                float[] values = new float[10];
-                int value_index = 0;
-                for (int i = 0; i < USB_Meter_Packet_List.Count; i++)
+                try
                 {
-                    // Values must be pushed in the same order the descriptors were added above
-                    // (VBUS, IBUS, D+, D-, then enabled sensors), because the file maps each
-                    // column to a descriptor by position.
-                    value_index = 0;
-                    if (OR_Voltage_Index > -1)
+                    onlineRecord.Create(items, itemsName, saveFileDialog.FileName, OnlineRecord.FastType.TORVEVAN_ONLINE_RECORD);
+                    // Holds at most ten floats per row: four basic items plus up to six enabled sensor
+                    // items. Enabling more sensors than that overflows the array when a row is
+                    // written.
+                    float[] values = new float[10];
+                    int value_index = 0;
+                    for (int i = 0; i < USB_Meter_Packet_List.Count; i++)
                     {
-                        values[value_index] = USB_Meter_Packet_List[i].Voltage;
-                        value_index++;
-                    }
-                    if (OR_Current_Index > -1)
-                    {
-                        values[value_index] = USB_Meter_Packet_List[i].Current;
-                        value_index++;
-                    }
-                    if (OR_DP_Index > -1)
-                    {
-                        values[value_index] = USB_Meter_Packet_List[i].VolatgeDP;
-                        value_index++;
-                    }
-                    if (OR_DM_Index > -1)
-                    {
-                        values[value_index] = USB_Meter_Packet_List[i].VoltageDM;
-                        value_index++;
-                    }
-                    int SensorDescIndex = 0;
-                    foreach(var sensorData in OnlineRecordSensorItemDataBind)
-                    {
-                        if (sensorData.RecordEnabled)
+                        // Values must be pushed in the same order the descriptors were added above
+                        // (VBUS, IBUS, D+, D-, then enabled sensors), because the file maps each
+                        // column to a descriptor by position.
+                        value_index = 0;
+                        if (OR_Voltage_Index > -1)
                         {
-                            // SensorDescIndex advances for every sensor item, enabled or not, so
-                            // it addresses Sensor_Data by the sensor's position in
-                            // OnlineRecordSensorItemDataBind rather than by column position in the
-                            // file.
-                            values[value_index] = (float)Sensor_Data[i][SensorDescIndex].value;
+                            values[value_index] = USB_Meter_Packet_List[i].Voltage;
                             value_index++;
                         }
-                        SensorDescIndex++;
+                        if (OR_Current_Index > -1)
+                        {
+                            values[value_index] = USB_Meter_Packet_List[i].Current;
+                            value_index++;
+                        }
+                        if (OR_DP_Index > -1)
+                        {
+                            values[value_index] = USB_Meter_Packet_List[i].VolatgeDP;
+                            value_index++;
+                        }
+                        if (OR_DM_Index > -1)
+                        {
+                            values[value_index] = USB_Meter_Packet_List[i].VoltageDM;
+                            value_index++;
+                        }
+                        int SensorDescIndex = 0;
+                        foreach(var sensorData in OnlineRecordSensorItemDataBind)
+                        {
+                            if (sensorData.RecordEnabled)
+                            {
+                                // SensorDescIndex advances for every sensor item, enabled or not, so
+                                // it addresses Sensor_Data by the sensor's position in
+                                // OnlineRecordSensorItemDataBind rather than by column position in the
+                                // file.
+                                values[value_index] = (float)Sensor_Data[i][SensorDescIndex].value;
+                                value_index++;
+                            }
+                            SensorDescIndex++;
+                        }
+                        // The time column comes from the packet's own timestamp, so only value_index
+                        // entries of values are meaningful; entries beyond it are left over from
+                        // earlier rows and are not passed as the count.
+                        onlineRecord.Write_TimeDependent_PureFloat_DataChunk(USB_Meter_Packet_List[i].PakcetTime, values, 0xFFFF, value_index);
                     }
-                    // The time column comes from the packet's own timestamp, so only value_index
-                    // entries of values are meaningful; entries beyond it are left over from
-                    // earlier rows and are not passed as the count.
-                    onlineRecord.Write_TimeDependent_PureFloat_DataChunk(USB_Meter_Packet_List[i].PakcetTime, values, 0xFFFF, value_index);
                 }
-                onlineRecord.Close();
+                catch (Exception exc)
+                {
+                    ShowMessageBox(MinoNia.Resources.MainPageText.Error_Title_Text, exc.ToString());
+                }
+                finally
+                {
+                    onlineRecord.Close();
+                }
             }
         }
 

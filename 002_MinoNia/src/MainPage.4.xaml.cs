@@ -38,6 +38,7 @@ namespace MinoNia {
             if (!newRecord.CheckFastType(OnlineRecord.FastType.TORVEVAN_OFFLINE_RECORD) &&
                 !newRecord.CheckFastType(OnlineRecord.FastType.TORVEVAN_ONLINE_RECORD)) {
                 ShowMessageBox("Error", "The file is neither online record or offline record.");
+                PreventReIntializeSeries = false;
                 return;
             }
             //End Open and Check file

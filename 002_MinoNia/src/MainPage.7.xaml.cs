@@ -134,7 +134,16 @@ namespace MinoNia
         private async void Lua_Stop_Button_Click(object sender, RoutedEventArgs e)
         {
             UI_WorkAround_Stop_Button_IsEnabled(false, Lua_Stop_Button);
-            await torvevanProtocolLua.LuaTerminateCommand();
+            try
+            {
+                await torvevanProtocolLua.LuaTerminateCommand();
+            }
+            catch (Exception re)
+            {
+                ShowMessageBox(MainPageText.Error_Title_Text, re.ToString());
+                UI_WorkAround_Stop_Button_IsEnabled(true, Lua_Stop_Button);
+                return;
+            }
             UI_WorkAround_Start_Button_IsEnabled(true, Lua_Start_Button);
         }
 

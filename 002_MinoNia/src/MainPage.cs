@@ -152,41 +152,53 @@ namespace MinoNia
 		/// </summary>
 		private async void ScreenShotButton_Click(object sender, RoutedEventArgs e)
         {
-			switch(Device.Property.Screen)
-            {
-				case ScreenType.bit4_160128:
-					{
-						// The converter is swapped in before the capture, so the save button works
-						// with whichever format was taken last.
-						this.screenshot = new Screenshot4bit160128();
-						// The button is disabled while the await is pending to stop overlapping
-						// captures. If Screenshot_Take throws, the button stays disabled.
-						ScreenShotButton.IsEnabled = false;
-						var screenshot_data = await new TorvevanProtocolScreenshot(protocolStack)
-							.Screenshot_Take(160, 128, 0.5);
-						ScreenShotButton.IsEnabled = true;
-						// The 160x128 image is shown in a 200x160 box with UniformToFill. This
-						// scales it by 1.25, from 160x128 up to 200x160, with no cropping because
-						// the aspect ratio is the same.
-						ScreenshotImage.Source = screenshot.ScreenshotConvert(screenshot_data);
-						ScreenshotImage.Height = 160;
-						ScreenshotImage.Width = 200;
-						ScreenshotImage.Stretch = Stretch.UniformToFill;
+			// A failed capture puts the previous converter back, so saving still writes the last
+			// screenshot taken.
+			var lastScreenshot = this.screenshot;
+			try
+			{
+				switch(Device.Property.Screen)
+				{
+					case ScreenType.bit4_160128:
+						{
+							// The converter is swapped in before the capture, so the save button works
+							// with whichever format was taken last.
+							this.screenshot = new Screenshot4bit160128();
+							// The button is disabled while the await is pending to stop overlapping
+							// captures. If Screenshot_Take throws, the catch enables it again.
+							ScreenShotButton.IsEnabled = false;
+							var screenshot_data = await new TorvevanProtocolScreenshot(protocolStack)
+								.Screenshot_Take(160, 128, 0.5);
+							ScreenShotButton.IsEnabled = true;
+							// The 160x128 image is shown in a 200x160 box with UniformToFill. This
+							// scales it by 1.25, from 160x128 up to 200x160, with no cropping because
+							// the aspect ratio is the same.
+							ScreenshotImage.Source = screenshot.ScreenshotConvert(screenshot_data);
+							ScreenshotImage.Height = 160;
+							ScreenshotImage.Width = 200;
+							ScreenshotImage.Stretch = Stretch.UniformToFill;
 						
-					}
-					break;
-				case ScreenType.bit16_240135:
-					{
-						this.screenshot = new Screenshot16bit240135();
-						ScreenShotButton.IsEnabled = false;
-						var screenshot_data = await new TorvevanProtocolScreenshot(protocolStack)
-							.Screenshot_Take(240, 135, 2);
-						ScreenShotButton.IsEnabled = true;
-						ScreenshotImage.Source = screenshot.ScreenshotConvert(screenshot_data);
-						ScreenshotImage.Height = 135;
-						ScreenshotImage.Width = 240;
-					}
-					break;
+						}
+						break;
+					case ScreenType.bit16_240135:
+						{
+							this.screenshot = new Screenshot16bit240135();
+							ScreenShotButton.IsEnabled = false;
+							var screenshot_data = await new TorvevanProtocolScreenshot(protocolStack)
+								.Screenshot_Take(240, 135, 2);
+							ScreenShotButton.IsEnabled = true;
+							ScreenshotImage.Source = screenshot.ScreenshotConvert(screenshot_data);
+							ScreenshotImage.Height = 135;
+							ScreenshotImage.Width = 240;
+						}
+						break;
+				}
+			}
+			catch (Exception re)
+			{
+				this.screenshot = lastScreenshot;
+				ScreenShotButton.IsEnabled = true;
+				ShowMessageBox(MainPageText.Error_Title_Text, re.ToString());
 			}
 			
 		}
@@ -219,7 +231,15 @@ namespace MinoNia
         {
 			//Time Sync with Window
 			//unixtime
-			await protocolStack.WriteRegister(TorvevanLib.TorvevanProtocol.Reg.RTC_UTC_UNIX, new uint[] { (uint) (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds });
+			try
+			{
+				await protocolStack.WriteRegister(TorvevanLib.TorvevanProtocol.Reg.RTC_UTC_UNIX, new uint[] { (uint) (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds });
+			}
+			catch (Exception re)
+			{
+				ShowMessageBox(MainPageText.Error_Title_Text, re.ToString());
+				return;
+			}
 			ShowMessageBox(MainPageText.Hint_Title_Text, MainPageText.TimeSyncDone);
 		}
 		/// <summary>

@@ -345,7 +345,9 @@ namespace MinoNia
             }
             catch (System.Exception ex)
             {
-                // The error is logged and shown, and the button is still re-enabled below.
+                // The icon stops spinning, the error is logged and shown, and the button is still
+                // re-enabled below.
+                UpdateIcon.Spin = false;
                 Logger.Error(ex.ToString());
                 ShowMessageBox("Error", ex.ToString());
             }
