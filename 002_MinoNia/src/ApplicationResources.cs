@@ -51,11 +51,11 @@ namespace MinoNia
             {
                 if (_language == value)
                     return;
-                // A null or unknown culture name makes the CultureInfo constructor throw after
-                // _language has already been stored.
-                _language = value;
+                // A null or unknown culture name makes the CultureInfo constructor throw before
+                // _language is stored.
                 //Control UI
                 CultureInfo culture = new CultureInfo(value);
+                _language = value;
                 // Only the calling thread's culture changes; other threads keep theirs.
                 Thread.CurrentThread.CurrentUICulture = culture;
                 Thread.CurrentThread.CurrentCulture = culture;

@@ -5,21 +5,18 @@ namespace MinoNia {
     public class DriverHelper {
         public static bool IsInstalled(string name)
         {
-            // Lists every signed Plug and Play driver known to WMI and writes all of its
-            // properties to the console.
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM  Win32_PnPSignedDriver");
-            foreach (ManagementObject obj in searcher.Get())
+            // Looks through every signed Plug and Play driver known to WMI for one whose device
+            // name is name.
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM  Win32_PnPSignedDriver"))
+            using (ManagementObjectCollection drivers = searcher.Get())
+            foreach (ManagementObject obj in drivers)
             {
-                foreach (PropertyData data in obj.Properties)
+                using (obj)
                 {
-                    Console.WriteLine("{0} : {1}", data.Name, data.Value);
+                    if (name.Equals(obj["DeviceName"])) return true;
                 }
-                Console.WriteLine("\nPress any key to view info for next driver");
-                // Blocks once per driver until a key is pressed on the console.
-                Console.ReadKey();
-                Console.WriteLine();
             }
-            return true;
+            return false;
         }
     }
 }

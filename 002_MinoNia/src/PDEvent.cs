@@ -482,7 +482,7 @@ namespace MinoNia
                 {
                     return "#80000080";
                 }
-                else if ((MessageHeader & 0x0F) == 0x1)
+                else if ((MessageHeader & 0x1F) == 0x1)
                 {
                     return "#80008000";
                 }
@@ -1482,10 +1482,10 @@ namespace MinoNia
                         retval[2].Field = "Product Type";
                         field = GetBitField(vdo, 27, 3);
                         retval[2].Value = $"0x{field:X0}";
-                        // Product type meanings depend on the context. A UFP sender gets the
-                        // product list, and a cable SOP gets the cable list. Any other case leaves
-                        // the analysis text empty.
-                        if (datarole == PDMessageDataRole.UFP)
+                        // Product type meanings depend on the context. A UFP sender on SOP gets
+                        // the product list, and a cable SOP gets the cable list. Any other case
+                        // leaves the analysis text empty.
+                        if (datarole == PDMessageDataRole.UFP && sop == PDMessageSOP.SOP)
                         {
                             switch (field)
                             {

@@ -26,8 +26,8 @@ namespace MinoNia
             int readBytes = targetPort.BytesToRead;
 
             byte[] rtbbf = new byte[readBytes];
-            targetPort.BaseStream.Read(rtbbf, 0, readBytes);
-            InternalBuffer.Write(rtbbf);
+            readBytes = targetPort.BaseStream.Read(rtbbf, 0, readBytes);
+            InternalBuffer.Write(rtbbf.Take(readBytes).ToArray());
         }
         public int BytesToRead
         {

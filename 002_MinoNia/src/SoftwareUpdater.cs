@@ -179,9 +179,11 @@ namespace MinoNia
                     if (!await DownloadSoftwareLatestChange()) throw new Exception();
                     FileStream fs = new FileStream(SoftwareLatestChangeLogPath, FileMode.Open);
                     string log = new StreamReader(fs).ReadToEnd();
+                    fs.Close();
                     if (!await DownloadSoftwareFullChange()) throw new Exception();
                     fs = new FileStream(SoftwareFullChangeLogPath, FileMode.Open);
                     string fullLog = new StreamReader(fs).ReadToEnd();
+                    fs.Close();
                     // The marker bits are added because these versions are stored without them and
                     // VersionToString would otherwise return "N/A".
                     UpdateSoftwareWindow usw = new UpdateSoftwareWindow(this, VersionToString(SemiConstants.SoftwareVersion | 0xA500_0000), VersionToString(SoftwareNewestVersion | 0xA500_0000), log, fullLog);

@@ -42,7 +42,11 @@ namespace MinoNia
             await protocolStack.WriteRequestMessage((uint)callerID, TorvevanProtocol.Request.ERASE_FLASH_BLOCK_RANGE, (uint)startBlock, (uint)endBlock, (uint)memoryTarget);
             while (true)
             {
-                if (!await EraseEventWaitHandle.WaitAsync(20000)) protocolStack.ThrowReplyTimout("Erase");
+                if (!await EraseEventWaitHandle.WaitAsync(20000))
+                {
+                    protocolStack.UnregisterCaller(callerID);
+                    protocolStack.ThrowReplyTimout("Erase");
+                }
                 else
                 {
                     uint header = TorvevanProtocol.GetPacketHeader(EraseCallBackPacket);
@@ -52,7 +56,10 @@ namespace MinoNia
                         break;
                     }
                     else if (!TorvevanProtocol.IsRequestReplyType(header, TorvevanProtocol.RequestReply.ACCEPT))
+                    {
+                        protocolStack.UnregisterCaller(callerID);
                         protocolStack.ThrowUnexpectedReply("Erase", EraseCallBackPacket);
+                    }
                 }
             }
             protocolStack.UnregisterCaller(callerID);
@@ -81,7 +88,11 @@ namespace MinoNia
             await protocolStack.WriteRequestMessage((uint)callerID, TorvevanProtocol.Request.ERASE_SECTOR_RANGE, (uint)startBlock, (uint)endBlock, (uint)memoryTarget);
             while (true)
             {
-                if (!await EraseSectorEventWaitHandle.WaitAsync(20000)) protocolStack.ThrowReplyTimout("EraseSector");
+                if (!await EraseSectorEventWaitHandle.WaitAsync(20000))
+                {
+                    protocolStack.UnregisterCaller(callerID);
+                    protocolStack.ThrowReplyTimout("EraseSector");
+                }
                 else
                 {
                     uint header = TorvevanProtocol.GetPacketHeader(EraseSectorCallBackPacket);
@@ -91,7 +102,10 @@ namespace MinoNia
                         break;
                     }
                     else if (!TorvevanProtocol.IsRequestReplyType(header, TorvevanProtocol.RequestReply.ACCEPT))
+                    {
+                        protocolStack.UnregisterCaller(callerID);
                         protocolStack.ThrowUnexpectedReply("EraseSector", EraseSectorCallBackPacket);
+                    }
                 }
             }
             protocolStack.UnregisterCaller(callerID);

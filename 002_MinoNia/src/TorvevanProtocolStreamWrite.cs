@@ -171,7 +171,7 @@ namespace MinoNia
                 }
 
                 if (onAddressCallback != null)
-                    onAddressCallback((uint)((i + 1) * 4096) + startAddr + 0x08000000);
+                    onAddressCallback((uint)((i + 1) * 4096) + startAddr + baseAddr);
             }
             await this.WaitForStreamWriteDone();
 

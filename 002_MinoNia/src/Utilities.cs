@@ -58,14 +58,16 @@ namespace MinoNia
                 File.Delete(path);    //存在则删除
             }
 
+            FileStream fs = null;
+            HttpWebResponse response = null;
             try
             {
                 // Append on a temp file just deleted means each download starts empty.
-                FileStream fs = new FileStream(tempFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                fs = new FileStream(tempFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                 //创建下载文件的请求
                 HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
                 //发送请求并获取相关回应数据
-                HttpWebResponse response = await request.GetResponseAsync() as HttpWebResponse;
+                response = await request.GetResponseAsync() as HttpWebResponse;
                 Stream responseStream = response.GetResponseStream();
 
                 byte[] bArr = new byte[1024];
@@ -86,6 +88,8 @@ namespace MinoNia
             {
                 // Any network or I/O error returns false; the temp file may remain and is deleted
                 // at the next attempt.
+                fs?.Close();
+                response?.Close();
                 return false;
             }
 
