@@ -84,8 +84,8 @@ namespace TorvevanLib
         {
             int buflen = targetPort.BytesToRead;
             byte[] tmp = new byte[buflen];
-            targetPort.BaseStream.Read(tmp, 0, buflen);
-            InternalBuffer.Write(tmp);
+            buflen = targetPort.BaseStream.Read(tmp, 0, buflen);
+            InternalBuffer.Write(tmp.Take(buflen).ToArray());
         }
 
         public int BytesToRead

@@ -677,7 +677,15 @@ namespace TorvevanLib
                 CallerDescriptor caller = CallerDescriptors.Find(c => c.CallerID == callerID);
                 if (caller != null && caller.Callback != null)
                 {
-                    caller.Callback(packet);
+                    // A throwing callback must not end this loop with the handle held.
+                    try
+                    {
+                        caller.Callback(packet);
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.Error("Callback for ID " + string.Format("{0:X}", callerID) + " threw: " + e.ToString());
+                    }
                 }
                 else
                 {
@@ -739,6 +747,7 @@ namespace TorvevanLib
                     catch (InvalidOperationException e)
                     {
                         Logger.Error("COM Port Error, DataReceived_Background_Handler exits.\r\n" + e.ToString());
+                        DeviceOperationWaitHandle.Release();
                         break;
                     }
                     targetPort.ReceivedBytesThreshold = 1;
@@ -852,6 +861,9 @@ namespace TorvevanLib
                 catch (Exception)
                 {
                     _read_error++;
+                    // A frame that failed its tail or checksum was read whole, so the next one
+                    // starts with a fresh header.
+                    ResetPacketHandler();
                 }
 
                 try
@@ -1115,16 +1127,26 @@ namespace TorvevanLib
             string caller_name = "GeneralRequest[" + yourname + "]";
             int callerID = RegisterCaller(cbk, caller_name);
             GeneralRequestEventWaitHandle = new SemaphoreSlim(0, 1);
-            await WriteRequestMessage((uint)callerID, req, args);
+            try
+            {
+                await WriteRequestMessage((uint)callerID, req, args);
+            }
+            catch (Exception)
+            {
+                UnregisterCaller(callerID);
+                GeneralRequestAntiReentryHandle.Release();
+                throw;
+            }
             if (WaitingForReplySemaphore.CurrentCount == 0)
             {
                 WaitingForReplySemaphore.Release();
             }
-            // On timeout the caller is removed and an exception is thrown. The anti-reentry handle
-            // is not released on this path.
+            // On timeout the caller is removed, the anti-reentry handle is released and an exception
+            // is thrown.
             if (await GeneralRequestEventWaitHandle.WaitAsync(timeout) == false)
             {
                 UnregisterCaller(callerID);
+                GeneralRequestAntiReentryHandle.Release();
                 ThrowReplyTimout(caller_name);
             }
             if (cbt == GeneralRequestCallbackType.Destroy)
@@ -1293,18 +1315,27 @@ namespace TorvevanLib
             }
             await DeviceOperationWaitHandle.WaitAsync();
             byte[] packet = Packet_Up(command);
-            if (PresentDriverMode == DriverMode.LibUSB)
+            try
             {
-                int transferred;
-                targetEndpointWriter.Write(packet, 5000, out transferred);
+                if (PresentDriverMode == DriverMode.LibUSB)
+                {
+                    int transferred;
+                    if (targetEndpointWriter.Write(packet, 5000, out transferred) != ErrorCode.None || transferred != packet.Length)
+                    {
+                        throw new Exception("USB write error: " + transferred + " of " + packet.Length + " bytes written.");
+                    }
+                }
+                else
+                {
+                    await targetPort.BaseStream.WriteAsync(packet, 0, packet.Length);
+                }
+                // Counts whole framed bytes, including the 7 framing bytes, for Write_Speed.
+                _total_write += packet.Length;
             }
-            else
+            finally
             {
-                await targetPort.BaseStream.WriteAsync(packet, 0, packet.Length);
+                DeviceOperationWaitHandle.Release();
             }
-            // Counts whole framed bytes, including the 7 framing bytes, for Write_Speed.
-            _total_write += packet.Length;
-            DeviceOperationWaitHandle.Release();
         }
 
         public async Task WriteRequestMessage(UInt32 callerID, Request reqType, params UInt32[] arguments)

@@ -60,8 +60,9 @@ namespace TorvevanLib
             if (!await this.ScreenshotEventWaitHandle.WaitAsync(10000))
             {
                 success = false;
-                // On timeout the exception reports the last stage reached, and the caller stays
-                // registered.
+                // On timeout the caller is removed and the exception reports the last stage
+                // reached.
+                this.protocolStack.UnregisterCaller(this.Screenshot_callerID);
                 throw new System.Exception("Screenshot failed, last stage: " + ScreenshotStage.ToString());
             }
             this.protocolStack.UnregisterCaller(this.Screenshot_callerID);

@@ -63,8 +63,9 @@ namespace TorvevanLib
             if (!await this.ReadVBUSRippleEventWaitHandle.WaitAsync(10000))
             {
                 success = false;
-                // On timeout the exception reports the last stage reached, and the caller stays
-                // registered.
+                // On timeout the caller is removed and the exception reports the last stage
+                // reached.
+                this.protocolStack.UnregisterCaller(this.VBUS_Sample_callerID);
                 throw new System.Exception("Read vbus ripple failed, last stage: " + ReadVBUSRippleStage.ToString());
             }
             this.protocolStack.UnregisterCaller(this.VBUS_Sample_callerID);

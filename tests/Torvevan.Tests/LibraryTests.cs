@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using DeviceSim;
 using TorvevanLib;
 using Xunit;
 using static TorvevanLib.TorvevanProtocol;
@@ -33,6 +35,58 @@ namespace Torvevan.Tests
             var watch = Stopwatch.StartNew();
             Assert.True(await protocol.Ping());
             Assert.True(watch.ElapsedMilliseconds < 2000);
+        }
+
+        [Fact]
+        public async Task RequestAfterAnUnansweredResetGoesOutAtOnce()
+        {
+            using var pair = new PtyPair();
+            var protocol = pair.Open();
+            // The meter is silent while it restarts, then answers again.
+            pair.Meter.Dispose();
+            Assert.False(await protocol.Reset());
+            using var meter = new SimulatedMeter(pair.Device);
+            var watch = Stopwatch.StartNew();
+            Assert.True(await protocol.Ping());
+            Assert.True(watch.ElapsedMilliseconds < 2000);
+        }
+
+        [Fact]
+        public async Task FrameWithABadChecksumIsSkipped()
+        {
+            using var pair = new PtyPair();
+            var protocol = pair.Open();
+            using (var device = new FileStream(pair.Device, FileMode.Open, FileAccess.Write))
+            {
+                device.Write(new byte[] { 0xA5, 4, 0, 0, 0, 3, 0, 0, 0x80, 0, 0x5A });
+            }
+            Assert.True(await protocol.Ping());
+            Assert.Equal(1, protocol.Read_Error);
+        }
+
+        [Fact]
+        public async Task PacketsAreDeliveredAfterACallbackThrows()
+        {
+            using var pair = new PtyPair();
+            var protocol = pair.Open();
+            await protocol.WriteRequestMessage((uint)protocol.RegisterCaller(packet => throw new InvalidOperationException(), "throwing"), Request.PING);
+            Assert.True(await protocol.Ping());
+        }
+
+        [Fact]
+        public async Task RequestsFailPromptlyOnceThePortIsClosed()
+        {
+            using var pair = new PtyPair();
+            var protocol = pair.Open();
+            protocol.targetPort.Close();
+            await Task.Delay(100);
+            // The first request needs the receive loop to let go of the port, the second the first's failed write.
+            for (int n = 0; n < 2; n++)
+            {
+                var ping = protocol.Ping();
+                Assert.Same(ping, await Task.WhenAny(ping, Task.Delay(2000)));
+                await Assert.ThrowsAnyAsync<Exception>(() => ping);
+            }
         }
 
         [Fact]
