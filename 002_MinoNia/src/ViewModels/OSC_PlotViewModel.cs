@@ -123,7 +123,6 @@ namespace MinoNia.ViewModels
                     return;
                 // Zoom and pan force a re-thin; reset leaves the drawn subset as is.
                 case Axes.AxisChangeTypes.Zoom:
-                    break;
                 case Axes.AxisChangeTypes.Pan:
                     break;
                 default:
