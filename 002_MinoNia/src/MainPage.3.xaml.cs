@@ -238,9 +238,9 @@ namespace MinoNia
                 streamWriter.Write("\r\n");
                 for (int i = 0; i < USB_Meter_Packet_List.Count; i++)
                 {
-                    // PakcetTime is divided by 1,000,000 to give seconds, e.g. 2,500,000 becomes
+                    // PacketTime is divided by 1,000,000 to give seconds, e.g. 2,500,000 becomes
                     // "2.500".
-                    streamWriter.Write(String.Format("{0:0.000},", USB_Meter_Packet_List[i].PakcetTime / 1000000.0));
+                    streamWriter.Write(String.Format("{0:0.000},", USB_Meter_Packet_List[i].PacketTime / 1000000.0));
                     foreach (var tt in All_ORID)
                     {
                         foreach (var item in tt)
@@ -257,7 +257,7 @@ namespace MinoNia
                                 if (item.ItemName.Equals("PBUS"))
                                     streamWriter.Write(String.Format("{0:0.00000},", (double)(AuxiliaryData_List[i].Power)));
                                 if (item.ItemName.Equals("D+"))
-                                    streamWriter.Write(String.Format("{0:0.00000},", (double)(USB_Meter_Packet_List[i].VolatgeDP)));
+                                    streamWriter.Write(String.Format("{0:0.00000},", (double)(USB_Meter_Packet_List[i].VoltageDP)));
                                 if (item.ItemName.Equals("D-"))
                                     streamWriter.Write(String.Format("{0:0.00000},", (double)(USB_Meter_Packet_List[i].VoltageDM)));
                                 if (item.ItemName.Equals("Energy"))
@@ -727,7 +727,7 @@ namespace MinoNia
                         }
                         if (OR_DP_Index > -1)
                         {
-                            values[value_index] = USB_Meter_Packet_List[i].VolatgeDP;
+                            values[value_index] = USB_Meter_Packet_List[i].VoltageDP;
                             value_index++;
                         }
                         if (OR_DM_Index > -1)
@@ -752,7 +752,7 @@ namespace MinoNia
                         // The time column comes from the packet's own timestamp, so only value_index
                         // entries of values are meaningful; entries beyond it are left over from
                         // earlier rows and are not passed as the count.
-                        onlineRecord.Write_TimeDependent_PureFloat_DataChunk(USB_Meter_Packet_List[i].PakcetTime, values, 0xFFFF, value_index);
+                        onlineRecord.Write_TimeDependent_PureFloat_DataChunk(USB_Meter_Packet_List[i].PacketTime, values, 0xFFFF, value_index);
                     }
                 }
                 catch (Exception exc)

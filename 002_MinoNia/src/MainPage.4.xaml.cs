@@ -186,24 +186,24 @@ namespace MinoNia {
                     LstLine = CurLine; CurLine = new TorvevanLib.TorvevanProtocolMeterData.USBMeterData_t();
                     // Time is stored in seconds in the file and kept in microseconds here: 1.5 s
                     // becomes 1500000.
-                    CurLine.PakcetTime = (ulong)(ReadLine[TimeIndex] * 1e6);
+                    CurLine.PacketTime = (ulong)(ReadLine[TimeIndex] * 1e6);
                     if (Index_V != -1) CurLine.Voltage = (float)ReadLine[Index_V];
                     if (Index_I != -1) CurLine.Current = (float)ReadLine[Index_I];
                     if (Index_V > -1 && Index_I > -1) CurLine.Power = CurLine.Voltage * CurLine.Current;
-                    if (Index_DP != -1) CurLine.VolatgeDP = (float)ReadLine[Index_DP];
+                    if (Index_DP != -1) CurLine.VoltageDP = (float)ReadLine[Index_DP];
                     if (Index_DM != -1) CurLine.VoltageDM = (float)ReadLine[Index_DM];
 
                     USB_Meter_Packet_List.Add(CurLine);
 
-                    // PakcetTime is unsigned, so rows must have non-decreasing time; a smaller
+                    // PacketTime is unsigned, so rows must have non-decreasing time; a smaller
                     // time would wrap to a huge delta.
-                    ulong DeltaTime_us = CurLine.PakcetTime - LstLine.PakcetTime;
+                    ulong DeltaTime_us = CurLine.PacketTime - LstLine.PacketTime;
                     // Left-rectangle integration over the previous sample. Amperes times seconds
                     // divided by 3600 gives Ah: 2 A held for 1.8 s adds 2 / 3600 * 1.8 = 0.001 Ah.
                     SummaryData.Capacity += LstLine.Current / 3600f * (DeltaTime_us / 1e6);
                     // Same step for energy: 5 V at 2 A for 1.8 s adds 10 / 3600 * 1.8 = 0.005 Wh.
                     SummaryData.Energy += LstLine.Current * LstLine.Voltage / 3600f * (DeltaTime_us / 1e6);
-                    SummaryData.Time = CurLine.PakcetTime;
+                    SummaryData.Time = CurLine.PacketTime;
 
                     AuxiliaryData_t AuxDataPoint = new AuxiliaryData_t();
                     AuxDataPoint.ThisPointCapacity = (float)SummaryData.Capacity;
@@ -420,7 +420,7 @@ namespace MinoNia {
                     data = meterData.Voltage;
                 } else if (i == FastRecordItemIndex.Current) {
                     data = meterData.Current;
-                } else if (i == FastRecordItemIndex.DP) data = meterData.VolatgeDP;
+                } else if (i == FastRecordItemIndex.DP) data = meterData.VoltageDP;
                 else if (i == FastRecordItemIndex.DM) data = meterData.VoltageDM;
                 else if (i == FastRecordItemIndex.Power) {
                     data = meterData.Power;
@@ -432,7 +432,7 @@ namespace MinoNia {
                 }
                 // Integer division turns microseconds into whole milliseconds: 1234567 µs becomes
                 // 1234 ms.
-                plotViewModel.AddDataPoint(new OxyPlot.DataPoint(meterData.PakcetTime / 1000, data), axisIndex);
+                plotViewModel.AddDataPoint(new OxyPlot.DataPoint(meterData.PacketTime / 1000, data), axisIndex);
                 axisIndex++;
             }
             sensor_index = 0;
@@ -440,7 +440,7 @@ namespace MinoNia {
                 // Sensor series follow the basic and aux series, again counting only displayed
                 // items.
                 if (eles.DisplayEnabled) {
-                    plotViewModel.AddDataPoint(new OxyPlot.DataPoint(meterData.PakcetTime / 1000, sensorData[sensor_index].value), axisIndex);
+                    plotViewModel.AddDataPoint(new OxyPlot.DataPoint(meterData.PacketTime / 1000, sensorData[sensor_index].value), axisIndex);
                     axisIndex++;
                 }
                 sensor_index++;

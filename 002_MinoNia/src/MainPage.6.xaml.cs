@@ -237,17 +237,17 @@ namespace MinoNia
                 if (USB_Meter_Packet_List.Count > 0)
                 {
                     lstUSBMeterData = USB_Meter_Packet_List.Last();
-                    double seconds = (USBMeterData_RealTime.PakcetTime - lstUSBMeterData.PakcetTime) / 1e6;
+                    double seconds = (USBMeterData_RealTime.PacketTime - lstUSBMeterData.PacketTime) / 1e6;
                     SummaryData.Capacity += lstUSBMeterData.Current / 3600f * seconds;
                     SummaryData.Energy += lstUSBMeterData.Current * lstUSBMeterData.Voltage / 3600f * seconds;
                 }
-                SummaryData.Time = USBMeterData_RealTime.PakcetTime;
+                SummaryData.Time = USBMeterData_RealTime.PacketTime;
                 SummaryData.Platform = SummaryData.Energy / SummaryData.Capacity;
                 ShowSummaryData();
 
                 AddCurrentMeterDataToList();
                 AddAuxDataToList();
-                AddSensorDataToList(USBMeterData_RealTime.PakcetTime);
+                AddSensorDataToList(USBMeterData_RealTime.PacketTime);
                 AddCurrentRealTimeUSBDataToPlot();
             }
             displayPage.UpdateMeterStringData(USBMeterData_RealTime.Voltage, USBMeterData_RealTime.Current, USBMeterData_RealTime.Power);

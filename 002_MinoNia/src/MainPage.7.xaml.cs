@@ -54,7 +54,7 @@ namespace MinoNia
             try
             {
                 byte[] samples = await torvevanProtocolVBUSRipple.ReadVBUSRippleResult((uint)count, (uint)freq);
-                double rippleFreq = await torvevanProtocolVBUSRipple.RaedVBUSRippleFreq();
+                double rippleFreq = await torvevanProtocolVBUSRipple.ReadVBUSRippleFreq();
                 oscPlotViewModel.CleanData();
                 for (int i = 0; i < count; i++)
                 {

@@ -563,16 +563,16 @@ namespace MinoNia
         /// bytes must hold at least the marshalled size of the type, or Marshal.Copy throws. Extra
         /// bytes are ignored.
         /// </summary>
-        public object BytesToStruct(byte[] bytes, Type strcutType)
+        public object BytesToStruct(byte[] bytes, Type structType)
         {
-            int structByteSize = Marshal.SizeOf(strcutType);//得到结构体字节大小  
+            int structByteSize = Marshal.SizeOf(structType);//得到结构体字节大小  
             IntPtr structIntPtr = Marshal.AllocHGlobal(structByteSize);//分配结构体需要的非托管内存  
 
             try
             {
                 Marshal.Copy(bytes, 0, structIntPtr, structByteSize);//从指定起始位置将字节数组复制到非托管内存指针  
 
-                return Marshal.PtrToStructure(structIntPtr, strcutType);//将非托管内存指针转换为结构体  
+                return Marshal.PtrToStructure(structIntPtr, structType);//将非托管内存指针转换为结构体  
             }
             finally
             {

@@ -26,7 +26,7 @@ namespace MinoNia
         {
             if (EraseEventWaitDoneHandle != null)
             {
-                if (!await EraseEventWaitDoneHandle.WaitAsync(20000)) protocolStack.ThrowReplyTimout("EraseEventWaitDoneHandle");
+                if (!await EraseEventWaitDoneHandle.WaitAsync(20000)) protocolStack.ThrowReplyTimeout("EraseEventWaitDoneHandle");
             }
             packet.CopyTo(EraseCallBackPacket, 0);
             EraseEventWaitDoneHandle = new SemaphoreSlim(0, 1);
@@ -45,7 +45,7 @@ namespace MinoNia
                 if (!await EraseEventWaitHandle.WaitAsync(20000))
                 {
                     protocolStack.UnregisterCaller(callerID);
-                    protocolStack.ThrowReplyTimout("Erase");
+                    protocolStack.ThrowReplyTimeout("Erase");
                 }
                 else
                 {
@@ -91,7 +91,7 @@ namespace MinoNia
                 if (!await EraseSectorEventWaitHandle.WaitAsync(20000))
                 {
                     protocolStack.UnregisterCaller(callerID);
-                    protocolStack.ThrowReplyTimout("EraseSector");
+                    protocolStack.ThrowReplyTimeout("EraseSector");
                 }
                 else
                 {

@@ -217,7 +217,7 @@ namespace MinoNia
                 (uint)startAddr, (uint)stopAddr, (uint)sync, (uint)target,(uint)enc);
 
             if (await EnterStreamWriteModeEventWaitHandle.WaitAsync(20000) == false)
-                protocolStack.ThrowReplyTimout("EnterStreamWriteMode");
+                protocolStack.ThrowReplyTimeout("EnterStreamWriteMode");
 
             UInt32 header = TorvevanProtocol.GetPacketHeader(EnterStreamWriteModeCallBackPacket);
             if (TorvevanProtocol.IsRequestReplyType(header, TorvevanProtocol.RequestReply.DONE) == false)
@@ -234,7 +234,7 @@ namespace MinoNia
                 protocolStack.WaitingForReplySemaphore.Release();
 
             if (await EnterStreamWriteModeEventWaitHandle.WaitAsync(20000) == false)
-                protocolStack.ThrowReplyTimout("WaitForStreamWriteSync");
+                protocolStack.ThrowReplyTimeout("WaitForStreamWriteSync");
 
             UInt32 header = TorvevanProtocol.GetPacketHeader(EnterStreamWriteModeCallBackPacket);
             if (TorvevanProtocol.IsRequestReplyType(header, TorvevanProtocol.RequestReply.SYNC) == false)
@@ -249,7 +249,7 @@ namespace MinoNia
         {
             // The final reply reuses the stream-mode reply type that confirmed entry.
             if (await EnterStreamWriteModeEventWaitHandle.WaitAsync(20000) == false)
-                protocolStack.ThrowReplyTimout("WaitForStreamWriteDone");
+                protocolStack.ThrowReplyTimeout("WaitForStreamWriteDone");
 
             UInt32 header = TorvevanProtocol.GetPacketHeader(EnterStreamWriteModeCallBackPacket);
             if (TorvevanProtocol.IsRequestReplyType(header, TorvevanProtocol.RequestReply.DONE) == false)

@@ -27,17 +27,17 @@ namespace TorvevanLib
         }
 
         /// <summary>
-        /// bytes must hold at least Marshal.SizeOf(strcutType) bytes or Marshal.Copy throws; any
+        /// bytes must hold at least Marshal.SizeOf(structType) bytes or Marshal.Copy throws; any
         /// bytes past that size are ignored.
         /// </summary>
-        public object BytesToStruct(byte[] bytes, Type strcutType)
+        public object BytesToStruct(byte[] bytes, Type structType)
         {
-            int size = Marshal.SizeOf(strcutType);
+            int size = Marshal.SizeOf(structType);
             IntPtr buffer = Marshal.AllocHGlobal(size);
             try
             {
                 Marshal.Copy(bytes, 0, buffer, size);
-                return Marshal.PtrToStructure(buffer, strcutType);
+                return Marshal.PtrToStructure(buffer, structType);
             }
             finally
             {

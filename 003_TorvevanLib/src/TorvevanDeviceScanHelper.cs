@@ -53,7 +53,7 @@ namespace TorvevanLib
         /// Lists libusb units that report a serial string and match the VID/PID list; InUse marks
         /// units whose first interface can't be claimed.
         /// </summary>
-        private static List<TorvevanDevice> GetValidLibusbDevices_LibUSB()
+        private static List<TorvevanDevice> GetValidDevices_LibUSB()
         {
             var result = new List<TorvevanDevice>();
             UsbRegDeviceList deviceList = UsbDevice.AllLibUsbDevices;
@@ -141,7 +141,7 @@ namespace TorvevanLib
         /// Keeps matching ports whose SerialNo ends in '0' and that GetPortNames also reports; each
         /// result carries an unopened SerialPort with only PortName set.
         /// </summary>
-        public static List<TorvevanDevice> GetValidLibusbDevices_SerialPort()
+        public static List<TorvevanDevice> GetValidDevices_SerialPort()
         {
             SerialPort sp = new SerialPort();
             var portlist = SerialPort.GetPortNames();
@@ -195,8 +195,8 @@ namespace TorvevanLib
         public static List<TorvevanDevice> GetAllValidDevices()
         {
             var result = new List<TorvevanDevice>();
-            result.AddRange(GetValidLibusbDevices_SerialPort());
-            result.AddRange(GetValidLibusbDevices_LibUSB());
+            result.AddRange(GetValidDevices_SerialPort());
+            result.AddRange(GetValidDevices_LibUSB());
             return result;
         }
     }

@@ -456,9 +456,9 @@ namespace TorvevanLib
         public long _read_error = 0;
         SemaphoreSlim DeviceOperationWaitHandle = new SemaphoreSlim(1, 1);
         SerialDataReceivedEventHandler SDREH;
-        SemaphoreSlim DeviceChagingHandlerHandle = new SemaphoreSlim(1, 1);
-        EventWaitHandle Non_Report_Message_Comming_Handle = new EventWaitHandle(false, EventResetMode.ManualReset);
-        System.Timers.Timer SpeedGuageTimer = new System.Timers.Timer(interval: 1000.0);
+        SemaphoreSlim DeviceChangingHandlerHandle = new SemaphoreSlim(1, 1);
+        EventWaitHandle Non_Report_Message_Coming_Handle = new EventWaitHandle(false, EventResetMode.ManualReset);
+        System.Timers.Timer SpeedGaugeTimer = new System.Timers.Timer(interval: 1000.0);
         byte[] Non_Report_Message = new byte[4096];
         byte[] DataReceivedHandler_Buffer = new byte[1024];
         Thread BackgroundSerialProcessThread;
@@ -476,9 +476,9 @@ namespace TorvevanLib
 
         public DataReceiver_Mode ReceiverMode;
 
-        private void Timer_Gauge_Elapsed(Object shit, Object shit2)
+        private void Timer_Gauge_Elapsed(Object sender, Object e)
         {
-            // Called once per second by SpeedGuageTimer, so the difference is bytes per second.
+            // Called once per second by SpeedGaugeTimer, so the difference is bytes per second.
             _read_speed = _total_read - lst_total_read;
             _write_speed = _total_write - lst_total_write;
             lst_total_read = _total_read;
@@ -502,9 +502,9 @@ namespace TorvevanLib
 
             SDREH = new SerialDataReceivedEventHandler(DataReceivedHandler);
 
-            SpeedGuageTimer.Elapsed += new System.Timers.ElapsedEventHandler(Timer_Gauge_Elapsed);
-            SpeedGuageTimer.AutoReset = true;
-            SpeedGuageTimer.Enabled = true;
+            SpeedGaugeTimer.Elapsed += new System.Timers.ElapsedEventHandler(Timer_Gauge_Elapsed);
+            SpeedGaugeTimer.AutoReset = true;
+            SpeedGaugeTimer.Enabled = true;
 
             BackgroundSerialProcessThread = new Thread(new ThreadStart(DataReceived_Background_Handler));
             BackgroundSerialProcessThread.Start();
@@ -580,9 +580,9 @@ namespace TorvevanLib
             targetPort.ReceivedBytesThreshold = 1;
 
 
-            SpeedGuageTimer.Elapsed += new System.Timers.ElapsedEventHandler(Timer_Gauge_Elapsed);
-            SpeedGuageTimer.AutoReset = true;
-            SpeedGuageTimer.Enabled = true;
+            SpeedGaugeTimer.Elapsed += new System.Timers.ElapsedEventHandler(Timer_Gauge_Elapsed);
+            SpeedGaugeTimer.AutoReset = true;
+            SpeedGaugeTimer.Enabled = true;
 
             BackgroundSerialProcessThread = new Thread(new ThreadStart(DataReceived_Background_Handler));
             BackgroundSerialProcessThread.Start();
@@ -603,8 +603,8 @@ namespace TorvevanLib
         {
 
             Logger.Debug("On dispose.");
-            SpeedGuageTimer.Enabled = false;
-            SpeedGuageTimer = null;
+            SpeedGaugeTimer.Enabled = false;
+            SpeedGaugeTimer = null;
             // Waits until no read pass or write holds the device, then closes it. The semaphore is
             // never released, so no further I/O can start.
             await DeviceOperationWaitHandle.WaitAsync();
@@ -627,7 +627,7 @@ namespace TorvevanLib
             throw exception;
         }
 
-        public void ThrowReplyTimout(string caller)
+        public void ThrowReplyTimeout(string caller)
         {
             Exception exception = new Exception(caller + ": Wait for reply timeout.");
             throw exception;
@@ -668,11 +668,11 @@ namespace TorvevanLib
                 byte[] packet = await PacketQueue.ReceiveAsync();
                 uint PacketHeader = GetPacketHeader(packet);
                 uint callerID = GetCallerID(PacketHeader);
-                // DeviceChagingHandlerHandle is held while the callback runs, so callers cannot be
+                // DeviceChangingHandlerHandle is held while the callback runs, so callers cannot be
                 // added or removed during dispatch. For a GeneralRequest the callback takes the
                 // handle a second time, and GeneralRequest_Base releases it after it has read the
                 // reply.
-                await DeviceChagingHandlerHandle.WaitAsync();
+                await DeviceChangingHandlerHandle.WaitAsync();
 
                 CallerDescriptor caller = CallerDescriptors.Find(c => c.CallerID == callerID);
                 if (caller != null && caller.Callback != null)
@@ -691,7 +691,7 @@ namespace TorvevanLib
                 {
                     Logger.Error("Cannot find callback for ID " + string.Format("{0:X}", callerID));
                 }
-                DeviceChagingHandlerHandle.Release();
+                DeviceChangingHandlerHandle.Release();
             }
         }
         async void DataReceived_Background_Handler()
@@ -880,7 +880,7 @@ namespace TorvevanLib
             }
         }
 
-        void DataReceivedHandler(object sender, EventArgs shit)
+        void DataReceivedHandler(object sender, EventArgs e)
         {
             // DataReceivedSemaphore has a maximum count of 1. Releasing it while already signalled
             // would throw SemaphoreFullException, so the release happens only when the count is 0.
@@ -1090,7 +1090,7 @@ namespace TorvevanLib
         async void GeneralRequestCallback(byte[] packet)
         {
             packet.CopyTo(GeneralRequestCallBackPacket, 0);
-            await DeviceChagingHandlerHandle.WaitAsync();
+            await DeviceChangingHandlerHandle.WaitAsync();
             GeneralRequestEventWaitHandle.Release();
         }
 
@@ -1147,7 +1147,7 @@ namespace TorvevanLib
             {
                 UnregisterCaller(callerID);
                 GeneralRequestAntiReentryHandle.Release();
-                ThrowReplyTimout(caller_name);
+                ThrowReplyTimeout(caller_name);
             }
             if (cbt == GeneralRequestCallbackType.Destroy)
             {
@@ -1159,7 +1159,7 @@ namespace TorvevanLib
             }
             // Releases the hold GeneralRequestCallback took on the dispatch handle. Only then does
             // the reply copy happen.
-            DeviceChagingHandlerHandle.Release();
+            DeviceChangingHandlerHandle.Release();
             byte[] ret = new byte[4096];
             GeneralRequestCallBackPacket.CopyTo(ret, 0);
             GeneralRequestEventWaitHandle = null;
@@ -1292,7 +1292,7 @@ namespace TorvevanLib
             return (header & 0x7FFF0000) >> 16;
         }
 
-        void CatchUInt32ToByteArray(UInt32 value, ref byte[] target, int offset)
+        void CopyUInt32ToByteArray(UInt32 value, ref byte[] target, int offset)
         {
             byte[] token = ByteArrayFromUInt32(value);
             for (int i = 0; i < 4; i++)
@@ -1308,10 +1308,10 @@ namespace TorvevanLib
         async Task WriteControlMessageWithArguments(UInt32 header, UInt32[] arguments)
         {
             byte[] command = new byte[4 + arguments.Length * 4];
-            CatchUInt32ToByteArray(header, ref command, 0);
+            CopyUInt32ToByteArray(header, ref command, 0);
             for (int i = 0; i < arguments.Length; i++)
             {
-                CatchUInt32ToByteArray(arguments[i], ref command, (i + 1) * 4);
+                CopyUInt32ToByteArray(arguments[i], ref command, (i + 1) * 4);
             }
             await DeviceOperationWaitHandle.WaitAsync();
             byte[] packet = Packet_Up(command);

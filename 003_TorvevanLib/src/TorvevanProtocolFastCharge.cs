@@ -36,7 +36,7 @@ namespace TorvevanLib
             // Six-second limit; the reply header must then be DONE or an exception is raised.
             if (!await FastChargeCommandEventWaitHandle.WaitAsync(6000))
             {
-                this.protocolStack.ThrowReplyTimout("FastChargeCommand");
+                this.protocolStack.ThrowReplyTimeout("FastChargeCommand");
             }
             else
             {

@@ -32,11 +32,11 @@ namespace TorvevanLib
                 // Current is stored as its magnitude and power is recomputed from it, e.g. 5.0 V
                 // and -2.0 A give Current 2.0 and Power 10.0.
                 usbMeterData.Current = System.Math.Abs(meterDataTmp.Current_UnAbsed);
-                usbMeterData.VolatgeDP = meterDataTmp.VolatgeDP;
+                usbMeterData.VoltageDP = meterDataTmp.VoltageDP;
                 usbMeterData.VoltageDM = meterDataTmp.VoltageDM;
                 usbMeterData.Voltage = meterDataTmp.Voltage;
                 usbMeterData.Power = usbMeterData.Current * usbMeterData.Voltage;
-                usbMeterData.PakcetTime = meterDataTmp.PakcetTime;
+                usbMeterData.PacketTime = meterDataTmp.PacketTime;
             }
             return usbMeterData;
         }
@@ -84,7 +84,7 @@ namespace TorvevanLib
             // Waits up to 20 seconds for the acknowledgement.
             if (!await MeterDataReportEventWaitHandle.WaitAsync(20000))
             {
-                this.protocolStack.ThrowReplyTimout("REPORT_METER_DATA_PERIOD");
+                this.protocolStack.ThrowReplyTimeout("REPORT_METER_DATA_PERIOD");
             }
             else if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(this.ReportMeterDataRequestReply), TorvevanProtocol.RequestReply.ACCEPT))
             {
@@ -105,22 +105,22 @@ namespace TorvevanLib
             [FieldOffset(0x00)] public float Voltage;
             [FieldOffset(0x04)] public float Current;
             [FieldOffset(0x08)] public float Power;
-            [FieldOffset(0x0c)] public float VolatgeDP;
+            [FieldOffset(0x0c)] public float VoltageDP;
             [FieldOffset(0x10)] public float VoltageDM;
             /// <summary>
             /// 未取绝对值的电流。
             /// </summary>
             [FieldOffset(0x14)] public float Current_UnAbsed;
-            [FieldOffset(0x18)] public ulong PakcetTime;
+            [FieldOffset(0x18)] public ulong PacketTime;
         };
         [StructLayout(LayoutKind.Explicit)]
         public class USBMeterData2_t
         {
             [FieldOffset(0x00)] public float Voltage;
             [FieldOffset(0x04)] public float Current_UnAbsed;
-            [FieldOffset(0x08)] public float VolatgeDP;
+            [FieldOffset(0x08)] public float VoltageDP;
             [FieldOffset(0x0c)] public float VoltageDM;
-            [FieldOffset(0x10)] public ulong PakcetTime;
+            [FieldOffset(0x10)] public ulong PacketTime;
         };
         private byte[] ReportMeterDataRequestReply = new byte[4096];
         private System.Threading.SemaphoreSlim MeterDataReportEventWaitHandle;

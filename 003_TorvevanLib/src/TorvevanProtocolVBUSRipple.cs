@@ -83,14 +83,14 @@ namespace TorvevanLib
             var bytes = (byte[])VBUS_Sample.Clone();
             return bytes;
         }
-        public async System.Threading.Tasks.Task<double> RaedVBUSRippleFreq()
+        public async System.Threading.Tasks.Task<double> ReadVBUSRippleFreq()
         {
-            var reply = await protocolStack.GeneralRequest("RaedVBUSRippleFreq",
+            var reply = await protocolStack.GeneralRequest("ReadVBUSRippleFreq",
                 TorvevanProtocol.Request.READ_VBUS_RIPPLE_FREQ,
                 new uint[] { });
             if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(reply.Reply), TorvevanProtocol.RequestReply.RTVAL))
             {
-                this.protocolStack.ThrowUnexpectedReply("RaedVBUSRippleFreq", reply.Reply);
+                this.protocolStack.ThrowUnexpectedReply("ReadVBUSRippleFreq", reply.Reply);
             }
             // The frequency is a 32-bit unsigned value at byte 9, returned widened to double.
             return TorvevanProtocol.ReadUInt32FromByteArray(reply.Reply, 9);

@@ -154,12 +154,12 @@ namespace Torvevan.Tests
             Assert.Equal(4.975f, first.Voltage, 3);
             Assert.Equal(0.25f, first.Current, 3);
             Assert.Equal(first.Voltage * first.Current, first.Power, 3);
-            Assert.Equal((2.7f, 2.0f), (first.VolatgeDP, first.VoltageDM));
+            Assert.Equal((2.7f, 2.0f), (first.VoltageDP, first.VoltageDM));
             // Editing keeps the caller and sets a 100 ms period, which the report times show.
             await meterData.MeterDataReport_Setup(100, reports.Add, true);
             reports.Clear();
-            var time = meterData.Parse(await reports.Next()).PakcetTime;
-            Assert.InRange(meterData.Parse(await reports.Next()).PakcetTime - time, 90000ul, 1000000ul);
+            var time = meterData.Parse(await reports.Next()).PacketTime;
+            Assert.InRange(meterData.Parse(await reports.Next()).PacketTime - time, 90000ul, 1000000ul);
         }
 
         [Fact]
@@ -187,7 +187,7 @@ namespace Torvevan.Tests
             Assert.Equal(6000, bytes.Length);
             var samples = Enumerable.Range(0, 3000).Select(n => (int)BitConverter.ToUInt16(bytes, 2 * n)).ToArray();
             // 24 samples a period; 500-sample frames are no multiple of it, so frame order shows.
-            int period = (int)(1200000 / await ripple.RaedVBUSRippleFreq());
+            int period = (int)(1200000 / await ripple.ReadVBUSRippleFreq());
             Assert.Equal(24, period);
             Assert.All(Enumerable.Range(0, 3000 - period), n => Assert.InRange(samples[n + period] - samples[n], -1, 1));
             Assert.InRange(samples.Max() - samples.Min(), 30, 41);
