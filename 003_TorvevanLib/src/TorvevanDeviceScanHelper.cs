@@ -143,7 +143,6 @@ namespace TorvevanLib
         /// </summary>
         public static List<TorvevanDevice> GetValidDevices_SerialPort()
         {
-            SerialPort sp = new SerialPort();
             var portlist = SerialPort.GetPortNames();
 
             List<TorvevanDevice> res = new List<TorvevanDevice>();
@@ -156,7 +155,7 @@ namespace TorvevanLib
                     {
                         if (item.SerialNo.ElementAt(item.SerialNo.Length - 1) == '0' && portlist.Contains(item.Name))
                         {
-                            sp = new SerialPort();
+                            SerialPort sp = new SerialPort();
                             sp.PortName = item.Name;
 
                             int MY_GENERIC_READ = unchecked((int)0x80000000);

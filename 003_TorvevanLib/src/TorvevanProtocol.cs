@@ -559,7 +559,6 @@ namespace TorvevanLib
             _driverMode = DriverMode.SerialPort;
             targetPort = port;
             registerEventHandler = handler;
-            targetPort = port;
             targetPort.WriteBufferSize = 65536;
             targetPort.ReadBufferSize = 1024000;
             targetPort.WriteTimeout = 1000;
@@ -619,11 +618,8 @@ namespace TorvevanLib
             var exception = new Exception(caller + ": Unexpected reply.\r\n" +
                         "Remote:「" + GetPacketRequestReplyType(GetPacketHeader(packet)).ToString() + "」"
                     );
-            {
-                exception.Data.Add("Caller", caller);
-                exception.Data.Add("Reply", packet);
-            }
-            ;
+            exception.Data.Add("Caller", caller);
+            exception.Data.Add("Reply", packet);
             throw exception;
         }
 
@@ -640,11 +636,11 @@ namespace TorvevanLib
             // The XOR runs from offset 5 (just after the start byte and length) up to the checksum
             // byte at length + 5. This mirrors Packet_Up. It reads the shared length field as well
             // as writing it.
-            for (uint p = 0 + MessageHeaderOffset; p < length + 5; p++)
+            for (uint p = MessageHeaderOffset; p < length + MessageHeaderOffset; p++)
             {
                 xor = (byte)(xor ^ packet[p]);
             }
-            if (xor == packet[length + 5])
+            if (xor == packet[length + MessageHeaderOffset])
             {
                 return true;
             }
@@ -775,7 +771,7 @@ namespace TorvevanLib
                         // bytes are buffered. length_determined and length survive between passes,
                         // so a partly arrived body is finished on a later wake-up.
                         if (length_determined == false &&
-                            BytesToRead < 5)
+                            BytesToRead < MessageHeaderOffset)
                         {
                             break;
                         }
@@ -784,18 +780,18 @@ namespace TorvevanLib
                         {
                             if (PresentDriverMode == DriverMode.LibUSB)
                             {
-                                libusbBulkPort.Read(DataReceivedHandler_Buffer, 0, 5);
+                                libusbBulkPort.Read(DataReceivedHandler_Buffer, 0, MessageHeaderOffset);
                             }
                             else
                             {
-                                serialBulkPort.Read(DataReceivedHandler_Buffer, 0, 5);
+                                serialBulkPort.Read(DataReceivedHandler_Buffer, 0, MessageHeaderOffset);
                             }
-                            BytesToRead -= 5;
-                            _total_read += 5;
+                            BytesToRead -= MessageHeaderOffset;
+                            _total_read += MessageHeaderOffset;
                             if (DataReceivedHandler_Buffer[0] != 0xA5)
                             {
                                 throw new Exception("packet header error: \r\n" +
-                                ByteArrayToString(DataReceivedHandler_Buffer.Take(5).ToArray()));
+                                ByteArrayToString(DataReceivedHandler_Buffer.Take(MessageHeaderOffset).ToArray()));
                             }
                             length = ReadUInt32FromByteArray(DataReceivedHandler_Buffer, 1);
                             // The whole frame (5 header bytes + length + checksum + tail) must fit
@@ -805,7 +801,7 @@ namespace TorvevanLib
                             {
                                 length = 0;
                                 throw new Exception("packet length error: \r\n" +
-                                ByteArrayToString(DataReceivedHandler_Buffer.Take(5).ToArray()));
+                                ByteArrayToString(DataReceivedHandler_Buffer.Take(MessageHeaderOffset).ToArray()));
                             }
                             length_determined = true;
                         }
@@ -821,25 +817,25 @@ namespace TorvevanLib
                             }
                             if (PresentDriverMode == DriverMode.LibUSB)
                             {
-                                libusbBulkPort.Read(DataReceivedHandler_Buffer, 5, (int)(length) + 2);
+                                libusbBulkPort.Read(DataReceivedHandler_Buffer, MessageHeaderOffset, (int)(length) + 2);
                             }
                             else
                             {
-                                serialBulkPort.Read(DataReceivedHandler_Buffer, 5, (int)(length) + 2);
+                                serialBulkPort.Read(DataReceivedHandler_Buffer, MessageHeaderOffset, (int)(length) + 2);
                             }
                             _total_read += length + 2;
                             // The tail 0x5A sits at offset 5 + length + 1. Example: length 8 puts
                             // it at byte 14.
-                            if (DataReceivedHandler_Buffer[5 + length + 2 - 1] != 0x5A)
+                            if (DataReceivedHandler_Buffer[MessageHeaderOffset + length + 2 - 1] != 0x5A)
                             {
                                 throw new Exception("packet tail error: \r\n" +
-                                ByteArrayToString(DataReceivedHandler_Buffer.Skip(5).Take((int)length + 2).ToArray())
+                                ByteArrayToString(DataReceivedHandler_Buffer.Skip(MessageHeaderOffset).Take((int)length + 2).ToArray())
                                     );
                             }
                             if (!PacketVerify(DataReceivedHandler_Buffer))
                             {
                                 throw new Exception("packet verify error: \r\n" +
-                                ByteArrayToString(DataReceivedHandler_Buffer.Skip(5).Take((int)length + 2).ToArray())
+                                ByteArrayToString(DataReceivedHandler_Buffer.Skip(MessageHeaderOffset).Take((int)length + 2).ToArray())
                                     );
                             }
                             if (lst_packet_error)
@@ -1120,12 +1116,11 @@ namespace TorvevanLib
             // Serialises GeneralRequests because the reply buffer and the event handle are single
             // shared fields. The result of the wait is not checked.
             await GeneralRequestAntiReentryHandle.WaitAsync(timeout);
-            CallerDescriptor.Callback_t cbk = GeneralRequestCallback;
             // A 4096-byte buffer holds any frame the receiver accepts, since frames are at most
             // 1024 bytes.
             GeneralRequestCallBackPacket = new byte[4096];
             string caller_name = "GeneralRequest[" + yourname + "]";
-            int callerID = RegisterCaller(cbk, caller_name);
+            int callerID = RegisterCaller(GeneralRequestCallback, caller_name);
             GeneralRequestEventWaitHandle = new SemaphoreSlim(0, 1);
             try
             {
@@ -1219,11 +1214,11 @@ namespace TorvevanLib
             }
             for (int i = 0; i < len; i++)
             {
-                packet[i + 5] = payload[i];
+                packet[i + MessageHeaderOffset] = payload[i];
             }
             // The checksum covers only the payload, not the start byte or the length field.
             // PacketVerify recomputes it over the same range.
-            packet[len + 5] = xor;
+            packet[len + MessageHeaderOffset] = xor;
             packet[len + 6] = 0x5A;
             return packet;
 
@@ -1240,13 +1235,11 @@ namespace TorvevanLib
         /// </summary>
         public static float ReadFloatFromByteArray(byte[] array, int offset)
         {
-            byte[] fourBytes = new byte[4];
-            fourBytes = array.Skip(offset).Take(4).ToArray();
+            byte[] fourBytes = array.Skip(offset).Take(4).ToArray();
 
-            float_t newFloat = new float_t();
             ByteStructConverter byteStructOperator = new ByteStructConverter();
 
-            newFloat = (float_t)byteStructOperator.BytesToStruct(fourBytes, newFloat.GetType());
+            float_t newFloat = (float_t)byteStructOperator.BytesToStruct(fourBytes, typeof(float_t));
             return newFloat.data;
         }
 
@@ -1260,7 +1253,7 @@ namespace TorvevanLib
 
         public static UInt32 GetPacketHeader(byte[] packet)
         {
-            return ReadUInt32FromByteArray(packet, 5);
+            return ReadUInt32FromByteArray(packet, MessageHeaderOffset);
         }
 
         public static UInt32 GetPacketLength(byte[] packet)

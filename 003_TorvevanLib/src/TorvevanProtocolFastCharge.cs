@@ -19,7 +19,6 @@ namespace TorvevanLib
         }
         public async System.Threading.Tasks.Task FastChargeCommand(uint[] args, bool createDaemon)
         {
-            var Callback = new TorvevanProtocol.CallerDescriptor.Callback_t(FastChargeCommandCallback);
             // A fresh 4096-byte buffer per call; the callback copies the whole packet into it, so
             // a packet longer than 4096 bytes would throw inside the callback.
             this.FastChargeCommandCallBackPacket = new byte[4096];
@@ -28,7 +27,7 @@ namespace TorvevanLib
             int callerID = this.CallerID;
             if (createDaemon)
             {
-                callerID = this.protocolStack.RegisterCaller(Callback, "FastChargeCommand caller");
+                callerID = this.protocolStack.RegisterCaller(FastChargeCommandCallback, "FastChargeCommand caller");
             }
             /* 创建（重置）事件 */
             this.FastChargeCommandEventWaitHandle = new System.Threading.SemaphoreSlim(0, 1);

@@ -29,7 +29,7 @@ namespace TorvevanLib
             // receives the reports under the returned caller ID.
             var reply = await this.protocolStack.GeneralRequest("LoadConReporter_Setup",
                 TorvevanProtocol.Request.LOADCON_COMMAND,
-                new uint[] { (uint)LoadConCommandType.LOADCON_CMD_STATUS_REPORT, enable ? ((uint)1) : ((uint)0) },
+                new uint[] { (uint)LoadConCommandType.LOADCON_CMD_STATUS_REPORT, enable ? 1u : 0u },
                 callback);
             if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(reply.Reply), TorvevanProtocol.RequestReply.DONE))
             {
@@ -42,8 +42,7 @@ namespace TorvevanLib
             // Returned as default-constructed when the reply is not RTVAL, so callers cannot tell
             // a failed read from a zeroed report.
             var lcir = new TorvevanProtocol.LoadConInfoReport();
-            byte[] packet;
-            packet = await LoadConCommand(LoadConCommandType.LOADCON_CMD_INFO, new uint[] { });
+            byte[] packet = await LoadConCommand(LoadConCommandType.LOADCON_CMD_INFO, new uint[] { });
             if (TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(packet), TorvevanProtocol.RequestReply.RTVAL))
             {
                 // The payload starts at byte 9, after the packet header; 28 bytes are taken for
@@ -60,15 +59,15 @@ namespace TorvevanLib
             /// <summary>
             /// 165 and 90 are 0xA5 and 0x5A; the remaining commands are numbered 17 to 22.
             /// </summary>
-            LOADCON_CMD_OPEN = (int)165,
-            LOADCON_CMD_CLOSE = (int)90,
+            LOADCON_CMD_OPEN = 165,
+            LOADCON_CMD_CLOSE = 90,
 
-            LOADCON_CMD_SETUP = (int)17,
-            LOADCON_CMD_TURNON = (int)18,
-            LOADCON_CMD_TURNOFF = (int)19,
-            LOADCON_CMD_INFO = (int)20,
-            LOADCON_CMD_STATUS = (int)21,
-            LOADCON_CMD_STATUS_REPORT = (int)22,
+            LOADCON_CMD_SETUP = 17,
+            LOADCON_CMD_TURNON = 18,
+            LOADCON_CMD_TURNOFF = 19,
+            LOADCON_CMD_INFO = 20,
+            LOADCON_CMD_STATUS = 21,
+            LOADCON_CMD_STATUS_REPORT = 22,
         }
 
         /// <summary>

@@ -15,9 +15,9 @@ namespace TorvevanLib
         public USBMeterData_t Parse(byte[] packet)
         {
             var usbMeterData = new USBMeterData_t();
-            // Devices below protocol version 0x02AF8 send the 32-byte layout with power included;
+            // Devices below ProtocolVersion (0x2AF8) send the 32-byte layout with power included;
             // newer ones send 24 bytes with signed current and no power.
-            if (this.protocolStack.TargetProtocolVersion < 0x02AF8u)
+            if (this.protocolStack.TargetProtocolVersion < TorvevanProtocol.ProtocolVersion)
             {
                 var packetConverter = new ByteStructConverter();
                 var BytesToBeConverted = packet.Skip(9).Take(32).ToArray();
@@ -27,8 +27,7 @@ namespace TorvevanLib
             {
                 var packetConverter = new ByteStructConverter();
                 var BytesToBeConverted = packet.Skip(9).Take(24).ToArray();
-                var meterDataTmp = new USBMeterData2_t();
-                meterDataTmp = (USBMeterData2_t)packetConverter.BytesToStruct(BytesToBeConverted, meterDataTmp.GetType());
+                var meterDataTmp = (USBMeterData2_t)packetConverter.BytesToStruct(BytesToBeConverted, typeof(USBMeterData2_t));
                 // Current is stored as its magnitude and power is recomputed from it, e.g. 5.0 V
                 // and -2.0 A give Current 2.0 and Power 10.0.
                 usbMeterData.Current = System.Math.Abs(meterDataTmp.Current_UnAbsed);
@@ -95,8 +94,7 @@ namespace TorvevanLib
                 this.protocolStack.ChangeCallerCallback(caller_ID, callback);
             }
             this.MeterDataReportEventWaitHandle = null;
-            // Stored even when the acknowledgement was unexpected is impossible: both failure
-            // branches throw first, so only accepted setups reach here.
+            // Both failure branches throw first, so only accepted setups are stored.
             this.CallerID = (ushort)caller_ID;
         }
         [StructLayout(LayoutKind.Explicit)]

@@ -45,8 +45,7 @@ namespace TorvevanLib
         }
         private async Task<bool> Screenshot(int x, int y, double depth)
         {
-            var Callback = new TorvevanProtocol.CallerDescriptor.Callback_t(ScreenshotRequestReplyCallback);
-            this.Screenshot_callerID = protocolStack.RegisterCaller(Callback, "Screenshot caller");
+            this.Screenshot_callerID = protocolStack.RegisterCaller(ScreenshotRequestReplyCallback, "Screenshot caller");
             bool success = true;
             this.Screenshot_Write_p = 0;
             // Buffer size is width × height × bytes per pixel truncated to int, e.g. 160 × 80 ×

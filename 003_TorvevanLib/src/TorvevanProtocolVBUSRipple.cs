@@ -48,8 +48,7 @@ namespace TorvevanLib
         }
         private async Task<bool> ReadVBUSRipple(uint length, uint speed)
         {
-            var Callback = new TorvevanProtocol.CallerDescriptor.Callback_t(ReadVBUSRippleRequestReplyCallback);
-            this.VBUS_Sample_callerID = protocolStack.RegisterCaller(Callback, "VBUS ripple caller");
+            this.VBUS_Sample_callerID = protocolStack.RegisterCaller(ReadVBUSRippleRequestReplyCallback, "VBUS ripple caller");
             bool success = true;
             this.VBUS_Sample_Write_p = 0;
             // Two bytes per sample, so a length of 1000 samples needs 2000 bytes.
@@ -80,8 +79,7 @@ namespace TorvevanLib
                 throw new System.Exception("Read VBUS ripple failed.");
             }
             // Cloned so the caller's copy is not overwritten by a later capture.
-            var bytes = (byte[])VBUS_Sample.Clone();
-            return bytes;
+            return (byte[])VBUS_Sample.Clone();
         }
         public async System.Threading.Tasks.Task<double> ReadVBUSRippleFreq()
         {
