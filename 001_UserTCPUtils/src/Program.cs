@@ -203,9 +203,9 @@ namespace UserTCPUtils
                                                 break;
                                             }
 
-                                            var part1 = this.tcpClient.Client.Poll(0, SelectMode.SelectRead);
-                                            var part2 = (stream.DataAvailable == false);
-                                            if (part1 && part2)
+                                            var readable = this.tcpClient.Client.Poll(0, SelectMode.SelectRead);
+                                            var noDataAvailable = stream.DataAvailable == false;
+                                            if (readable && noDataAvailable)
                                             {
                                                 cts.Cancel();
                                                 stream.Close();
