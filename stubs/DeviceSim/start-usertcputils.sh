@@ -7,7 +7,7 @@ set -e
 port=${1:?Usage: $0 <tcp-port>}
 root=$(cd "$(dirname "$0")/../.." && pwd)
 dotnet build -v q -nologo "$root/stubs/DeviceSim"
-dotnet build -v q -nologo "$root/001_UserTCPUtils"
+dotnet build -v q -nologo "$root/UserTCPUtils"
 dir=$(mktemp -d)
 trap 'rm -rf "$dir"; kill $sim_pid $socat_pid 2>/dev/null' EXIT
 trap 'exit 130' INT TERM
@@ -18,4 +18,4 @@ dotnet "$root/stubs/DeviceSim/bin/Debug/net10.0/DeviceSim.dll" "$dir/device" >"$
 sim_pid=$!
 until grep -q ready "$dir/device.log"; do kill -0 $sim_pid; sleep 0.1; done
 echo "Simulated meter on $dir/device; its log: $dir/device.log"
-dotnet "$root/001_UserTCPUtils/bin/Debug/net10.0/UserTCPUtils.dll" -s "$dir/host" -t "$port"
+dotnet "$root/UserTCPUtils/bin/Debug/net10.0/UserTCPUtils.dll" -s "$dir/host" -t "$port"
