@@ -23,11 +23,11 @@ namespace MinoNia {
     internal class m_DeviceProperty {
         // 型号属性
         public static DeviceProperty_t[] Table = new DeviceProperty_t[] {
-            new DeviceProperty_t { ModelCode = 0xA5000000, UseLua = true, UseLoadCon = true, VBUSSampleFreq = new double[]{0.1, 0.31, 0.5, 0.71, 1.2, 1.78, 3.2},
+            new DeviceProperty_t { ModelCode = SemiConstants.ModelCode_TorvevanHardware, UseLua = true, UseLoadCon = true, VBUSSampleFreq = new double[]{0.1, 0.31, 0.5, 0.71, 1.2, 1.78, 3.2},
                 Screen = ScreenType.bit4_160128, UseRTC = true, ModelName = "Torvevan", Alias = new string[]{"Torvevan", "KT002", "CT-3", "Torvevan", "XB001A"},
                 HasCaliID = true, HasSPIID = true
             },
-            new DeviceProperty_t { ModelCode = 0xA5000001, UseLua = false, UseLoadCon = false, VBUSSampleFreq = new double[]{0.2, 0.5, 1.0, 2.0, 4.0, 8.0},
+            new DeviceProperty_t { ModelCode = SemiConstants.ModelCode_YK003CHardware, UseLua = false, UseLoadCon = false, VBUSSampleFreq = new double[]{0.2, 0.5, 1.0, 2.0, 4.0, 8.0},
                 Screen = ScreenType.bit16_240135, UseRTC = false, ModelName = "YK003C", Alias = new string[]{"YK003C", "YK003C", "YK003C", "YK003C", "XB001C"},
                 HasCaliID = false, HasSPIID = false
             }

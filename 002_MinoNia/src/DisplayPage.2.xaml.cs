@@ -182,7 +182,7 @@ namespace MinoNia
         /// Only closes zoom tooltips. Pan tooltips are closed by the right-button-up handler
         /// instead.
         /// </summary>
-        void Tooltip_Killer(object shit1,EventArgs shit)
+        void Tooltip_Killer(object sender,EventArgs e)
         {
             if ((tooltip != null) && (toolTipTriggered_riyou == ToolTipTriggered_riyou.TryToZoom))
             {
@@ -211,7 +211,6 @@ namespace MinoNia
                 else
                 {
                     tooltip_kill_timer.IsEnabled = false;
-                    tooltip_kill_timer = null;
                     tooltip_kill_timer = new DispatcherTimer();
                 }
 
@@ -262,20 +261,20 @@ namespace MinoNia
                 {
                     if (measureItem.RecordEnabled && measureItem.ShowMaxMin)
                     {
-                        TreeViewItem treeViewItemA = new TreeViewItem();
-                        treeViewItemA.Header = measureItem.ItemName;
-                        treeViewItemA.FontSize = 12;
-                        MaxMinTreeView.Items.Add(treeViewItemA);
+                        TreeViewItem treeViewItem = new TreeViewItem();
+                        treeViewItem.Header = measureItem.ItemName;
+                        treeViewItem.FontSize = 12;
+                        MaxMinTreeView.Items.Add(treeViewItem);
 
 
-                        Label label3 = new Label();
-                        Label label4 = new Label();
+                        Label minLabel = new Label();
+                        Label maxLabel = new Label();
                         
-                        label3.FontFamily= new System.Windows.Media.FontFamily("Consolas");
-                        label4.FontFamily = new System.Windows.Media.FontFamily("Consolas");
+                        minLabel.FontFamily= new System.Windows.Media.FontFamily("Consolas");
+                        maxLabel.FontFamily = new System.Windows.Media.FontFamily("Consolas");
 
-                        treeViewItemA.Items.Add(label3);
-                        treeViewItemA.Items.Add(label4);
+                        treeViewItem.Items.Add(minLabel);
+                        treeViewItem.Items.Add(maxLabel);
                     }
                 }
             }

@@ -34,7 +34,7 @@ namespace MinoNia
         String FullChangeLogRelativePath;
         String RootRelativePath;
 
-        String LanguageSubfix;
+        String LanguageSuffix;
 
        
         public MainWindow mainwindow;
@@ -50,9 +50,9 @@ namespace MinoNia
                 XmlDocument xmlDoc = new XmlDocument();
 
                 xmlDoc.Load(path);
-                XmlNode xn = xmlDoc.SelectSingleNode("FirmwarePackageContents");
-                XmlNode vv = xn.SelectSingleNode("//FWVersion");
-                return UInt32.Parse(vv.InnerText);
+                XmlNode topNode = xmlDoc.SelectSingleNode("FirmwarePackageContents");
+                XmlNode versionNode = topNode.SelectSingleNode("//FWVersion");
+                return UInt32.Parse(versionNode.InnerText);
             }
             catch(Exception)
             {
@@ -98,9 +98,9 @@ namespace MinoNia
 
             ContentsXmlPath = SemiConstants.DownloadDirectory + ContentsXmlRelativePath+"-"+ModelCode;
             mainwindow = mw;
-            LanguageSubfix = mainwindow.CurrentLanguage.ToLower();
-            LatestChangeLogRelativePath = LatestChangeLogRelativePath + LanguageSubfix + ".txt";
-            FullChangeLogRelativePath = FullChangeLogRelativePath + LanguageSubfix + ".txt";
+            LanguageSuffix = mainwindow.CurrentLanguage.ToLower();
+            LatestChangeLogRelativePath = LatestChangeLogRelativePath + LanguageSuffix + ".txt";
+            FullChangeLogRelativePath = FullChangeLogRelativePath + LanguageSuffix + ".txt";
             LatestChangeLogPath = SemiConstants.DownloadDirectory + LatestChangeLogRelativePath;
             FullChangeLogPath = SemiConstants.DownloadDirectory + FullChangeLogRelativePath;
 

@@ -52,7 +52,7 @@ namespace MinoNia
         /// <summary>
         /// 读取布局
         /// </summary>
-        private void Retrive_LayoutInfo()
+        private void Retrieve_LayoutInfo()
         {
             try
             {
@@ -108,7 +108,7 @@ namespace MinoNia
 
             // Restoring may replace the layout objects, so the fields set above can point to
             // anchorables that are no longer shown.
-            Retrive_LayoutInfo();
+            Retrieve_LayoutInfo();
             FixLayoutAncReference();
           
 

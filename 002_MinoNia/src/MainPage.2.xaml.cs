@@ -19,10 +19,6 @@ using System.Text;
 
 namespace MinoNia
 {
-}
-
-namespace MinoNia
-{
     /// <summary>
     /// Logik für MainPage.xaml
     /// </summary>
@@ -86,8 +82,8 @@ namespace MinoNia
             PD_RawReports.Clear();
             try
             {
-                torvevanPDListner = new TorvevanProtocolPDListener(protocolStack);
-                await torvevanPDListner.PDListenerHandler_Setup(PDListenerHandler_Callback);
+                torvevanPDListener = new TorvevanProtocolPDListener(protocolStack);
+                await torvevanPDListener.PDListenerHandler_Setup(PDListenerHandler_Callback);
             }
             catch (Exception re)
             {
@@ -227,7 +223,7 @@ namespace MinoNia
             try
             {
                 // Passing null as the handler is how the listener is stopped.
-                await torvevanPDListner.PDListenerHandler_Setup(null);
+                await torvevanPDListener.PDListenerHandler_Setup(null);
             }
             catch (Exception re)
             {
@@ -268,7 +264,7 @@ namespace MinoNia
             }
         }
 
-        private void Retrive_LayoutInfo()
+        private void Retrieve_LayoutInfo()
         {
             try
             {
@@ -445,7 +441,7 @@ namespace MinoNia
 
             // Status 4 latches the protected flag, so the ramp stops even if a later report no
             // longer shows the pause.
-            if (LoadConReport_Now.PrimeStatus == 4) // Low Voltage pause
+            if (LoadConReport_Now.PrimeStatus == (uint)TorvevanProtocolLoadCon.LoadConPrimeStatus.Low_Voltage_Pause)
                 RampUpMode_Protected = true;
         }
 
@@ -488,14 +484,14 @@ namespace MinoNia
             return TorvevanProtocol.ForceFloatAsUInt32(val);
         }
 
-        void CannotChangeMOdeToolTipShow()
+        void CannotChangeModeToolTipShow()
         {
             // Only one tooltip is created until the mouse leaves the tab, which closes it and
             // clears the field.
-            if (cannotChangeMOdeToolTip == null) {
-                cannotChangeMOdeToolTip = new ToolTip();
-                cannotChangeMOdeToolTip.Content = MainPageText.CannotChangeModeWhileRunning;
-                cannotChangeMOdeToolTip.IsOpen = true;
+            if (cannotChangeModeToolTip == null) {
+                cannotChangeModeToolTip = new ToolTip();
+                cannotChangeModeToolTip.Content = MainPageText.CannotChangeModeWhileRunning;
+                cannotChangeModeToolTip.IsOpen = true;
             }
         }
 
@@ -505,7 +501,7 @@ namespace MinoNia
             // last accepted index.
             if (LoadCon_ModeNow != TorvevanProtocolLoadCon.LoadMode.None)
             {
-                CannotChangeMOdeToolTipShow();
+                CannotChangeModeToolTipShow();
                 e.Handled = true;
                 LoadConModeTab.SelectedIndex = lstModeIndex;
             }
@@ -516,10 +512,10 @@ namespace MinoNia
 
         private void LoadConModeTab_MouseLeave(object sender, MouseEventArgs e)
         {
-            if(cannotChangeMOdeToolTip != null)
+            if(cannotChangeModeToolTip != null)
             {
-                cannotChangeMOdeToolTip.IsOpen = false;
-                cannotChangeMOdeToolTip = null;
+                cannotChangeModeToolTip.IsOpen = false;
+                cannotChangeModeToolTip = null;
             }
         }
 
@@ -549,7 +545,7 @@ namespace MinoNia
             }
 
             // Shares the semaphore with the start button handler, so a tick never sends
-            // ConfigureInit while an Open/ConfigureInit/TurnOn sequence is in progress.
+            // SETUP while an OPEN/SETUP/TURNON sequence is in progress.
             await LoadConSemaphore.WaitAsync();
             LoadConChangeTimer_Value_Change_Refresher_ReEntry = true;
             // The timer is paused during the device commands and re-enabled only after they
@@ -561,21 +557,21 @@ namespace MinoNia
                 {
                     case TorvevanProtocolLoadCon.LoadMode.ConstantCurrent:
                         // Only sends when a slider moved since the last tick, limiting device traffic
-                        // to at most one ConfigureInit per 100 ms interval.
+                        // to at most one SETUP per 100 ms interval.
                         if (LoadCon_Value_Changed)
                         {
                             LoadCon_Value_Changed = false;
                             // The first element selects the mode: 0 for constant current, 1 for
                             // constant power below. Slider values are in milli-units and are sent as
                             // amps or watts and volts, bit-packed into uint.
-                            await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_SETUP, new uint[] { 0, SaveFloatAsUInt32((float)ConstantCurrentSettingSlider.Value / 1000f), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
+                            await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_SETUP, new uint[] { (uint)TorvevanProtocolLoadCon.LoadMode.ConstantCurrent, SaveFloatAsUInt32((float)ConstantCurrentSettingSlider.Value / 1000f), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
                         }
                         break;
                     case TorvevanProtocolLoadCon.LoadMode.ConstantPower:
                         if (LoadCon_Value_Changed)
                         {
                             LoadCon_Value_Changed = false;
-                            await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_SETUP, new uint[] { 1, SaveFloatAsUInt32((float)ConstantPowerSettingSlider.Value / 1000f), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
+                            await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_SETUP, new uint[] { (uint)TorvevanProtocolLoadCon.LoadMode.ConstantPower, SaveFloatAsUInt32((float)ConstantPowerSettingSlider.Value / 1000f), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
                         }
                         break;
                     case TorvevanProtocolLoadCon.LoadMode.StepUp:
@@ -585,7 +581,7 @@ namespace MinoNia
                         float target = (float)((float)RampUpMode_Stopwatch.Elapsed.TotalMilliseconds / 1000f * ((float)LoadCon_RampupSlopeSlider.Value / 1000f) + StartCurrentSettingSlider.Value / 1000d);
                         // Stops the ramp once the target reaches the end current, or when a report has
                         // flagged or still shows prime status 4 (low voltage pause).
-                        if (target >= (float)EndCurrentSettingSlider.Value / 1000f || RampUpMode_Protected || LoadConReport_Now.PrimeStatus == 4)
+                        if (target >= (float)EndCurrentSettingSlider.Value / 1000f || RampUpMode_Protected || LoadConReport_Now.PrimeStatus == (uint)TorvevanProtocolLoadCon.LoadConPrimeStatus.Low_Voltage_Pause)
                         {
                             try
                             {
@@ -604,13 +600,13 @@ namespace MinoNia
                             // Setting None here is what unlocks the mode tab and stops further ramp
                             // commands on later ticks.
                             LoadCon_ModeNow = TorvevanProtocolLoadCon.LoadMode.None;
-                            if(RampUpMode_Protected || LoadConReport_Now.PrimeStatus == 4)
+                            if(RampUpMode_Protected || LoadConReport_Now.PrimeStatus == (uint)TorvevanProtocolLoadCon.LoadConPrimeStatus.Low_Voltage_Pause)
                                 ShowMessageBox(MainPageText.Hint_Title_Text, MainPageText.RampUpTest_Cutoff);
                             else
                                 ShowMessageBox(MainPageText.Hint_Title_Text, MainPageText.RampUpTest_Finished);
                         }
                         else
-                            await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_SETUP, new uint[] { 0, SaveFloatAsUInt32(target), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
+                            await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_SETUP, new uint[] { (uint)TorvevanProtocolLoadCon.LoadMode.ConstantCurrent, SaveFloatAsUInt32(target), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
                         break;
                 }
             }
@@ -653,7 +649,7 @@ namespace MinoNia
                     {
                         // Tab index 0 maps to constant current and 1 to constant power; the tab
                         // order must match this mapping.
-                        uint mode = (uint)(LoadConModeTab.SelectedIndex == 0 ? (uint)TorvevanProtocolLoadCon.LoadMode.ConstantCurrent : (uint)TorvevanProtocolLoadCon.LoadMode.ConstantPower);
+                        uint mode = LoadConModeTab.SelectedIndex == 0 ? (uint)TorvevanProtocolLoadCon.LoadMode.ConstantCurrent : (uint)TorvevanProtocolLoadCon.LoadMode.ConstantPower;
                         var value = LoadConModeTab.SelectedIndex == 0 ? SaveFloatAsUInt32((float)ConstantCurrentSettingSlider.Value / 1000f) : SaveFloatAsUInt32((float)ConstantPowerSettingSlider.Value / 1000f);
                         var ret = await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_OPEN, new uint[] { });
                         if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(ret), TorvevanProtocol.RequestReply.DONE))
@@ -707,7 +703,7 @@ namespace MinoNia
                         {
                             throw new Exception("Error while opening LoadCon: " + TorvevanProtocol.GetPacketRequestReplyType(TorvevanProtocol.GetPacketHeader(ret)).ToString());
                         }
-                        ret = await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_SETUP, new uint[] { 0, SaveFloatAsUInt32((float)StartCurrentSettingSlider.Value / 1000f), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
+                        ret = await torvevanLoadCon.LoadConCommand(TorvevanProtocolLoadCon.LoadConCommandType.LOADCON_CMD_SETUP, new uint[] { (uint)TorvevanProtocolLoadCon.LoadMode.ConstantCurrent, SaveFloatAsUInt32((float)StartCurrentSettingSlider.Value / 1000f), SaveFloatAsUInt32((float)ProtectionVoltageSettingSlider.Value / 1000f) });
                         if (!TorvevanProtocol.IsRequestReplyType(TorvevanProtocol.GetPacketHeader(ret), TorvevanProtocol.RequestReply.DONE))
                         {
                             throw new Exception("Error while setting up LoadCon: " + TorvevanProtocol.GetPacketRequestReplyType(TorvevanProtocol.GetPacketHeader(ret)).ToString());

@@ -44,7 +44,7 @@ namespace MinoNia
         /// A setting slider moved since the last value sent.
         /// </summary>
         bool LoadCon_Value_Changed;
-        ToolTip cannotChangeMOdeToolTip;
+        ToolTip cannotChangeModeToolTip;
         /// <summary>
         /// A report showed the low voltage pause during the ramp up, which cuts the ramp off.
         /// </summary>
@@ -94,7 +94,7 @@ namespace MinoNia
             Create_pd_listener_layoutAnc();
             // The saved layout is applied after every pane exists, and the fields are then pointed
             // at the panes it holds.
-            Retrive_LayoutInfo();
+            Retrieve_LayoutInfo();
             FixLayoutAncReference();
 
             // Built here, on the UI thread, so its callbacks arrive on the UI thread too.
@@ -117,7 +117,7 @@ namespace MinoNia
 
             Create_basic_layoutAnc();
             Create_pd_listener_layoutAnc();
-            Retrive_LayoutInfo();
+            Retrieve_LayoutInfo();
             FixLayoutAncReference();
 
             // Only the record and the PD listener work without a device.

@@ -66,7 +66,7 @@ namespace MinoNia
 
         #region Loop Test Vars
 
-        private TorvevanProtocolPDListener torvevanPDListner;
+        private TorvevanProtocolPDListener torvevanPDListener;
         private DateTime PD_Listener_Start_Time;
         public ObservableCollection<ObservableCollection<OnlineRecordItemDataBind_t>> All_ORID;
 
@@ -97,12 +97,12 @@ namespace MinoNia
 		
         //2019/9/4 Added for generic auxiliary record item logger
         /// <summary>
-        /// key = aux item name, value = _o_aux_memberitems index
+        /// key = aux item name, value = OnlineRecordAuxItemDataBind index
         /// </summary>
         private Dictionary<string, int> OnlineRecordAuxItemDataBind_IndexDict;
 
         /// <summary>
-        /// key = aux item name, value = _o_memberitems index
+        /// key = record item name, value = OnlineRecordItemDataBind index
         /// </summary>
         private Dictionary<string, int> OnlineRecordItemDataBind_IndexDict;
         #endregion
@@ -119,7 +119,7 @@ namespace MinoNia
 
 		public DisplayPage displayPage;
 		private OSC_DisplayPage osc_DisplayPage;
-        private PDListnerPage pdListenerPage;
+        private PDListenerPage pdListenerPage;
 		private PlotViewModel plotViewModel;
         private System.IO.FileSystemWatcher LuaDirFileSystemWatcher;
 		private FirmwareUpdater updater;
@@ -306,7 +306,7 @@ namespace MinoNia
 		/// device to come back, and builds a fresh protocol stack. Device info is always re-read at
 		/// the end, so deviceInfo matches the current mode whether or not a switch happened.
 		/// </summary>
-		async Task Gurantee_Mode(RunningMode targetMode)
+		async Task Guarantee_Mode(RunningMode targetMode)
         {
 			if (deviceInfo.Mode != (UInt32) targetMode)
 			{

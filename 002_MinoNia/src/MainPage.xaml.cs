@@ -109,7 +109,7 @@ namespace MinoNia
 
                 // Erasing and writing below need the device in bootloader mode, so the mode switch
                 // must finish before any flash command is sent.
-                await Gurantee_Mode(RunningMode.Bootloader);
+                await Guarantee_Mode(RunningMode.Bootloader);
 
                 // The labels are refreshed after the switch so they show the bootloader state
                 // rather than the previous one.
@@ -317,7 +317,7 @@ namespace MinoNia
 
                 // The device returns to application mode only after every partition has verified.
                 // Any failure above leaves it in bootloader mode.
-                await Gurantee_Mode(RunningMode.Application);
+                await Guarantee_Mode(RunningMode.Application);
 
                 RefreshDeviceInfoLabels();
 
@@ -406,7 +406,7 @@ namespace MinoNia
             BasicPanel.IsSelectedChanged += new EventHandler(BasicPanel_IsSelectedChanged);
             LuaScriptPanel.IsSelectedChanged += new EventHandler(LuaScriptPanel_IsSelectedChanged);
             vbusRipplePanel.IsSelectedChanged += new EventHandler(vbusRipplePanel_IsSelectedChanged);
-            pdListenerPanel.IsSelectedChanged += new EventHandler(pdListenerStackPanel_IsSelectedChanged);
+            pdListenerPanel.IsSelectedChanged += new EventHandler(pdListenerPanel_IsSelectedChanged);
         }
         /// <summary>
         ///  create every detail component of tab pages
@@ -440,7 +440,7 @@ namespace MinoNia
         private void Create_pd_listener_layoutAnc()
         {
             pd_listener_layoutAnc = new LayoutAnchorable();
-            this.pdListenerPage = new PDListnerPage(this);
+            this.pdListenerPage = new PDListenerPage(this);
             Frame frame = new Frame();
             frame.Content = this.pdListenerPage;
             pd_listener_layoutAnc.Content = frame;
@@ -505,7 +505,7 @@ namespace MinoNia
             {
             }
         }
-        private void pdListenerStackPanel_IsSelectedChanged(object sender, EventArgs e)
+        private void pdListenerPanel_IsSelectedChanged(object sender, EventArgs e)
         {
             try
             {
@@ -614,7 +614,7 @@ namespace MinoNia
                     uint voltage_mv_slider = (uint)(this.VoltageSlider.Value * 1000);
                     if(voltage_mv_slider != this.FastChargeTriggerStatus.Voltage_mV)
                     {
-                        this.FastChargeTriggerStatus.Voltage_mV = (uint)voltage_mv_slider;
+                        this.FastChargeTriggerStatus.Voltage_mV = voltage_mv_slider;
                         need_refresh = true;
                     }
                 }
@@ -623,17 +623,17 @@ namespace MinoNia
                     uint voltage_mv_slider = (uint)(this.VoltageStepSlider.Value * 1000);
                     if(voltage_mv_slider != this.FastChargeTriggerStatus.Voltage_mV)
                     {
-                        this.FastChargeTriggerStatus.Voltage_mV = (uint)voltage_mv_slider;
+                        this.FastChargeTriggerStatus.Voltage_mV = voltage_mv_slider;
                         need_refresh = true;
                     }
                 }
 
                 if(fcpi.CurrentProgrammable)
                 {
-                    uint cuurent_ma_slider = (uint)(this.CurrentLimitSlider.Value * 1000);
-                    if (cuurent_ma_slider != this.FastChargeTriggerStatus.Current_mA)
+                    uint current_ma_slider = (uint)(this.CurrentLimitSlider.Value * 1000);
+                    if (current_ma_slider != this.FastChargeTriggerStatus.Current_mA)
                     {
-                        this.FastChargeTriggerStatus.Current_mA = cuurent_ma_slider;
+                        this.FastChargeTriggerStatus.Current_mA = current_ma_slider;
                         need_refresh = true;
                     }
                 }

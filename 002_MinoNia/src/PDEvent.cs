@@ -19,7 +19,7 @@ namespace MinoNia
             public byte Hour;
             public byte Min;
             public byte Sec;
-            public UInt32 MiliSec;
+            public UInt32 MilliSec;
         }
 
         public enum PDOType
@@ -78,12 +78,11 @@ namespace MinoNia
 
         public PDEventType EventType;
         /// <summary>
-        /// The constructor replaces this buffer with the caller's array, so the 40-byte allocation
-        /// never survives construction. Packet events must carry at least 48 bytes (header at 0,
-        /// SOP byte at 31, time at 32..39, bus info at 40..47); other events at least 16 (time at
-        /// 0..7, bus info at 8..15).
+        /// The caller's array, kept by the constructor. Packet events must carry at least 48 bytes
+        /// (header at 0, SOP byte at 31, time at 32..39, bus info at 40..47); other events at least
+        /// 16 (time at 0..7, bus info at 8..15).
         /// </summary>
-        private Byte[] Packet = new byte[40];
+        private Byte[] Packet;
         /// <summary>
         /// Wraps one captured event. Header and SOP decoding run only for Packet events; bus info
         /// and time are read for every event type, from offsets that depend on the event type.
@@ -107,7 +106,7 @@ namespace MinoNia
         public UInt16 PacketObjectNum { get; private set; }
         public Int32 PacketLength { get; private set; }
         public Boolean IsDataMessage { get; private set; }
-        public Boolean IsSOPMessage { get; private set; }
+        public Boolean IsSOPPrimeMessage { get; private set; }
         public Boolean IsHardResetMessage { get; private set; }
         public Boolean IsExtendedMessage { get; private set; }
         public Byte StartOfPacket { get; private set; }
@@ -150,7 +149,7 @@ namespace MinoNia
                 t.Hour = Packet[32];
                 t.Min = Packet[33];
                 t.Sec = Packet[34];
-                t.MiliSec = ReadU32FromBuff(36);
+                t.MilliSec = ReadU32FromBuff(36);
                 PacketTime = t;
             }
             else
@@ -159,21 +158,20 @@ namespace MinoNia
                 t.Hour = Packet[0];
                 t.Min = Packet[1];
                 t.Sec = Packet[2];
-                t.MiliSec = ReadU32FromBuff(4);
+                t.MilliSec = ReadU32FromBuff(4);
                 PacketTime = t;
             }
         }
         /// <summary>
         /// Byte 31 is the SOP marker. A value with all top three bits set is treated as plain SOP.
-        /// Any other value sets IsSOPMessage, which therefore means "not plain SOP" throughout this
-        /// class.
+        /// Any other value sets IsSOPPrimeMessage.
         /// </summary>
         private void AnalysisSOP()
         {
             StartOfPacket = Packet[31];
             if ((StartOfPacket & 0xE0) !=  0xE0)
             {
-                IsSOPMessage = true;
+                IsSOPPrimeMessage = true;
                 // The 0xC0 test must come first: a value that matches both 0xC0 and 0xA0 is taken
                 // as SOP1. A non-plain marker that matches neither pattern leaves InitiatorSOP at
                 // its default value.
@@ -185,7 +183,7 @@ namespace MinoNia
             else 
             {
                 InitiatorSOP = PDMessageSOP.SOP;
-                IsSOPMessage = false;
+                IsSOPPrimeMessage = false;
             }
         }
 
@@ -356,7 +354,7 @@ namespace MinoNia
 
                     // Bit 8 is read as power role and bit 5 as data role for every non-reset
                     // packet, including SOP'/SOP'' traffic where those bits mean something else.
-                    // The header breakdown below interprets them by IsSOPMessage instead.
+                    // The header breakdown below interprets them by IsSOPPrimeMessage instead.
                     if ((MessageHeader & 0x100) > 0)
                         InitiatorPowerRole = PDMessagePowerRole.Source;
                     else
@@ -492,7 +490,7 @@ namespace MinoNia
                 }
             }
         }
-        public string NonMessageEvent_Breif
+        public string NonMessageEvent_Brief
         {
             get
             {
@@ -527,7 +525,7 @@ namespace MinoNia
         /// roles, starting from null; "+=" on null yields the appended text. Types without a case
         /// here return an empty string rather than a label.
         /// </summary>
-        public string MessageBreif
+        public string MessageBrief
         {
             get
             {
@@ -619,9 +617,9 @@ namespace MinoNia
         {
             get
             {
-                // MiliSec is a 32-bit value, so a value of 1000 or more prints with more than
+                // MilliSec is a 32-bit value, so a value of 1000 or more prints with more than
                 // three digits.
-                return string.Format("{0:00}:{1:00}:{2:00}.{3:000}", PacketTime.Hour, PacketTime.Min, PacketTime.Sec, PacketTime.MiliSec);
+                return string.Format("{0:00}:{1:00}:{2:00}.{3:000}", PacketTime.Hour, PacketTime.Min, PacketTime.Sec, PacketTime.MilliSec);
             }
         }
 
@@ -652,8 +650,7 @@ namespace MinoNia
         /// </summary>
         private UInt32 ReadU32FromBuff(Int32 offset)
         {
-            UInt32 retval=0;
-            retval = Packet[offset];
+            UInt32 retval = Packet[offset];
             retval |= (UInt32)Packet[offset + 1]<<8;
             retval |= (UInt32)Packet[offset + 2] << 16;
             retval |= (UInt32)Packet[offset + 3] << 24;
@@ -759,19 +756,19 @@ namespace MinoNia
         }
         #endregion
 
-        #region For PD headet Breakdown
+        #region For PD header Breakdown
         /// <summary>
         /// Returns seven rows describing the header. For non-packet events the array is returned
         /// with all entries null.
         /// </summary>
-        public PDListnerPage.DataObjectDetailListViewItem[] GetMessageHeaderDataObjectListViewItems(UInt32 header)
+        public PDListenerPage.DataObjectDetailListViewItem[] GetMessageHeaderDataObjectListViewItems(UInt32 header)
         {
-            PDListnerPage.DataObjectDetailListViewItem[] retval = new PDListnerPage.DataObjectDetailListViewItem[7];
+            PDListenerPage.DataObjectDetailListViewItem[] retval = new PDListenerPage.DataObjectDetailListViewItem[7];
             if(EventType != PDEventType.Packet)
             {
                 return retval;
             }
-            retval[0] = new PDListnerPage.DataObjectDetailListViewItem();
+            retval[0] = new PDListenerPage.DataObjectDetailListViewItem();
             retval[0].Field = "Extended";
             UInt32 field = GetBitField(header, 15, 1);
             retval[0].Value = $"{field}b";
@@ -780,26 +777,26 @@ namespace MinoNia
             else
                 retval[0].Analysis = "False";
 
-            retval[1] = new PDListnerPage.DataObjectDetailListViewItem();
+            retval[1] = new PDListenerPage.DataObjectDetailListViewItem();
             retval[1].Field = "Num Of Data Obj";
             field = GetBitField(header, 12, 3);
             retval[1].Value = $"0x{field:X0}";
             retval[1].Analysis = $"{field}";
 
-            retval[2] = new PDListnerPage.DataObjectDetailListViewItem();
+            retval[2] = new PDListenerPage.DataObjectDetailListViewItem();
             retval[2].Field = "MessageID";
             field = GetBitField(header, 9, 3);
             retval[2].Value = $"0x{field:X0}";
             retval[2].Analysis = $"{field}";
 
-            retval[3] = new PDListnerPage.DataObjectDetailListViewItem();
+            retval[3] = new PDListenerPage.DataObjectDetailListViewItem();
             retval[3].Field = "Port Power Role";
             field = GetBitField(header, 8, 1);
             retval[3].Value = $"{field}b";
 
-            // The interpretation flips on IsSOPMessage, which is true for cable (SOP'/SOP'')
+            // The interpretation flips on IsSOPPrimeMessage, which is true for cable (SOP'/SOP'')
             // traffic. There, bit 8 marks a cable plug and bit 5 is reserved.
-            if (!IsSOPMessage)
+            if (!IsSOPPrimeMessage)
             {
                 if (field != 0)
                     retval[3].Analysis = "Source";
@@ -814,18 +811,18 @@ namespace MinoNia
                     retval[3].Analysis = "N/A";
             }
 
-            retval[4] = new PDListnerPage.DataObjectDetailListViewItem();
+            retval[4] = new PDListenerPage.DataObjectDetailListViewItem();
             retval[4].Field = "Spec Rev";
             field = GetBitField(header, 6, 2);
             retval[4].Value = $"0x{field:X0}";
             retval[4].Analysis = $"{Revision}";
 
-            retval[5] = new PDListnerPage.DataObjectDetailListViewItem();
+            retval[5] = new PDListenerPage.DataObjectDetailListViewItem();
             retval[5].Field = "Port Data Role";
             field = GetBitField(header, 5, 1);
             retval[5].Value = $"{field}b";
             
-            if(!IsSOPMessage)
+            if(!IsSOPPrimeMessage)
             {
                 if (field != 0)
                     retval[5].Analysis = "DFP";
@@ -837,7 +834,7 @@ namespace MinoNia
                 retval[5].Analysis = "Reserved";
             }
 
-            retval[6] = new PDListnerPage.DataObjectDetailListViewItem();
+            retval[6] = new PDListenerPage.DataObjectDetailListViewItem();
             retval[6].Field = "Message Type";
             field = GetBitField(header, 0, 5);
             retval[6].Value = $"0x{field:X00}";
@@ -849,10 +846,10 @@ namespace MinoNia
         /// Unused rows stay null. Only the row layout for the decoded PDO type is filled in; for
         /// augmented subtypes other than 0, only rows 0 and 1 are set.
         /// </summary>
-        public PDListnerPage.DataObjectDetailListViewItem[] GetCapabilityMessageDataObjectListViewItems(UInt32 pdo)
+        public PDListenerPage.DataObjectDetailListViewItem[] GetCapabilityMessageDataObjectListViewItems(UInt32 pdo)
         {
-            PDListnerPage.DataObjectDetailListViewItem[] retval = new PDListnerPage.DataObjectDetailListViewItem[10];
-            retval[0] = new PDListnerPage.DataObjectDetailListViewItem();
+            PDListenerPage.DataObjectDetailListViewItem[] retval = new PDListenerPage.DataObjectDetailListViewItem[10];
+            retval[0] = new PDListenerPage.DataObjectDetailListViewItem();
             retval[0].Field = "Type";
             UInt32 field = GetBitField(pdo, 30, 2);
             retval[0].Value = $"0x{field:X0}";
@@ -860,7 +857,7 @@ namespace MinoNia
             {
                 case 0:
                     retval[0].Analysis = "Fixed";
-                    retval[1] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[1] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[1].Field = "Dual-Role Power";
                     UInt32 subfield = GetBitField(pdo, 29, 1);
                     retval[1].Value = $"{subfield}b";
@@ -873,7 +870,7 @@ namespace MinoNia
                         retval[1].Analysis = "False";
                     }
 
-                    retval[2] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[2] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[2].Field = "USB Suspend Supported";
                     subfield = GetBitField(pdo, 28, 1);
                     retval[2].Value = $"{subfield}b";
@@ -886,7 +883,7 @@ namespace MinoNia
                         retval[2].Analysis = "False";
                     }
 
-                    retval[3] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[3] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[3].Field = "Unconstrained Power";
                     subfield = GetBitField(pdo, 27, 1);
                     retval[3].Value = $"{subfield}b";
@@ -899,7 +896,7 @@ namespace MinoNia
                         retval[3].Analysis = "False";
                     }
 
-                    retval[4] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[4] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[4].Field = "USB Communications Capable";
                     subfield = GetBitField(pdo, 26, 1);
                     retval[4].Value = $"{subfield}b";
@@ -912,7 +909,7 @@ namespace MinoNia
                         retval[4].Analysis = "False";
                     }
 
-                    retval[5] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[5] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[5].Field = "Dual-Role Data";
                     subfield = GetBitField(pdo, 25, 1);
                     retval[5].Value = $"{subfield}b";
@@ -925,7 +922,7 @@ namespace MinoNia
                         retval[5].Analysis = "False";
                     }
 
-                    retval[6] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[6] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[6].Field = "Unchunked Extended Messages Supported";
                     subfield = GetBitField(pdo, 24, 1);
                     retval[6].Value = $"{subfield}b";
@@ -938,7 +935,7 @@ namespace MinoNia
                         retval[6].Analysis = "False";
                     }
 
-                    retval[7] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[7] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[7].Field = "Peak Current";
                     subfield = GetBitField(pdo, 20, 2);
                     retval[7].Value = $"0x{subfield:X0}";
@@ -958,7 +955,7 @@ namespace MinoNia
                             break;
                     }
                     
-                    retval[8] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[8] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[8].Field = "Voltage";
                     subfield = GetBitField(pdo, 10, 10);
                     retval[8].Value = $"0x{subfield:X000}";
@@ -966,7 +963,7 @@ namespace MinoNia
                     // gives 5000 mV and 300 gives 3000 mA.
                     retval[8].Analysis = $"{subfield*50}mV";
 
-                    retval[9] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[9] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[9].Field = "Max Current";
                     subfield = GetBitField(pdo, 0, 10);
                     retval[9].Value = $"0x{subfield:X000}";
@@ -974,20 +971,20 @@ namespace MinoNia
                     break;
                 case 1:
                     retval[0].Analysis = "Battery";
-                    retval[1] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[1] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[1].Field = "Max Voltage";
                     subfield = GetBitField(pdo, 20, 10);
                     retval[1].Value = $"0x{subfield:X000}";
                     retval[1].Analysis = $"{subfield * 50}mV";
 
                     
-                    retval[2] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[2] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[2].Field = "Min Voltage";
                     subfield = GetBitField(pdo, 10, 10);
                     retval[2].Value = $"0x{subfield:X000}";
                     retval[2].Analysis = $"{subfield * 50}mV";
 
-                    retval[3] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[3] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[3].Field = "Max Power";
                     subfield = GetBitField(pdo, 0, 10);
                     retval[3].Value = $"0x{subfield:X000}";
@@ -995,20 +992,20 @@ namespace MinoNia
                     break;
                 case 2:
                     retval[0].Analysis = "Variable";
-                    retval[1] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[1] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[1].Field = "Max Voltage";
                     subfield = GetBitField(pdo, 20, 10);
                     retval[1].Value = $"0x{subfield:X000}";
                     retval[1].Analysis = $"{subfield * 50}mV";
 
 
-                    retval[2] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[2] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[2].Field = "Min Voltage";
                     subfield = GetBitField(pdo, 10, 10);
                     retval[2].Value = $"0x{subfield:X000}";
                     retval[2].Analysis = $"{subfield * 50}mV";
 
-                    retval[3] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[3] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[3].Field = "Max Current";
                     subfield = GetBitField(pdo, 0, 10);
                     retval[3].Value = $"0x{subfield:X000}";
@@ -1016,7 +1013,7 @@ namespace MinoNia
                     break;
                 case 3:
                     retval[0].Analysis = "Augmented";
-                    retval[1] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[1] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[1].Field = "Augmented Type";
                     // Rows 2..4 follow the programmable supply layout. Voltages are in 100 mV
                     // units and current in 50 mA units; for example, 210 gives 21000 mV.
@@ -1027,7 +1024,7 @@ namespace MinoNia
                         case 0:
                             retval[1].Analysis = "Programmable Power Supply";
 
-                            retval[2] = new PDListnerPage.DataObjectDetailListViewItem();
+                            retval[2] = new PDListenerPage.DataObjectDetailListViewItem();
                             retval[2].Field = "Max Voltage";
                             // This reads 8 bits from 17, while GetPDODescription masks 0x1FE0000,
                             // which is the same bits 17..24.
@@ -1035,13 +1032,13 @@ namespace MinoNia
                             retval[2].Value = $"0x{subfield:X}";
                             retval[2].Analysis = $"{subfield * 100}mV";
 
-                            retval[3] = new PDListnerPage.DataObjectDetailListViewItem();
+                            retval[3] = new PDListenerPage.DataObjectDetailListViewItem();
                             retval[3].Field = "Min Voltage";
                             subfield = GetBitField(pdo, 8, 8);
                             retval[3].Value = $"0x{subfield:X}";
                             retval[3].Analysis = $"{subfield * 100}mV";
 
-                            retval[4] = new PDListnerPage.DataObjectDetailListViewItem();
+                            retval[4] = new PDListenerPage.DataObjectDetailListViewItem();
                             retval[4].Field = "Max Current";
                             subfield = GetBitField(pdo, 0, 7);
                             retval[4].Value = $"0x{subfield:X}";
@@ -1060,19 +1057,19 @@ namespace MinoNia
         /// The layout of the RDO rows depends on the PDO that it points to in src_Cap. With no
         /// source capability event given, every row is left null.
         /// </summary>
-        public PDListnerPage.DataObjectDetailListViewItem[] GetRequestMessageDataObjectListViewItems(UInt32 rdo, PDEvent src_Cap)
+        public PDListenerPage.DataObjectDetailListViewItem[] GetRequestMessageDataObjectListViewItems(UInt32 rdo, PDEvent src_Cap)
         {
-            PDListnerPage.DataObjectDetailListViewItem[] retval = new PDListnerPage.DataObjectDetailListViewItem[10];
+            PDListenerPage.DataObjectDetailListViewItem[] retval = new PDListenerPage.DataObjectDetailListViewItem[10];
             if (src_Cap == null)
                 return retval;
 
-            retval[0] = new PDListnerPage.DataObjectDetailListViewItem();
+            retval[0] = new PDListenerPage.DataObjectDetailListViewItem();
             retval[0].Field = "Object Position";
             UInt32 field = GetBitField(rdo, 28, 3);
             retval[0].Value = $"0x{field:X0}";
             retval[0].Analysis = $"Object(PDO) {field}";
 
-            retval[1] = new PDListnerPage.DataObjectDetailListViewItem();
+            retval[1] = new PDListenerPage.DataObjectDetailListViewItem();
             retval[1].Field = "GiveBackFlag";
             field = GetBitField(rdo, 27, 1);
             retval[1].Value = $"{field}b";
@@ -1085,7 +1082,7 @@ namespace MinoNia
                 retval[1].Analysis = "False";
             }
 
-            retval[2] = new PDListnerPage.DataObjectDetailListViewItem();
+            retval[2] = new PDListenerPage.DataObjectDetailListViewItem();
             retval[2].Field = "Capability Mismatch";
             field = GetBitField(rdo, 26, 1);
             retval[2].Value = $"{field}b";
@@ -1098,7 +1095,7 @@ namespace MinoNia
                 retval[2].Analysis = "False";
             }
 
-            retval[3] = new PDListnerPage.DataObjectDetailListViewItem();
+            retval[3] = new PDListenerPage.DataObjectDetailListViewItem();
             retval[3].Field = "USB Communications Capable";
             field = GetBitField(rdo, 25, 1);
             retval[3].Value = $"{field}b";
@@ -1111,7 +1108,7 @@ namespace MinoNia
                 retval[3].Analysis = "False";
             }
 
-            retval[4] = new PDListnerPage.DataObjectDetailListViewItem();
+            retval[4] = new PDListenerPage.DataObjectDetailListViewItem();
             retval[4].Field = "No USB Suspend";
             field = GetBitField(rdo, 24, 1);
             retval[4].Value = $"{field}b";
@@ -1124,7 +1121,7 @@ namespace MinoNia
                 retval[4].Analysis = "False";
             }
 
-            retval[5] = new PDListnerPage.DataObjectDetailListViewItem();
+            retval[5] = new PDListenerPage.DataObjectDetailListViewItem();
             retval[5].Field = "Unchunked Extended Messages Supported";
             field = GetBitField(rdo, 23, 1);
             retval[5].Value = $"{field}b";
@@ -1143,20 +1140,20 @@ namespace MinoNia
             switch (pdoType)
             {
                 case PDOType.Fixed:
-                    retval[6] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[6] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[6].Field = "Operating Current";
                     UInt32 subfield = GetBitField(rdo, 10, 10);
                     retval[6].Value = $"0x{subfield:X0}";
                     retval[6].Analysis = $"{subfield * 10}mA";
 
-                    retval[7] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[7] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[7].Field = "Maximum Operating Current";
                     subfield = GetBitField(rdo, 0, 10);
                     retval[7].Value = $"0x{subfield:X0}";
                     retval[7].Analysis = $"{subfield * 10}mA";
                     break;
                 case PDOType.Augmented:
-                    retval[6] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[6] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[6].Field = "Output Voltage";
                     // Augmented requests carry output voltage in 20 mV units (bits 9..19) and
                     // current in 50 mA units (bits 0..6). For example, 250 gives 5000 mV.
@@ -1164,7 +1161,7 @@ namespace MinoNia
                     retval[6].Value = $"0x{subfield:X0}";
                     retval[6].Analysis = $"{subfield * 20}mV";
 
-                    retval[7] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[7] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[7].Field = "Operating Current";
                     subfield = GetBitField(rdo, 0, 7);
                     retval[7].Value = $"0x{subfield:X0}";
@@ -1188,14 +1185,12 @@ namespace MinoNia
                     retval += "Structured ";
                     uint svid = (vdo & 0xFFFF0000) >> 16;
                     uint ver = (vdo & 0x6000) >> 13;
-                    uint cmd = ((vdo & 0xC0) >> 6);
-                    // The low five bits are labelled objPos here, but they are the command field.
-                    // The switch below names commands from these bits.
-                    uint objPos = (vdo & 0x1F);
+                    uint cmdType = ((vdo & 0xC0) >> 6);
+                    uint command = (vdo & 0x1F);
                     retval += $"V{ver+1} ";
                     retval += $"SVID:{svid:X4} ";
                     retval += "Cmd:";
-                    switch (cmd)
+                    switch (cmdType)
                     {
                         case 0:
                             retval += "REQ ";
@@ -1213,7 +1208,7 @@ namespace MinoNia
                             retval += "Unknown ";
                             break;
                     }
-                    switch(objPos)
+                    switch(command)
                     {
                         case 1:
                             retval += "Discover_Identity";
@@ -1336,18 +1331,18 @@ namespace MinoNia
         /// where 0 is the header. object2 must be the ID header VDO, because its product type
         /// selects the cable VDO layout.
         /// </summary>
-        public PDListnerPage.DataObjectDetailListViewItem[] GetVendorDefinedMessageDataObjectListViewItems(uint vdo, uint vdmHeader, uint objectPos,PDMessageDataRole datarole, PDMessageSOP sop,uint object2)
+        public PDListenerPage.DataObjectDetailListViewItem[] GetVendorDefinedMessageDataObjectListViewItems(uint vdo, uint vdmHeader, uint objectPos,PDMessageDataRole datarole, PDMessageSOP sop,uint object2)
         {
-            PDListnerPage.DataObjectDetailListViewItem[] retval = new PDListnerPage.DataObjectDetailListViewItem[15];
+            PDListenerPage.DataObjectDetailListViewItem[] retval = new PDListenerPage.DataObjectDetailListViewItem[15];
             if (objectPos == 1)
             {
-                retval[0] = new PDListnerPage.DataObjectDetailListViewItem();
+                retval[0] = new PDListenerPage.DataObjectDetailListViewItem();
                 retval[0].Field = "SVID";
                 uint field = GetBitField(vdo, 16, 16);
                 retval[0].Value = $"0x{field:X0000}";
                 retval[0].Analysis = $"SVID:0x{field:X0000}";
 
-                retval[1] = new PDListnerPage.DataObjectDetailListViewItem();
+                retval[1] = new PDListenerPage.DataObjectDetailListViewItem();
                 retval[1].Field = "Structured VDM";
                 field = GetBitField(vdo, 15, 1);
                 retval[1].Value = $"{field}b";
@@ -1362,7 +1357,7 @@ namespace MinoNia
 
                 if (field != 0)
                 {
-                    retval[2] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[2] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[2].Field = "Structured VDM Version";
                     field = GetBitField(vdo, 13, 2);
                     retval[2].Value = $"0x{field:X0}";
@@ -1379,13 +1374,13 @@ namespace MinoNia
                             break;
                     }
 
-                    retval[3] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[3] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[3].Field = "Object Position";
                     field = GetBitField(vdo, 8, 3);
                     retval[3].Value = $"0x{field:X0}";
                     retval[3].Analysis = $"Object{field} referred";
 
-                    retval[4] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[4] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[4].Field = "Command Type";
                     field = GetBitField(vdo, 6, 2);
                     retval[4].Value = $"0x{field:X0}";
@@ -1405,7 +1400,7 @@ namespace MinoNia
                             break;
                     }
 
-                    retval[5] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[5] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[5].Field = "Command";
                     field = GetBitField(vdo, 0, 5);
                     retval[5].Value = $"0x{field:X00}";
@@ -1452,7 +1447,7 @@ namespace MinoNia
                 {
                     if (objectPos == 2)
                     {
-                        retval[0] = new PDListnerPage.DataObjectDetailListViewItem();
+                        retval[0] = new PDListenerPage.DataObjectDetailListViewItem();
                         retval[0].Field = "USB Host Capable";
                         uint field = GetBitField(vdo, 31, 1);
                         retval[0].Value = $"{field}b";
@@ -1465,7 +1460,7 @@ namespace MinoNia
                             retval[0].Analysis = "False";
                         }
 
-                        retval[1] = new PDListnerPage.DataObjectDetailListViewItem();
+                        retval[1] = new PDListenerPage.DataObjectDetailListViewItem();
                         retval[1].Field = "USB Device Capable";
                         field = GetBitField(vdo, 30, 1);
                         retval[1].Value = $"{field}b";
@@ -1478,7 +1473,7 @@ namespace MinoNia
                             retval[1].Analysis = "False";
                         }
 
-                        retval[2] = new PDListnerPage.DataObjectDetailListViewItem();
+                        retval[2] = new PDListenerPage.DataObjectDetailListViewItem();
                         retval[2].Field = "Product Type";
                         field = GetBitField(vdo, 27, 3);
                         retval[2].Value = $"0x{field:X0}";
@@ -1526,7 +1521,7 @@ namespace MinoNia
 
                             }
                         }
-                        retval[3] = new PDListnerPage.DataObjectDetailListViewItem();
+                        retval[3] = new PDListenerPage.DataObjectDetailListViewItem();
                         retval[3].Field = "SVID";
                         field = GetBitField(vdo, 0, 16);
                         retval[3].Value = $"0x{field:X4}";
@@ -1534,20 +1529,20 @@ namespace MinoNia
 
                     }else if(objectPos == 3)
                     {
-                        retval[0] = new PDListnerPage.DataObjectDetailListViewItem();
+                        retval[0] = new PDListenerPage.DataObjectDetailListViewItem();
                         retval[0].Field = "XID";
                         uint field = GetBitField(vdo, 0, 32);
                         retval[0].Value = $"0x{field:X8}";
                         retval[0].Analysis = $"XID:0x{field:X8}";
                     }else if(objectPos == 4)
                     {
-                        retval[0] = new PDListnerPage.DataObjectDetailListViewItem();
+                        retval[0] = new PDListenerPage.DataObjectDetailListViewItem();
                         retval[0].Field = "USB Product ID";
                         uint field = GetBitField(vdo, 16, 16);
                         retval[0].Value = $"0x{field:X4}";
                         retval[0].Analysis = $"PID:0x{field:X4}";
 
-                        retval[1] = new PDListnerPage.DataObjectDetailListViewItem();
+                        retval[1] = new PDListenerPage.DataObjectDetailListViewItem();
                         retval[1].Field = "bcdDevice";
                         field = GetBitField(vdo, 0, 16);
                         retval[1].Value = $"0x{field:X4}";
@@ -1558,19 +1553,19 @@ namespace MinoNia
                         {
                             uint productType = GetBitField(object2, 27, 3);
 
-                            retval[0] = new PDListnerPage.DataObjectDetailListViewItem();
+                            retval[0] = new PDListenerPage.DataObjectDetailListViewItem();
                             retval[0].Field = "HW Version";
                             uint field = GetBitField(vdo, 28, 4);
                             retval[0].Value = $"0x{field:X1}";
                             retval[0].Analysis = $"HW Version:0x{field:X1}";
 
-                            retval[1] = new PDListnerPage.DataObjectDetailListViewItem();
+                            retval[1] = new PDListenerPage.DataObjectDetailListViewItem();
                             retval[1].Field = "FW Version";
                             field = GetBitField(vdo, 24, 4);
                             retval[1].Value = $"0x{field:X1}";
                             retval[1].Analysis = $"FW Version:0x{field:X1}";
 
-                            retval[2] = new PDListnerPage.DataObjectDetailListViewItem();
+                            retval[2] = new PDListenerPage.DataObjectDetailListViewItem();
                             retval[2].Field = "VDO Version";
                             field = GetBitField(vdo, 21, 3);
                             retval[2].Value = $"0x{field:X1}";
@@ -1583,7 +1578,7 @@ namespace MinoNia
                                     retval[2].Analysis = "Reserved";
                                     break;
                             }
-                            retval[3] = new PDListnerPage.DataObjectDetailListViewItem();
+                            retval[3] = new PDListenerPage.DataObjectDetailListViewItem();
                             retval[3].Field = "USB C-C/Captive";
                             field = GetBitField(vdo, 18, 2);
                             retval[3].Value = $"0x{field:X2}";
@@ -1599,7 +1594,7 @@ namespace MinoNia
                                     retval[3].Analysis = "Reserved";
                                     break;
                             }
-                            retval[4] = new PDListnerPage.DataObjectDetailListViewItem();
+                            retval[4] = new PDListenerPage.DataObjectDetailListViewItem();
                             retval[4].Field = "Cable Latency";
                             field = GetBitField(vdo, 13, 4);
                             retval[4].Value = $"0x{field:X1}";
@@ -1636,7 +1631,7 @@ namespace MinoNia
 
                             }
 
-                            retval[5] = new PDListnerPage.DataObjectDetailListViewItem();
+                            retval[5] = new PDListenerPage.DataObjectDetailListViewItem();
                             retval[5].Field = "Cable Termination Type";
                             field = GetBitField(vdo, 11, 2);
                             retval[5].Value = $"0x{field:X1}";
@@ -1653,7 +1648,7 @@ namespace MinoNia
                                     break;
                             }
 
-                            retval[6] = new PDListnerPage.DataObjectDetailListViewItem();
+                            retval[6] = new PDListenerPage.DataObjectDetailListViewItem();
                             retval[6].Field = "Maximum VBUS Voltage";
                             field = GetBitField(vdo, 9, 2);
                             retval[6].Value = $"0x{field:X1}";
@@ -1673,7 +1668,7 @@ namespace MinoNia
                                     break;
                             }
 
-                            retval[7] = new PDListnerPage.DataObjectDetailListViewItem();
+                            retval[7] = new PDListenerPage.DataObjectDetailListViewItem();
                             retval[7].Field = "Maximum VBUS Current";
                             field = GetBitField(vdo, 5, 2);
                             retval[7].Value = $"0x{field:X1}";
@@ -1690,12 +1685,10 @@ namespace MinoNia
                                     break;
                             }
 
-                            // Product type 3 is labelled Passive Cable and 4 Active Cable in the
-                            // table above. The active layout adds VBUS-through and SOP''
-                            // controller bits.
-                            if (productType == 3)
+                            // The active layout adds VBUS-through and SOP'' controller bits.
+                            if (productType == (uint)VDOCableProductType.Passive_Cable)
                             {
-                                retval[8] = new PDListnerPage.DataObjectDetailListViewItem();
+                                retval[8] = new PDListenerPage.DataObjectDetailListViewItem();
                                 retval[8].Field = "USB SuperSpeed Support";
                                 field = GetBitField(vdo, 0, 3);
                                 retval[8].Value = $"0x{field:X1}";
@@ -1715,9 +1708,9 @@ namespace MinoNia
                                         break;
                                 }
                             }
-                            else if (productType == 4)
+                            else if (productType == (uint)VDOCableProductType.Active_Cable)
                             {
-                                retval[8] = new PDListnerPage.DataObjectDetailListViewItem();
+                                retval[8] = new PDListenerPage.DataObjectDetailListViewItem();
                                 retval[8].Field = "VBUS Through Cable";
                                 field = GetBitField(vdo, 4, 1);
                                 retval[8].Value = $"{field}b";
@@ -1730,7 +1723,7 @@ namespace MinoNia
                                     retval[8].Analysis = "False";
                                 }
 
-                                retval[9] = new PDListnerPage.DataObjectDetailListViewItem();
+                                retval[9] = new PDListenerPage.DataObjectDetailListViewItem();
                                 retval[9].Field = "SOP\" Controller present";
                                 field = GetBitField(vdo, 3, 1);
                                 retval[9].Value = $"{field}b";
@@ -1743,7 +1736,7 @@ namespace MinoNia
                                     retval[9].Analysis = "False";
                                 }
 
-                                retval[10] = new PDListnerPage.DataObjectDetailListViewItem();
+                                retval[10] = new PDListenerPage.DataObjectDetailListViewItem();
                                 retval[10].Field = "USB SuperSpeed Support";
                                 field = GetBitField(vdo, 0, 3);
                                 retval[10].Value = $"0x{field:X1}";
@@ -1772,7 +1765,7 @@ namespace MinoNia
                 }else if(GetVDOCommand(vdmHeader) == VDOCommand.Discover_SVIDs && GetVDOCommandType(vdmHeader) == VDOCommandType.ACK)
                 {
 
-                    retval[0] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[0] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[0].Field = "SVID";
                     uint field = GetBitField(vdo, 16, 16);
                     retval[0].Value = $"0x{field:X4}";
@@ -1781,7 +1774,7 @@ namespace MinoNia
                     else
                         retval[0].Analysis = "End";
 
-                    retval[1] = new PDListnerPage.DataObjectDetailListViewItem();
+                    retval[1] = new PDListenerPage.DataObjectDetailListViewItem();
                     retval[1].Field = "SVID";
                     field = GetBitField(vdo, 0, 16);
                     retval[1].Value = $"0x{field:X4}";

@@ -149,27 +149,27 @@ namespace MinoNia
                     double index = 0;
                     if (FullLineSerials.Count > 0)
                         index = FullLineSerials[0].Points.FindIndex(x => x.X > timeMin);
-                    List<double> minUpDuckValues = new List<double>();
-                    List<double> maxUpDuckValues = new List<double>();
+                    List<double> minAxisValues = new List<double>();
+                    List<double> maxAxisValues = new List<double>();
                     int t;
                     t = 0;
-                    foreach (double _ in MaxValues)
+                    foreach (double maxValue in MaxValues)
                     {
                         // Round up to (int) (max / roundings) * roundings + roundings, when roundings != 0
                         if (FullLineSerials_ScaleRounding[t] != 0)
-                            maxUpDuckValues.Add((((int)(_ / FullLineSerials_ScaleRounding[t])) + 1) * FullLineSerials_ScaleRounding[t]);
+                            maxAxisValues.Add((((int)(maxValue / FullLineSerials_ScaleRounding[t])) + 1) * FullLineSerials_ScaleRounding[t]);
                         else
-                            maxUpDuckValues.Add(_);
+                            maxAxisValues.Add(maxValue);
                         t++;
                     }
                     t = 0;
-                    foreach (double _ in MinValues)
+                    foreach (double minValue in MinValues)
                     {
-                        // Round down to the (int) (max / roundings)
+                        // Round down to the (int) (min / roundings)
                         if (FullLineSerials_ScaleRounding[t] != 0)
-                            minUpDuckValues.Add((int)Math.Floor(_ / FullLineSerials_ScaleRounding[t]) * FullLineSerials_ScaleRounding[t]);
+                            minAxisValues.Add((int)Math.Floor(minValue / FullLineSerials_ScaleRounding[t]) * FullLineSerials_ScaleRounding[t]);
                         else
-                            minUpDuckValues.Add(_);
+                            minAxisValues.Add(minValue);
                         t++;
                     }
                     for (int ser = 0; ser < FullLineSerials.Count; ser++)
@@ -178,7 +178,7 @@ namespace MinoNia
                         // one point. Before that the seeded extremes are left alone.
                         if (SerialForceToZero[ser] && FullLineSerials[0].Points.Count != 0)
                         {
-                            minUpDuckValues[ser] = 0;
+                            minAxisValues[ser] = 0;
                         }
                     }
                     t = 0;
@@ -186,8 +186,8 @@ namespace MinoNia
                     {
                         // When min equals max the range would be zero and so would MajorStep. The
                         // tiny offset keeps the axis range and the tick step non-zero.
-                        if (minUpDuckValues[t] == maxUpDuckValues[t])
-                            maxUpDuckValues[t] = minUpDuckValues[t] + 0.000001;
+                        if (minAxisValues[t] == maxAxisValues[t])
+                            maxAxisValues[t] = minAxisValues[t] + 0.000001;
                         t++;
                     }
                     SimplePlotModel.Axes[0].Minimum = timeMin;
@@ -196,14 +196,14 @@ namespace MinoNia
                     {
                         // Axis ser+1 belongs to series ser, and Axes[0] is the time axis. Axes
                         // must therefore be added in the same order as the series.
-                        SimplePlotModel.Axes[ser + 1].AbsoluteMaximum = maxUpDuckValues[ser];
-                        SimplePlotModel.Axes[ser + 1].AbsoluteMinimum = minUpDuckValues[ser];
-                        SimplePlotModel.Axes[ser + 1].Maximum = maxUpDuckValues[ser];
-                        SimplePlotModel.Axes[ser + 1].Minimum = minUpDuckValues[ser];
+                        SimplePlotModel.Axes[ser + 1].AbsoluteMaximum = maxAxisValues[ser];
+                        SimplePlotModel.Axes[ser + 1].AbsoluteMinimum = minAxisValues[ser];
+                        SimplePlotModel.Axes[ser + 1].Maximum = maxAxisValues[ser];
+                        SimplePlotModel.Axes[ser + 1].Minimum = minAxisValues[ser];
 
                         // Each value axis gets five major divisions, with minor ticks on the same
                         // spacing.
-                        SimplePlotModel.Axes[ser + 1].MajorStep = (maxUpDuckValues[ser] - minUpDuckValues[ser]) / 5;
+                        SimplePlotModel.Axes[ser + 1].MajorStep = (maxAxisValues[ser] - minAxisValues[ser]) / 5;
                         SimplePlotModel.Axes[ser + 1].MinorStep = SimplePlotModel.Axes[ser + 1].MajorStep;
                     }
 
@@ -258,27 +258,27 @@ namespace MinoNia
                     if (FullLineSerials.Count>0)
                         index = FullLineSerials[0].Points.FindIndex(x => x.X > timeMin);
 
-                    List<double> minUpDuckValues = new List<double>() ;
-                    List<double> maxUpDuckValues =new List<double>();
+                    List<double> minAxisValues = new List<double>() ;
+                    List<double> maxAxisValues =new List<double>();
                     int t;
                     t=0;
-                    foreach (double _ in MaxValues)
+                    foreach (double maxValue in MaxValues)
                     {
                         // Round up to (int) (max / roundings) * roundings + roundings, when roundings!=0
                         if (FullLineSerials_ScaleRounding[t]!=0)
-                            maxUpDuckValues.Add((((int)(_ / FullLineSerials_ScaleRounding[t])) + 1) * FullLineSerials_ScaleRounding[t]);
+                            maxAxisValues.Add((((int)(maxValue / FullLineSerials_ScaleRounding[t])) + 1) * FullLineSerials_ScaleRounding[t]);
                         else
-                            maxUpDuckValues.Add(_);
+                            maxAxisValues.Add(maxValue);
                         t++;
                     }
                     t = 0;
-                    foreach (double _ in MinValues)
+                    foreach (double minValue in MinValues)
                     {
-                        // Round down to the (int) (max / roundings)
+                        // Round down to the (int) (min / roundings)
                         if (FullLineSerials_ScaleRounding[t]!=0)
-                            minUpDuckValues.Add((int)Math.Floor(_ / FullLineSerials_ScaleRounding[t]) * FullLineSerials_ScaleRounding[t]);
+                            minAxisValues.Add((int)Math.Floor(minValue / FullLineSerials_ScaleRounding[t]) * FullLineSerials_ScaleRounding[t]);
                         else
-                            minUpDuckValues.Add(_);
+                            minAxisValues.Add(minValue);
                         t++;
                     }
                     for (int ser = 0; ser < FullLineSerials.Count; ser++)
@@ -287,24 +287,24 @@ namespace MinoNia
                         // covers a forced-zero series.
                         if (SerialForceToZero[ser] && FullLineSerials[0].Points.Count != 0)
                         {
-                            minUpDuckValues[ser] = 0;
+                            minAxisValues[ser] = 0;
                         }
                     }
                     t = 0;
                     foreach (double _ in MinValues)
                     {
-                        if (minUpDuckValues[t] == maxUpDuckValues[t])
-                            maxUpDuckValues[t] = minUpDuckValues[t] + 0.000001;
+                        if (minAxisValues[t] == maxAxisValues[t])
+                            maxAxisValues[t] = minAxisValues[t] + 0.000001;
                         t++;
                     }                    
                     for (int ser = 0; ser < FullLineSerials.Count; ser++)
                     {
-                        SimplePlotModel.Axes[ser + 1].AbsoluteMaximum = maxUpDuckValues[ser];
-                        SimplePlotModel.Axes[ser + 1].AbsoluteMinimum = minUpDuckValues[ser];
-                        SimplePlotModel.Axes[ser + 1].Maximum = maxUpDuckValues[ser];
-                        SimplePlotModel.Axes[ser + 1].Minimum = minUpDuckValues[ser];
+                        SimplePlotModel.Axes[ser + 1].AbsoluteMaximum = maxAxisValues[ser];
+                        SimplePlotModel.Axes[ser + 1].AbsoluteMinimum = minAxisValues[ser];
+                        SimplePlotModel.Axes[ser + 1].Maximum = maxAxisValues[ser];
+                        SimplePlotModel.Axes[ser + 1].Minimum = minAxisValues[ser];
 
-                        SimplePlotModel.Axes[ser + 1].MajorStep = (maxUpDuckValues[ser] - minUpDuckValues[ser]) / 5;
+                        SimplePlotModel.Axes[ser + 1].MajorStep = (maxAxisValues[ser] - minAxisValues[ser]) / 5;
                         SimplePlotModel.Axes[ser + 1].MinorStep = SimplePlotModel.Axes[ser + 1].MajorStep;
                     }
 

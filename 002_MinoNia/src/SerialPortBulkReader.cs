@@ -25,9 +25,9 @@ namespace MinoNia
         {
             int readBytes = targetPort.BytesToRead;
 
-            byte[] rtbbf = new byte[readBytes];
-            readBytes = targetPort.BaseStream.Read(rtbbf, 0, readBytes);
-            InternalBuffer.Write(rtbbf.Take(readBytes).ToArray());
+            byte[] readBuffer = new byte[readBytes];
+            readBytes = targetPort.BaseStream.Read(readBuffer, 0, readBytes);
+            InternalBuffer.Write(readBuffer.Take(readBytes).ToArray());
         }
         public int BytesToRead
         {

@@ -44,9 +44,9 @@ namespace MinoNia
             config.Save(ConfigurationSaveMode.Modified);
             ConfigurationManager.RefreshSection("appSettings");
         }
-        private String GetStringSetting(string key, string value)
+        private String GetStringSetting(string key, string defaultValue)
         {
-            CreateKeyIfNotExist(key, value);
+            CreateKeyIfNotExist(key, defaultValue);
             return config.AppSettings.Settings[key].Value;
         }
         private void SetStringSetting(string key, string setVal)
@@ -70,8 +70,7 @@ namespace MinoNia
         {
             get
             {
-                string Lang = GetStringSetting("Language", "Auto");
-                return Lang;
+                return GetStringSetting("Language", "Auto");
             }
             set { SetStringSetting("Language", value); }
         }

@@ -49,7 +49,7 @@ namespace MinoNia
         /// Lower-cased UI language, appended to the change-log names, e.g. "changelog-en.txt" for
         /// "EN".
         /// </summary>
-        private string LanguageSubfix;
+        private string LanguageSuffix;
 
         /// <summary>
         /// 更新模块的状态
@@ -70,9 +70,9 @@ namespace MinoNia
         {
             ContentsXmlPath = SemiConstants.DownloadDirectory + ContentsXmlRelativePath;
             mainwindow = mw;
-            LanguageSubfix = mainwindow.CurrentLanguage.ToLower();
-            SoftwareLatestChangeLogRelativePath += LanguageSubfix + ".txt";
-            SoftwareFullChangeLogRelativePath += LanguageSubfix + ".txt";
+            LanguageSuffix = mainwindow.CurrentLanguage.ToLower();
+            SoftwareLatestChangeLogRelativePath += LanguageSuffix + ".txt";
+            SoftwareFullChangeLogRelativePath += LanguageSuffix + ".txt";
             SoftwareLatestChangeLogPath = SemiConstants.DownloadDirectory + SoftwareLatestChangeLogRelativePath;
             SoftwareFullChangeLogPath = SemiConstants.DownloadDirectory + SoftwareFullChangeLogRelativePath;
         }

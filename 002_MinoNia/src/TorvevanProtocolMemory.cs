@@ -10,8 +10,8 @@ namespace MinoNia
     {
         public enum MemoriTarget
         {
-            ON_CHIP_FLASH_1                           =  5921370,// 0x005A5A5A,
-            SPI_FLASH_1                             = 10855845,// 0x00A5A5A5,
+            ON_CHIP_FLASH_1                           = 0x005A5A5A,
+            SPI_FLASH_1                             = 0x00A5A5A5,
         };
 
         public TorvevanProtocol protocolStack;

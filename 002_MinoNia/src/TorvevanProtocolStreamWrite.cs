@@ -40,9 +40,9 @@ namespace MinoNia
             {
                 if (mainPage.protocolStack.PresentDriverMode == TorvevanProtocol.DriverMode.LibUSB)
                 {
-                    int actualRead;
-                    mainPage.protocolStack.targetEndpointWriter.Write(content, 4096 * i, 4096, 5000, out actualRead);
-                    if (actualRead != 4096)
+                    int actualWritten;
+                    mainPage.protocolStack.targetEndpointWriter.Write(content, 4096 * i, 4096, 5000, out actualWritten);
+                    if (actualWritten != 4096)
                         throw new Exception("StreamWrite: Byte count failed.");
                 }
                 else
@@ -77,7 +77,7 @@ namespace MinoNia
         {
             switch (deviceCode)
             {
-                case 0xA5000000:
+                case SemiConstants.ModelCode_TorvevanHardware:
                     addr_base = 0x08000000;
                     switch (sector)
                     {
@@ -117,7 +117,7 @@ namespace MinoNia
                             return -1;
                     }
                     break;
-                case 0xA5000001:
+                case SemiConstants.ModelCode_YK003CHardware:
                     addr_base = 0;
                     addr_start = (uint)sector * 8192;
                     addr_end = (uint)(sector + 1) * 8192 - 1;
@@ -131,11 +131,11 @@ namespace MinoNia
         public async Task<bool> WriteOnChip_Flash(int startBlock, int endBlock, byte[] content, UInt32 deviceCode,EncryptType enc, OnAddressCallback onAddressCallback)
         {
             UInt32 startAddr=0,stopAddr=0,baseAddr=0;
-            UInt32 shit=0;
+            UInt32 unusedAddr=0;
             // The first call keeps the start of startBlock and the second keeps the end of
             // endBlock. The unused outputs go to a scratch variable.
-            this.Flash_GetAddrRange(startBlock, ref startAddr, ref shit,ref baseAddr, deviceCode);
-            this.Flash_GetAddrRange(endBlock,ref shit, ref stopAddr, ref baseAddr , deviceCode);
+            this.Flash_GetAddrRange(startBlock, ref startAddr, ref unusedAddr,ref baseAddr, deviceCode);
+            this.Flash_GetAddrRange(endBlock,ref unusedAddr, ref stopAddr, ref baseAddr , deviceCode);
 
             // Addresses become offsets from the base, and the end becomes exclusive. For example,
             // sectors 0..1 on the first code give 0..0x8000, which is 8 slices.
@@ -155,9 +155,9 @@ namespace MinoNia
             {
                 if (mainPage.protocolStack.PresentDriverMode == TorvevanProtocol.DriverMode.LibUSB)
                 {
-                    int actualRead;
-                    mainPage.protocolStack.targetEndpointWriter.Write(content, 4096 * i, 4096, 5000, out actualRead);
-                    if (actualRead != 4096)
+                    int actualWritten;
+                    mainPage.protocolStack.targetEndpointWriter.Write(content, 4096 * i, 4096, 5000, out actualWritten);
+                    if (actualWritten != 4096)
                         throw new Exception("StreamWrite: Byte count failed.");
                 }
                 else
@@ -270,9 +270,9 @@ namespace MinoNia
             {
                 if (mainPage.protocolStack.PresentDriverMode == TorvevanProtocol.DriverMode.LibUSB)
                 {
-                    int actualRead;
-                    mainPage.protocolStack.targetEndpointWriter.Write(content, 4096 * i, 4096, 5000, out actualRead);
-                    if (actualRead != 4096)
+                    int actualWritten;
+                    mainPage.protocolStack.targetEndpointWriter.Write(content, 4096 * i, 4096, 5000, out actualWritten);
+                    if (actualWritten != 4096)
                         throw new Exception("StreamWrite: Byte count failed.");
                 }
                 else

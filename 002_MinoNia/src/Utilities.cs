@@ -71,7 +71,7 @@ namespace MinoNia
                 Stream responseStream = response.GetResponseStream();
 
                 byte[] bArr = new byte[1024];
-                int size = await responseStream.ReadAsync(bArr, 0, (int)bArr.Length);
+                int size = await responseStream.ReadAsync(bArr, 0, bArr.Length);
                 // ReadAsync returns 0 only at end of stream, which ends the copy loop.
                 while (size > 0)
                 {

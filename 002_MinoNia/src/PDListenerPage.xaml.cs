@@ -10,9 +10,9 @@ using System.Windows.Documents;
 namespace MinoNia
 {
     /// <summary>
-    /// PDListnerPage.xaml 的交互逻辑
+    /// PDListenerPage.xaml 的交互逻辑
     /// </summary>
-    public partial class PDListnerPage : Page
+    public partial class PDListenerPage : Page
     {
 
         public class PacketDetailListViewItem
@@ -53,7 +53,7 @@ namespace MinoNia
         /// </summary>
         PDEvent LstSrcCapabilityMsg;
 
-        public PDListnerPage(MainPage main)
+        public PDListenerPage(MainPage main)
         {
             mainPage = main;
             InitializeComponent();
@@ -113,13 +113,13 @@ namespace MinoNia
             packetListViewItem.VBUSStatusString = pdEvent.BusInfoString;
             if (pdEventType == PDEventType.Packet)
             {
-                packetListViewItem.PacketDigestString = pdEvent.MessageBreif;
+                packetListViewItem.PacketDigestString = pdEvent.MessageBrief;
                 packetListViewItem.PacketTypeString = pdEvent.MessageTypeString;
                 packetListViewItem.BackgroundColorString = pdEvent.MessageIdentifyColor;
             }
             else
             {
-                packetListViewItem.PacketDigestString = pdEvent.NonMessageEvent_Breif;
+                packetListViewItem.PacketDigestString = pdEvent.NonMessageEvent_Brief;
                 packetListViewItem.BackgroundColorString = pdEvent.NonMessageEvent_Color;
             }
 
@@ -165,7 +165,7 @@ namespace MinoNia
             for (int i=0;i<objectNum;i++)
             {
                 item = new PacketDetailListViewItem();
-                UInt32 shit = PD_Events[selectedIndex].GetDataObject(i);
+                UInt32 dataObject = PD_Events[selectedIndex].GetDataObject(i);
                 item.ObjectNoString = String.Format(MinoNia.Resources.PDPacketText.Objectx, i + 1);
                 item.HexDataString = String.Format("0x{0:x8}", PD_Events[selectedIndex].GetDataObject(i));
                 // Message types not listed leave AnalysisString null, and the row shows only the
@@ -173,18 +173,18 @@ namespace MinoNia
                 switch (messageType)
                 {
                     case PDMessageType.PD_DATA_MESSAGE_SOURCE_CAPABILITY:
-                        item.AnalysisString = PD_Events[selectedIndex].GetPDODescription(shit);
+                        item.AnalysisString = PD_Events[selectedIndex].GetPDODescription(dataObject);
                         break;
                     case PDMessageType.PD_DATA_MESSAGE_TYPE_SINK_CAPABILITY:
-                        item.AnalysisString = PD_Events[selectedIndex].GetPDODescription(shit);
+                        item.AnalysisString = PD_Events[selectedIndex].GetPDODescription(dataObject);
                         break;
                     case PDMessageType.PD_DATA_MESSAGE_TYPE_REQUEST:
-                        item.AnalysisString = PD_Events[selectedIndex].GetRDODescription(shit, LstSrcCapabilityMsg);
+                        item.AnalysisString = PD_Events[selectedIndex].GetRDODescription(dataObject, LstSrcCapabilityMsg);
                         break;
                     case PDMessageType.PD_DATA_MESSAGE_VENDOR_DEFINED:
                         // Every VDO is decoded together with object 0, the VDM header, and its own
                         // index.
-                        item.AnalysisString = PD_Events[selectedIndex].GetVDODescription(shit, PD_Events[selectedIndex].GetDataObject(0), i);
+                        item.AnalysisString = PD_Events[selectedIndex].GetVDODescription(dataObject, PD_Events[selectedIndex].GetDataObject(0), i);
                         break;
                 }
                 PacketDetailListViewItems.Add(item);
