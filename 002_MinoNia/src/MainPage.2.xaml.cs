@@ -129,8 +129,7 @@ namespace MinoNia
                 RecordItemDescOne.FactorToInternational = 1e-3;
                 RecordItemDescOne.ItemDataType = (byte)OnlineRecord.RecordItemDataType.INT8;
                 RecordItemDescOne.ItemType = (byte)OnlineRecord.RecordItemType.NOT_FOR_DISPLAY;
-                var RecordItemStringOne = "PD_Packet";
-                byte[] RecordItemStringOne_Bytes = System.Text.Encoding.ASCII.GetBytes(RecordItemStringOne);
+                byte[] RecordItemStringOne_Bytes = System.Text.Encoding.ASCII.GetBytes("PD_Packet");
                 RecordItemDescOne.ItemStringLength = (UInt16)RecordItemStringOne_Bytes.Length;
                 RecordItemDescs.Add(RecordItemDescOne);
                 RecordItemStrings.Add(RecordItemStringOne_Bytes);

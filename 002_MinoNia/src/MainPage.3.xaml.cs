@@ -334,7 +334,7 @@ namespace MinoNia
             ExportRecordButton.IsEnabled = false;
             OpenRecordButton.IsEnabled = false;
             SaveRecordButton.IsEnabled = false;
-            OR_Buuton_Status_Machine();
+            OR_Button_Status_Machine();
             SummaryDataClear();
             ClearRecordMaxMin();
             foreach(var t in OnlineRecordItemDataBind)
@@ -353,7 +353,7 @@ namespace MinoNia
         /// The first check disables all three buttons, but the later branches overwrite that for
         /// NOT_ISSUED, RUNNING and PAUSED, so it only holds when the prime status is STOPPED.
         /// </summary>
-        private void OR_Buuton_Status_Machine()
+        private void OR_Button_Status_Machine()
         {
             if(OnlineRecordStatus.OnlineRecordAutoStartStopStatus==OnlineRecordAutoStartStopStatus_t.NOT_ENABLED
                 || OnlineRecordStatus.OnlineRecordPrimeStatus == OnlineRecordPrimeStatus_t.STOPPED)
@@ -445,7 +445,7 @@ namespace MinoNia
             {
                 MessageBox.Show("Invalid operation(Internal logic error)");
             }
-            OR_Buuton_Status_Machine();
+            OR_Button_Status_Machine();
         }
 
         private async void OR_Pause_Button_Click(object sender, RoutedEventArgs e)
@@ -467,7 +467,7 @@ namespace MinoNia
             {
                 MessageBox.Show("Invalid operation(Internal logic error)");
             }
-            OR_Buuton_Status_Machine();
+            OR_Button_Status_Machine();
         }
 
         public OnlineRecordPrimeStatus_t OnlineRecordPrimeStatus
@@ -513,7 +513,7 @@ namespace MinoNia
             {
                 ShowMessageBox(MinoNia.Resources.MainPageText.Error_Title_Text, "Invalid operation(Internal logic error)");
             }
-            OR_Buuton_Status_Machine();
+            OR_Button_Status_Machine();
             return true;
         }
 
@@ -613,8 +613,7 @@ namespace MinoNia
                 timeDescripter.FactorToInternational = 0.001;
                 timeDescripter.ItemDataType = (byte)OnlineRecord.DataType.TORVEVAN_ONLINE_RECORD_FIX_POINT_16BITS_DATATYPE_VALUE;
                 timeDescripter.ItemType = (ushort)OnlineRecord.ItemType.TORVEVAN_ONLINE_RECORD_REF_TIME;
-                string nn_time = "Time";
-                byte[] nn_time_enc = System.Text.Encoding.ASCII.GetBytes(nn_time);
+                byte[] nn_time_enc = System.Text.Encoding.ASCII.GetBytes("Time");
                 timeDescripter.ItemStringLength = (ushort)(nn_time_enc.Length);
                 items.Add(timeDescripter);
                 itemsName.Add(nn_time_enc);
@@ -629,8 +628,7 @@ namespace MinoNia
                     VoltageDescripter.FactorToInternational = 1.0;
                     VoltageDescripter.ItemDataType = (byte)OnlineRecord.DataType.TORVEVAN_ONLINE_RECORD_FROATING32_DATATYPE_VALUE;
                     VoltageDescripter.ItemType = (ushort)OnlineRecord.ItemType.TORVEVAN_ONLINE_RECORD_INPUT_VOLTAGE;
-                    string nn_voltage = "VBUS";
-                    byte[] nn_voltage_enc = System.Text.Encoding.ASCII.GetBytes(nn_voltage);
+                    byte[] nn_voltage_enc = System.Text.Encoding.ASCII.GetBytes("VBUS");
                     VoltageDescripter.ItemStringLength = (ushort)(nn_voltage_enc.Length);
                     items.Add(VoltageDescripter);
                     itemsName.Add(nn_voltage_enc);
@@ -644,8 +642,7 @@ namespace MinoNia
                     CurrentDescripter.FactorToInternational = 1.0;
                     CurrentDescripter.ItemDataType = (byte)OnlineRecord.DataType.TORVEVAN_ONLINE_RECORD_FROATING32_DATATYPE_VALUE;
                     CurrentDescripter.ItemType = (ushort)OnlineRecord.ItemType.TORVEVAN_ONLINE_RECORD_INPUT_CURRENT;
-                    string nn_current = "IBUS";
-                    byte[] nn_current_enc = System.Text.Encoding.ASCII.GetBytes(nn_current);
+                    byte[] nn_current_enc = System.Text.Encoding.ASCII.GetBytes("IBUS");
                     CurrentDescripter.ItemStringLength = (ushort)(nn_current_enc.Length);
                     items.Add(CurrentDescripter);
                     itemsName.Add(nn_current_enc);
@@ -659,8 +656,7 @@ namespace MinoNia
                     dpDescripter.FactorToInternational = 1.0;
                     dpDescripter.ItemDataType = (byte)OnlineRecord.DataType.TORVEVAN_ONLINE_RECORD_FROATING32_DATATYPE_VALUE;
                     dpDescripter.ItemType = (ushort)OnlineRecord.ItemType.TORVEVAN_ONLINE_RECORD_INPUT_VOLTAGE;
-                    string nn_dp = "D+";
-                    byte[] nn_dp_enc = System.Text.Encoding.ASCII.GetBytes(nn_dp);
+                    byte[] nn_dp_enc = System.Text.Encoding.ASCII.GetBytes("D+");
                     dpDescripter.ItemStringLength = (ushort)(nn_dp_enc.Length);
                     items.Add(dpDescripter);
                     itemsName.Add(nn_dp_enc);
@@ -674,8 +670,7 @@ namespace MinoNia
                     dmDescripter.FactorToInternational = 1.0;
                     dmDescripter.ItemDataType = (byte)OnlineRecord.DataType.TORVEVAN_ONLINE_RECORD_FROATING32_DATATYPE_VALUE;
                     dmDescripter.ItemType = (ushort)OnlineRecord.ItemType.TORVEVAN_ONLINE_RECORD_INPUT_VOLTAGE;
-                    string nn_dm = "D-";
-                    byte[] nn_dm_enc = System.Text.Encoding.ASCII.GetBytes(nn_dm);
+                    byte[] nn_dm_enc = System.Text.Encoding.ASCII.GetBytes("D-");
                     dmDescripter.ItemStringLength = (ushort)(nn_dm_enc.Length);
                     items.Add(dmDescripter);
                     itemsName.Add(nn_dm_enc);
@@ -691,8 +686,7 @@ namespace MinoNia
                         customDescripter.FactorToInternational = 1.0;
                         customDescripter.ItemDataType = (byte)OnlineRecord.DataType.TORVEVAN_ONLINE_RECORD_FROATING32_DATATYPE_VALUE;
                         customDescripter.ItemType = (ushort)sensorData.recordItemType;
-                        string nn = sensorData.ItemName;
-                        byte[] nn_enc = System.Text.Encoding.ASCII.GetBytes(nn);
+                        byte[] nn_enc = System.Text.Encoding.ASCII.GetBytes(sensorData.ItemName);
                         customDescripter.ItemStringLength = (ushort)(nn_enc.Length);
                         items.Add(customDescripter);
                         itemsName.Add(nn_enc);

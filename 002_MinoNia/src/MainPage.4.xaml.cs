@@ -34,11 +34,11 @@ namespace MinoNia {
                 return;
             }
 
-            PreventReIntializeSeries = true;
+            PreventReInitializeSeries = true;
             if (!newRecord.CheckFastType(OnlineRecord.FastType.TORVEVAN_OFFLINE_RECORD) &&
                 !newRecord.CheckFastType(OnlineRecord.FastType.TORVEVAN_ONLINE_RECORD)) {
                 ShowMessageBox("Error", "The file is neither online record or offline record.");
-                PreventReIntializeSeries = false;
+                PreventReInitializeSeries = false;
                 return;
             }
             //End Open and Check file
@@ -88,7 +88,7 @@ namespace MinoNia {
                 }
                 rid_elem.ItemName = newRecord.RecordItemStrings[newRecord_read_index];
                 try {
-                    rid_elem.ItemUnit = RecordItemTypeUnitDictionary[(OnlineRecord.RecordItemType)(int)descriptor.ItemType];
+                    rid_elem.ItemUnit = RecordItemTypeUnitDictionary[(OnlineRecord.RecordItemType)descriptor.ItemType];
                 } catch (Exception exc) {
                     ShowMessageBox(MinoNia.Resources.MainPageText.Error_Title_Text, "Cannot parse unit for " + descriptor.ItemType.ToString() + "\r\n" + exc.ToString());
                 }
@@ -162,12 +162,12 @@ namespace MinoNia {
             }
 
             USB_Meter_Packet_List.Clear();
-            double[] ReadLine = new double[16];
+            double[] ReadLine;
 
             OnlineRecordStartTime = newRecord.RecordStartTime;
 
             TorvevanLib.TorvevanProtocolMeterData.USBMeterData_t CurLine = new TorvevanLib.TorvevanProtocolMeterData.USBMeterData_t();
-            TorvevanLib.TorvevanProtocolMeterData.USBMeterData_t LstLine = new TorvevanLib.TorvevanProtocolMeterData.USBMeterData_t();
+            TorvevanLib.TorvevanProtocolMeterData.USBMeterData_t LstLine;
 
             int Index_V = newRecord.FindItemIndexByKey("VBUS");
             int Index_I = newRecord.FindItemIndexByKey("IBUS");
@@ -213,7 +213,7 @@ namespace MinoNia {
 
                     int OnlineRecordSensorItemDataBind_Index = 0;
                     List<SensorDataPoint> SensorDataPoint_Temporary = new List<SensorDataPoint>();
-                    foreach (var sa in OnlineRecordSensorItemDataBind) {
+                    foreach (var sensorItem in OnlineRecordSensorItemDataBind) {
                         // Each sensor value is read from the file column recorded in
                         // SensorItem2OriginalIndex, in the same order as the sensor list.
                         SensorDataPoint_Temporary.Add(new SensorDataPoint { value = ReadLine[SensorItem2OriginalIndex[OnlineRecordSensorItemDataBind_Index]] });
@@ -230,7 +230,7 @@ namespace MinoNia {
             SummaryData.Platform = SummaryData.Energy / SummaryData.Capacity;
             ShowSummaryData();
             //Begin Call ReInitialize_Plot
-            //Creating Plot related Strucuture
+            //Creating Plot related Structure
             if (newRecord.RecordTitle != null)
                 GraphTitle_TB.Text = newRecord.RecordTitle;
             else
@@ -240,7 +240,7 @@ namespace MinoNia {
             ExportRecordButton.IsEnabled = true;
             ReInitialize_Plot();
             plotViewModel.SetProperTimeScale();
-            PreventReIntializeSeries = false;
+            PreventReInitializeSeries = false;
             //End Call ReInitialize_Plot
             displayPage.UpdateMaxMinData();
         }
@@ -290,8 +290,8 @@ namespace MinoNia {
             int axis_index = 0;
             // Walks the basic, aux and sensor lists in this fixed order, which defines the flat
             // item index.
-            foreach (var byssid in All_ORID) {
-                foreach (var elem in byssid) {
+            foreach (var itemGroup in All_ORID) {
+                foreach (var elem in itemGroup) {
                     if (elem.displayEnabled) {
                         ItemTarget.Add(axis_index);
                         OxyPlot.Axes.LinearAxis PlotYAxis = new OxyPlot.Axes.LinearAxis {
@@ -352,13 +352,13 @@ namespace MinoNia {
 
         }
 
-        #region InitialzeAndControl
+        #region InitializeAndControl
         
         //End Function flow of single point updating during online mode
         //Begin Function flow of Online Record Tab
         private void InitializeSensorItemTab() {
             if (loadConInfo != null) {
-                if (loadConInfo.LoadConStatus == 1) {
+                if (loadConInfo.LoadConStatus == (uint)TorvevanLib.TorvevanProtocolLoadCon.LoadConStatus.Ready) {
                     OnlineRecordItemDataBind_t newRecordItem = new OnlineRecordItemDataBind_t(this);
                     newRecordItem.ItemName = "T_User"; newRecordItem.ItemUnit = "C";
                     newRecordItem.isDependent = false;
@@ -392,19 +392,19 @@ namespace MinoNia {
         private void AddOnePointPlot(TorvevanLib.TorvevanProtocolMeterData.USBMeterData_t meterData, AuxiliaryData_t auxData, List<SensorDataPoint> sensorData) {
             int axisIndex = 0;
             if (OnlineRecordItemDataBind[FastRecordItemIndex.Voltage]  != null) {//checked. It's an null when new file is loaded and  a point is added
-                OnlineRecordItemDataBind[FastRecordItemIndex.Voltage].maxMinStorage.EvaluateNewPoint((double)meterData.Voltage);
+                OnlineRecordItemDataBind[FastRecordItemIndex.Voltage].maxMinStorage.EvaluateNewPoint(meterData.Voltage);
             }
             if (OnlineRecordItemDataBind[FastRecordItemIndex.Current] != null) {
-                OnlineRecordItemDataBind[FastRecordItemIndex.Current].maxMinStorage.EvaluateNewPoint((double)meterData.Current);
+                OnlineRecordItemDataBind[FastRecordItemIndex.Current].maxMinStorage.EvaluateNewPoint(meterData.Current);
             }
             // Power lives in the aux list, so the flat index is shifted by the size of the basic
             // list to get its position there.
             if (OnlineRecordAuxItemDataBind[FastRecordItemIndex.Power - OnlineRecordItemDataBind.Count] != null) {
-                OnlineRecordAuxItemDataBind[FastRecordItemIndex.Power - OnlineRecordItemDataBind.Count].maxMinStorage.EvaluateNewPoint((double)meterData.Power);
+                OnlineRecordAuxItemDataBind[FastRecordItemIndex.Power - OnlineRecordItemDataBind.Count].maxMinStorage.EvaluateNewPoint(meterData.Power);
             }
 
             int sensor_index = 0;
-            foreach (var asa in OnlineRecordSensorItemDataBind) {
+            foreach (var sensorItem in OnlineRecordSensorItemDataBind) {
                 // Sensor values are matched to sensor items by position, so sensorData must have
                 // one entry per sensor item in the same order.
                 if (OnlineRecordSensorItemDataBind[sensor_index]!=null) {
@@ -457,11 +457,11 @@ namespace MinoNia {
 
             // Set while the tabs are filled so that item changes do not rebuild the plot
             // repeatedly.
-            PreventReIntializeSeries = true;
+            PreventReInitializeSeries = true;
             InitializeRecordItemTab();
             InitializeAuxRecordItemTab();
             InitializeSensorItemTab();
-            PreventReIntializeSeries = false;
+            PreventReInitializeSeries = false;
 
             // Fixed positions for the device layout: voltage, current, D+, D- in the basic list
             // and power, energy, capacity in the aux list.
@@ -477,7 +477,7 @@ namespace MinoNia {
             Sensor_Data = new List<List<SensorDataPoint>>();
         }
         #endregion OnlineRecordControl
-        #region Export
+        #region AddSample
         private void AddCurrentRealTimeUSBDataToPlot() {
             // Assumes both lists already hold the entry for the current packet; Last() throws on
             // an empty list.
@@ -575,8 +575,7 @@ namespace MinoNia {
                     if (USBMeterData_RealTime.Current > OnlineRecordParam.RecordAutoStopThreshold_mA / 1e3) {
                         OnlineRecordStatus.OnlineRecordAutoStartStopStatus = OnlineRecordAutoStartStopStatus_t.WAIT_FOR_STOP_CONDITION;
                     } else {
-                        var Time_Now = DateTime.Now;
-                        TimeSpan Interval = Time_Now - OnlineRecordStatus.FirstStopConditionReachedTime;
+                        TimeSpan Interval = DateTime.Now - OnlineRecordStatus.FirstStopConditionReachedTime;
                         // The confirmation time is given in whole seconds.
                         if (Interval >= new TimeSpan(0, 0, OnlineRecordParam.RecordAutoStopMakeSureTime_Sec)) {
                             //Record is about to end;
@@ -602,12 +601,11 @@ namespace MinoNia {
         /// Input is in milliseconds. 90061500 ms gives 90061 s, shown as Day1 01:01:01 with 500 ms.
         /// </summary>
         private string TimeAxis_Formatter(double d) {
-            // Despite its name this holds whole seconds.
-            ulong mtime_ms = (ulong)d/1000;
-            ulong Days = mtime_ms / 86400;
-            ulong Hours = (mtime_ms / 3600)%24;
-            ulong Minutes = (mtime_ms / 60)%60;
-            ulong Seconds = mtime_ms % 60;
+            ulong mtime_s = (ulong)d/1000;
+            ulong Days = mtime_s / 86400;
+            ulong Hours = (mtime_s / 3600)%24;
+            ulong Minutes = (mtime_s / 60)%60;
+            ulong Seconds = mtime_s % 60;
             // Remainder of the original millisecond value, ignoring the seconds already shown.
             ulong Millisecond = ((ulong)d % 1000);
             if(Days!=0) {

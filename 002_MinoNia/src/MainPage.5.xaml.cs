@@ -127,7 +127,7 @@ namespace MinoNia
         /// One row of the record item lists: what the row's check boxes and colour picker bind to,
         /// and the item's max/min. A change to the display, scale-to-zero or colour rebuilds the
         /// plot, and a change to whether a source item is recorded re-evaluates the auxiliary items
-        /// made from it; neither while PreventReIntializeSeries is set.
+        /// made from it; neither while PreventReInitializeSeries is set.
         /// </summary>
         public class OnlineRecordItemDataBind_t : INotifyPropertyChanged
         {
@@ -164,7 +164,7 @@ namespace MinoNia
                 get { return recordEnabled; }
                 set
                 {
-                    if (Set(ref recordEnabled, value, false) && !isDependent && !mainPage.PreventReIntializeSeries)
+                    if (Set(ref recordEnabled, value, false) && !isDependent && !mainPage.PreventReInitializeSeries)
                         mainPage.AuxRecordItemListView_ReEvaluate();
                 }
             }
@@ -183,7 +183,7 @@ namespace MinoNia
                     return false;
                 field = value;
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
-                if (replot && !mainPage.PreventReIntializeSeries)
+                if (replot && !mainPage.PreventReInitializeSeries)
                     mainPage.ReInitialize_Plot();
                 return true;
             }
@@ -214,7 +214,7 @@ namespace MinoNia
         /// Flat indices of the items shown on the plot, in series order.
         /// </summary>
         List<int> ItemTarget = new List<int>();
-        bool PreventReIntializeSeries;
+        bool PreventReInitializeSeries;
         bool OR_Stopping;
         bool OnlineRecordAutoStartStop_Status_Machine_Entered;
         List<byte[]> PD_RawReports = new List<byte[]>();
